@@ -1,0 +1,7 @@
+using Avalonia.Controls;
+
+namespace PriveVex;
+
+public partial class MainWindow : Window
+{
+}

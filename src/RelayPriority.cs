@@ -1,0 +1,18 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Net.NetworkInformation;
+
+namespace PriveVex
+{
+    /// <summary>
+    /// Preference used when choosing a relay server for the user's traffic.
+    /// </summary>
+    public enum RelayPriority
+    {
+        /// <summary>
+        /// Favour a steady connection over the lowest ping.
+        /// </summary>
+        Stability,
+        LowestPing
+    }
+}
