@@ -35,6 +35,9 @@ namespace PriveVex
         /// </summary>
         public static bool HasPendingUpdate { get; set; } = false;
 
+        /// <summary>Per-user folder of the terms file, also for the tunnel config and the local databases.</summary>
+        public static string ConfigDir => Path.GetDirectoryName(GetTermsFilePath())!;
+
         public override void Initialize()
         {
             // Força cultura pt-BR no nível do app
