@@ -10,7 +10,6 @@ using System.IO;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net.NetworkInformation;
-using Tunnel = WireGuard.NativeTunnel;
 using System.Threading;
 using System.Security.AccessControl;
 using System.Security.Principal;
@@ -377,9 +376,9 @@ public partial class MainWindow : Window
 
 		// Wire auto mode toggles (user view and admin view)
 		if (AutoModeToggle != null)
-			AutoModeToggle.IsCheckedChanged += AutoModeToggle_Changed;
+			AutoModeToggle.IsCheckedChanged += AutoMode_Toggled;
 		if (AutoModeToggleAdmin != null)
-			AutoModeToggleAdmin.IsCheckedChanged += AutoModeToggle_Changed;
+			AutoModeToggleAdmin.IsCheckedChanged += AutoMode_Toggled;
 
 		// Wire search boxes
 		if (GameSearchBox != null)
@@ -521,7 +520,7 @@ public partial class MainWindow : Window
 				}
 
 				// Populate UI with the games
-				await PopulateGamesUI();
+				await RebuildGameCards();
 
 			AddLog("Conecte para começar a otimizar");
 

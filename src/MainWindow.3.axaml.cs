@@ -339,7 +339,7 @@ public partial class MainWindow : Window
         }
 
         // Validação da assinatura no startup.
-        await CheckSubscriptionStatus(false);
+        await CheckSubscriptionStatusAsync(false);
     }
 
     // ─── SetupTrayIcon ───

@@ -229,6 +229,7 @@ namespace PriveVex
             try
             {
                 string? bestName = null;
+                string? bestHost = null;
                 // Only candidates that returned a hop count take part. Because the comparison is
                 // strict, a tie keeps the earlier candidate. If no candidate answers,
                 // SameNetworkCarrierName is left as it was.
@@ -245,6 +246,7 @@ namespace PriveVex
                         {
                             bestHops = hops.Value;
                             bestName = carrier.Name;
+                            bestHost = carrier.PublicIpv4;
                         }
                     }
                 }
@@ -253,6 +255,11 @@ namespace PriveVex
                 {
                     _multiCarrier.SameNetworkCarrierName = bestName;
                     AddLog($"[HopDetect] operadora provável do usuário: {bestName} ({bestHops} saltos)");
+                }
+                if (bestHost != null && _winDivertTest != null)
+                {
+                    _winDivertTest.SetSameNetworkHost(bestHost);
+                    AddLog($"[HopDetect] MAO provável do usuário: {bestName} ({bestHops} saltos)");
                 }
             }
             catch { }

@@ -453,7 +453,7 @@ namespace PriveVex
                 _subscriptionRecheckRunning = true;
                 try
                 {
-                    await CheckSubscriptionStatus(silencioso: true);
+                    await CheckSubscriptionStatusAsync(silencioso: true);
                 }
                 catch (Exception ex)
                 {
@@ -514,7 +514,7 @@ namespace PriveVex
             if (!hasActiveSubscription)
             {
                 AddLog("⚠ Conexão bloqueada: Assinatura inativa");
-                await CheckSubscriptionStatus();
+                await CheckSubscriptionStatusAsync();
                 return;
             }
 
@@ -541,7 +541,7 @@ namespace PriveVex
                     _syncingAutoToggle = false;
                     AddLog("[Auto] Modo automático desativado pelo usuário");
                 }
-                await Disconnect();
+                await Disconnect("manual");
             }
             else
             {
@@ -569,6 +569,8 @@ namespace PriveVex
 
             return false;
         }
+
+        private async void UpdateRoutesButton_Click(object? sender, RoutedEventArgs e) => await UpdateWireGuardConfigAsync();
 
         private async Task UpdateWireGuardConfigAsync()
         {
@@ -755,7 +757,7 @@ namespace PriveVex
             }
             finally
             {
-                await PopulateGamesUI();
+                await RebuildGameCards();
                 UpdateTrayStatus();
                 // While connected, the button stays disabled and the WinDivert reroute is not
                 // started. Reconnect handles route changes then.

@@ -192,6 +192,8 @@ namespace PriveVex
             }
         }
 
+        private static bool IsSpRelayName(string name) => MultiCarrierManager.IsSpDirectPublic(name);
+
         private bool TryMultipathSwap(bool force = false)
         {
             if (_multiCarrier == null || _multiCarrierAdapter == null) return false;
@@ -533,24 +535,6 @@ namespace PriveVex
             AddLog(ok
                 ? $"[TestDegrade] degradando {candidate} com rajadas de 20 pacotes/s por 15s"
                 : $"[TestDegrade] falhou achando a rota {candidate}");
-        }
-
-        private void RebuildTestSwitchButtons()
-        {
-            if (TestSwitchButtonsPanel == null) return;
-            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-            {
-                try { TestSwitchButtonsPanel.Children.Clear(); } catch { }
-            });
-        }
-
-        private void RebuildWinDivertTestButtons()
-        {
-            if (WinDivertTestButtonsPanel == null) return;
-            Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-            {
-                try { WinDivertTestButtonsPanel.Children.Clear(); } catch { }
-            });
         }
 
         private void WinDivertClearIsolationButton_Click(object? sender, RoutedEventArgs e)

@@ -17,9 +17,7 @@ using System.Text.Json.Serialization;
 using System.Linq;
 using System.Threading.Tasks;
 using PriveVex.Services;
-using PriveVex.Services.Providers;
 using PriveVex.Models;
-using PriveVex.Diagnostics;
 
 namespace PriveVex
 {
@@ -260,7 +258,7 @@ namespace PriveVex
                     btn.Classes.Add("active");
                 }
 
-                btn.Click += GameToggle_Click;
+                btn.Click += ToggleGameOptimization;
 
                 Avalonia.Controls.Grid.SetColumn(btn, 2);
                 appContent.Children.Add(btn);
@@ -419,6 +417,7 @@ namespace PriveVex
                 };
                 joinBtn.Classes.Add("primary");
                 joinBtn.Click += HubPlay_Click;
+                joinBtn.Click += OnHubServerButtonClick;
                 actionStack.Children.Add(joinBtn);
 
                 // Public entries get a button that goes to the game, private ones a button that

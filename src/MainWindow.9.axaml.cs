@@ -11,8 +11,6 @@ using Avalonia.Media;
 using Avalonia.Threading;
 using PriveVex.Models;
 using PriveVex.Services;
-using static PriveVex.Services.NetworkTest;
-using static PriveVex.Services.NetworkOptimization;
 using TrayIcon = Avalonia.Controls.TrayIcon;
 using Avalonia.Controls.ApplicationLifetimes;
 

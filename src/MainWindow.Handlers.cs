@@ -817,5 +817,51 @@ namespace PriveVex
         {
             _ = Task.Run(async () => await StartMultiCarrierManagerAsync());
         }
+
+        /// <summary>
+        /// Cria o MultiCarrierManager da sessão: carrega os relays com a credencial do usuário em
+        /// cada um, guarda o adapter do túnel para o peer-swap, liga os eventos, marca o carrier
+        /// conectado como ativo e inicia o heartbeat. No multipath, a operadora do usuário vem do
+        /// HopCounter.
+        /// </summary>
+        private async Task StartMultiCarrierManagerAsync()
+        {
+            try
+            {
+                var userUuid = _authManager?.CurrentSession?.UserUuid;
+                if (string.IsNullOrEmpty(userUuid)) return;
+
+                var relays = await _apiService.GetRelaysAsync();
+                var chosenIpByName = relays
+                    .Where(r => !string.IsNullOrEmpty(r.name) && !string.IsNullOrEmpty(r.ip) && r.PingMs < int.MaxValue)
+                    .GroupBy(r => r.name!)
+                    .ToDictionary(g => g.Key, g => g.First().ip!);
+                var loaded = await Task.WhenAll(relays
+                    .Where(r => !string.IsNullOrEmpty(r.id))
+                    .Select(r => LoadRelayWithCredentialAsync(r, userUuid, chosenIpByName)));
+
+                var manager = new MultiCarrierManager(AddLogQuiet) { DirectMode = !_useMultipathMode };
+                manager.OnCarriersLoaded += carriers => Avalonia.Threading.Dispatcher.UIThread.Post(() => OnMultiCarrierEndpointsChanged(carriers));
+                manager.OnSwitchRequested += OnMultiCarrierProactiveSwap;
+                manager.OnScoresUpdated += OnCarriersUpdated;
+                _multiCarrierAdapter = Service.GetAdapter(configFile);
+                _multiCarrier = manager;
+                manager.LoadFromRelays(loaded.Where(x => x.Item1 != null && x.Item2 != null));
+
+                var active = manager.Carriers.FirstOrDefault(c => c.Name == _connectedSpName);
+                if (active != null) manager.SetActive(active);
+                if (_useMultipathMode && _connectedSpName != null) manager.SetMultipathSp(_connectedSpName);
+                manager.Start();
+
+                if (_useMultipathMode)
+                {
+                    await DetectUserCarrierByHopsAsync(manager.Carriers.Where(c => !MultiCarrierManager.IsSpDirectPublic(c.Name)).ToList());
+                }
+            }
+            catch (Exception ex)
+            {
+                AddLog($"[MultiCarrier] falha ao iniciar: {ex.Message}");
+            }
+        }
     }
 }

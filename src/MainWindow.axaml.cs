@@ -79,7 +79,7 @@ public partial class MainWindow : Window
     /// MinValue lets the first forced refresh pass any minimum-interval check against this time.
     /// </summary>
     private DateTime _lastForcedTokenRefreshAt = DateTime.MinValue;
-    private readonly ImageCacheService? _imageCacheService = new();
+    private readonly ImageCacheService? _imageCacheService;
 
     private readonly MinecraftStatusService _minecraftStatus = new();
     private readonly RelayPingService _relayPingService = new();
@@ -90,9 +90,12 @@ public partial class MainWindow : Window
     private WinDivertGameReroute? _winDivertTest;
     private Task? _winDivertInitTask;
     private WinDivertGameReroute? _winDivertDiscordTest;
+    /// <summary>Contadores de captura/injeção do reroute ativo, lidos pelo stats loop.</summary>
+    private WinDivertGameReroute.TrafficCounter? _windivertCapture => _winDivertTest?.Capture;
+    private WinDivertGameReroute.TrafficCounter? _windivertInject => _winDivertTest?.Inject;
     private const string DiscordProcessName = "discord.exe";
-    /// <summary>Bekannte DorneTix-Relays mit SP, Port, MAO, Protokoll und optionalen Ports für UI/WinDivert.</summary>
-    private List<(string SpName, int Port, string Mao, string Protocol, int? SourcePort, int? DestinationPort)>? _winDivertKnownRelays;
+    /// <summary>Bekannte Relays mit Host, WinDivert-Port, Name, Region und Backhaul-Pings für UI/WinDivert.</summary>
+    private List<(string Host, int Port, string Name, string Region, int? BackhaulAkmMs, int? BackhaulOrcsp1Ms)>? _winDivertKnownRelays;
 
     /// <summary>Cancellation-Source für den Stats-Loop.</summary>
     private CancellationTokenSource? _winDivertStatsCts;
@@ -189,9 +192,7 @@ public partial class MainWindow : Window
     private int? _pendingBaselinePing;
     private const string BaselinePingTarget = "155.133.227.1";
 
-    // Auto-Modus: UI-Schalter, standardmäßig aus
-    private readonly AutoModeService _autoMode = new();
-    private bool _isAutoMode = false;
+    // Auto-Modus: UI-Schalter, standardmäßig aus (_autoMode, _isAutoMode: MainWindow.9)
 
     // Watchdog im Auto-Modus.
     private CancellationTokenSource? _autoModeWatchdogCts;
@@ -208,6 +209,7 @@ public partial class MainWindow : Window
     private List<SisGame> _games = new();
     private SisGame? _selectedGame;
     private Dictionary<string, Border> _gameCards = new();
+    private Dictionary<string, Button> _gameButtons = new();
     private List<GameHubEntry> _gameHubEntries = new();
     private readonly HashSet<long> _activeHubEntryIds = new();
     private bool _hubViewActive;
@@ -255,7 +257,6 @@ public partial class MainWindow : Window
     private const int LogBoxMaxChars = 200000;
     private System.Threading.Timer? _reportTimer;
     private DateTime _lastNewIpTime;
-    private bool _syncingAutoToggle;
     private const double MultipathMaoFlapMs = 5.0;
     /// <summary>
     /// Because this is static, the value is shared by every MainWindow instance rather than held

@@ -59,6 +59,8 @@ public class CarrierEndpoint
         return (ChosenIp ?? PublicIpv4) is { Length: > 0 } ip ? FormatEndpoint(ip, p) : null;
     }
 
+    public bool HasZenraliaMultipath(string spRelayName) => ZenraliaMultipathEndpointFor(spRelayName) != null;
+
     public string? ChosenIp { get; set; } // preenchida depois do ping
     private static string FormatEndpoint(string ip, int port)
         => string.IsNullOrEmpty(ip) ? $":{port}" : ip.Contains(':') ? $"[{ip}]:{port}" : $"{ip}:{port}";

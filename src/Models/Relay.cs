@@ -68,6 +68,9 @@ public class Relay
     [JsonPropertyName("server")]
     public string? server { get; set; }
 
+    [JsonPropertyName("desiredIPs")]
+    public List<string>? desiredIPs { get; set; }
+
     /// <summary>
     /// Never read from or written to JSON; it only holds a value assigned in code.
     /// </summary>

@@ -164,6 +164,19 @@ public class WinDivertGameReroute
 
     public int TotalRerouted => _outRerouted;
 
+    /// <summary>Bytes por handle para o stats loop da UI: captura (saída reroteada) e injeção (entrada reinjetada).</summary>
+    public sealed class TrafficCounter
+    {
+        private long _bytesIn;
+        private long _bytesOut;
+        public (ulong bytesIn, ulong bytesOut) LastSnapshot => ((ulong)Interlocked.Read(ref _bytesIn), (ulong)Interlocked.Read(ref _bytesOut));
+        internal void AddIn(int bytes) => Interlocked.Add(ref _bytesIn, bytes);
+        internal void AddOut(int bytes) => Interlocked.Add(ref _bytesOut, bytes);
+    }
+
+    public TrafficCounter Capture { get; } = new();
+    public TrafficCounter Inject { get; } = new();
+
     public bool IsRunning { get; private set; }
 
     public event Action<int> OnEstimatedPingUpdated
@@ -428,7 +441,7 @@ public class WinDivertGameReroute
 
     public void ClearIsolatedRelay() => _scorer.ClearForcedOnlyRelay();
 
-    public List<(string, string)> GetRelayList() => _scorer.GetRelayList();
+    public List<(string Name, string Host)> GetRelayList() => _scorer.GetRelayList();
 
     public bool AddRelay(string host, string name, string region = "") => _scorer.AddRelay(host, name, region);
 
@@ -1352,6 +1365,7 @@ public class WinDivertGameReroute
                         session.Socket.Client.SendTo(encrypted, SocketFlags.None, _relaySocketAddresses[target]);
                     }
                     int total = Interlocked.Increment(ref _outRerouted);
+                    Capture.AddOut(item.PayloadLen);
                     if (total % 100 == 1)
                     {
                         string via = string.Join(",", targets.Select(e => e.Address.ToString()));
@@ -1755,6 +1769,7 @@ public class WinDivertGameReroute
                 }
 
                 int injected = Interlocked.Increment(ref _inInjected);
+                Inject.AddIn(payload.Length);
                 if (injected % 100 == 1)
                 {
                     _logQuiet($"[WinDivert-reroute] IN injetado {new IPAddress(srcIpBytes)}:{srcPort}->{localPort} ({payload.Length}B) — total={injected}");
