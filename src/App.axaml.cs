@@ -35,6 +35,8 @@ namespace PriveVex
         /// </summary>
         public static bool HasPendingUpdate { get; set; } = false;
 
+        private Window? _splash;
+
         /// <summary>Per-user folder of the terms file, also for the tunnel config and the local databases.</summary>
         public static string ConfigDir => Path.GetDirectoryName(GetTermsFilePath())!;
 
@@ -146,6 +148,9 @@ namespace PriveVex
         private async Task ContinueInitializationAsync(IClassicDesktopStyleApplicationLifetime desktop)
         {
             Console.WriteLine("[INIT] ContinueInitializationAsync iniciado");
+
+            // Splash while the start sequence waits; it closes when the login or main window opens.
+            await Dispatcher.UIThread.InvokeAsync(() => (_splash = CreateLoadingWindow()).Show());
             
             try
             {
@@ -163,7 +168,12 @@ namespace PriveVex
                 if (NeedsTermsAcceptance())
                 {
                     Console.WriteLine("[INIT] Termos de uso atualizados - exigindo aceite...");
-                    var accepted = await ShowTermsDialog();
+                    var accepted = await Dispatcher.UIThread.InvokeAsync(async () =>
+                    {
+                        var eula = new EulaWindow();
+                        await eula.ShowDialog(_splash!);
+                        return eula.Accepted;
+                    });
                     if (!accepted)
                     {
                         Console.WriteLine("[INIT] Usuário recusou os termos - fechando");
@@ -718,6 +728,7 @@ namespace PriveVex
                     desktop.MainWindow = new LoginWindow(apiService);
                 }
                 desktop.MainWindow?.Show();
+                _splash?.Close();
             });
         }
     }
