@@ -37,6 +37,13 @@ namespace PriveVex
 
         private Window? _splash;
 
+        /// <summary>
+        /// The fixed addresses the code probes (internet check, baseline ping, IPv6 check); the
+        /// PRIVEVEX_PROBE_HOST environment variable points them at another host, such as this machine.
+        /// </summary>
+        public static string ProbeAddress(string address) =>
+            Environment.GetEnvironmentVariable("PRIVEVEX_PROBE_HOST") is { Length: > 0 } host ? host : address;
+
         /// <summary>Per-user folder of the terms file, also for the tunnel config and the local databases.</summary>
         public static string ConfigDir => Path.GetDirectoryName(GetTermsFilePath())!;
 

@@ -234,7 +234,7 @@ public partial class MainWindow : Window
                 // returns.
                 for (int i = 0; i < 3; i++)
                 {
-                    var reply = await p.SendPingAsync(BaselinePingTarget, 2000);
+                    var reply = await p.SendPingAsync(App.ProbeAddress(BaselinePingTarget), 2000);
                     if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
                         samples.Add((int)reply.RoundtripTime);
                 }

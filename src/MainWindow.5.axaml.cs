@@ -354,7 +354,7 @@ public partial class MainWindow : Window
             using var ping = new System.Net.NetworkInformation.Ping();
             // A timeout, or any status other than Success, gives -1. A 0 ms round trip returns 0,
             // which callers testing "> 0" count as no reply.
-            var reply = await ping.SendPingAsync(address, timeout);
+            var reply = await ping.SendPingAsync(App.ProbeAddress(address), timeout);
 
             if (reply.Status == System.Net.NetworkInformation.IPStatus.Success)
                 return (int)reply.RoundtripTime;

@@ -581,7 +581,7 @@ namespace PriveVex
                                 {
                                     // Antes de swap/disconnect, verificar se a internet do usuário caiu.
                                     // ICMP externo: se OK, a internet do usuário está funcionando.
-                                    bool userInternetOk = PingIcmp("203.0.113.10");
+                                    bool userInternetOk = PingIcmp(App.ProbeAddress("203.0.113.10"));
 
                                     if (!userInternetOk)
                                     {
@@ -594,7 +594,7 @@ namespace PriveVex
                                         for (int extra = 0; extra < HeartbeatMinIntervalSec && (monitorConnection && connected); extra += 2)
                                         {
                                             Thread.Sleep(2000);
-                                            bool back = PingIcmp("203.0.113.10");
+                                            bool back = PingIcmp(App.ProbeAddress("203.0.113.10"));
                                             // Com o ICMP externo mudo, o heartbeat UDP do túnel também conta como recuperação.
                                             bool tunnelBack = !back && TryUdpHeartbeatAsync(currentGateway).GetAwaiter().GetResult();
                                             if (back || tunnelBack)

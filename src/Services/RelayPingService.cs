@@ -35,7 +35,7 @@ public class RelayPingService
         {
             try
             {
-                var ip = IPAddress.Parse(addr);
+                var ip = IPAddress.Parse(App.ProbeAddress(addr));
                 using var ping = new System.Net.NetworkInformation.Ping();
                 var reply = await ping.SendPingAsync(ip, UdpPingTimeout);
                 return reply.Status == System.Net.NetworkInformation.IPStatus.Success;
