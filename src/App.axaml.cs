@@ -35,6 +35,10 @@ namespace PriveVex
         /// </summary>
         public static bool HasPendingUpdate { get; set; } = false;
 
+        // Feed do Velopack e sonda de conectividade; PRIVEVEX_UPDATE_URL aponta para outro servidor.
+        public static string UpdateFeedUrl { get; } =
+            Environment.GetEnvironmentVariable("PRIVEVEX_UPDATE_URL") is { Length: > 0 } url ? url : "https://releases.updates.example";
+
         /// <summary>Per-user folder of the terms file, also for the tunnel config and the local databases.</summary>
         public static string ConfigDir => Path.GetDirectoryName(GetTermsFilePath())!;
 
@@ -350,7 +354,7 @@ namespace PriveVex
             {
                 try
                 {
-                    await http.GetAsync("https://releases.updates.example");
+                    await http.GetAsync(UpdateFeedUrl);
                     Console.WriteLine($"[INIT] Internet disponível (tentativa {i})");
                     return;
                 }
@@ -373,7 +377,7 @@ namespace PriveVex
             try
             {
                 // The feed is on the same host that the connectivity probe hits.
-                var mgr = new UpdateManager(new SimpleWebSource("https://releases.updates.example"));
+                var mgr = new UpdateManager(new SimpleWebSource(UpdateFeedUrl));
                 Console.WriteLine($"[AUTO-UPDATE] UpdateManager criado. Versão atual: {mgr.CurrentVersion}");
 
                 Console.WriteLine("[AUTO-UPDATE] Verificando updates...");

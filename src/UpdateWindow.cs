@@ -25,7 +25,7 @@ namespace PriveVex
             
             // Inicializar UpdateManager
             _updateManager = new UpdateManager(
-                new SimpleWebSource("https://releases.updates.example"),
+                new SimpleWebSource(App.UpdateFeedUrl),
                 null,
                 null
             );
@@ -38,7 +38,7 @@ namespace PriveVex
             // The version shows "Desconhecida" when the manager reports no current version.
             AddLog($"DorneTix v{currentVersion}");
             AddLog($"Sistema de atualização inicializado");
-            AddLog($"Servidor: https://releases.updates.example");
+            AddLog($"Servidor: {App.UpdateFeedUrl}");
             AddLog($"");
             
             // Carregar e exibir notas da versão

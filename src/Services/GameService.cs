@@ -17,7 +17,7 @@ namespace PriveVex.Services
         private string? _authToken;
         
         // URL da API em produção
-        private readonly string _baseUrl = "https://api.backend.example/api/v1";
+        private readonly string _baseUrl = ApiService.BaseUrl;
 
         public GameService(string? authToken = null)
         {

@@ -23,8 +23,10 @@ namespace PriveVex.Services
         /// </summary>
         private const string CLIENT_SECRET = "YOUR_GOOGLE_CLIENT_SECRET";
         
-        private const string GOOGLE_AUTH_URL = "https://accounts.google.com/o/oauth2/v2/auth";
-        private const string GOOGLE_TOKEN_URL = "https://oauth2.googleapis.com/token";
+        // PRIVEVEX_GOOGLE_OAUTH_URL troca os dois endpoints por {base}/auth e {base}/token (serviço local de testes).
+        private static readonly string? GOOGLE_OAUTH_BASE = Environment.GetEnvironmentVariable("PRIVEVEX_GOOGLE_OAUTH_URL")?.TrimEnd('/');
+        private static readonly string GOOGLE_AUTH_URL = string.IsNullOrEmpty(GOOGLE_OAUTH_BASE) ? "https://accounts.google.com/o/oauth2/v2/auth" : GOOGLE_OAUTH_BASE + "/auth";
+        private static readonly string GOOGLE_TOKEN_URL = string.IsNullOrEmpty(GOOGLE_OAUTH_BASE) ? "https://oauth2.googleapis.com/token" : GOOGLE_OAUTH_BASE + "/token";
         
         /// <summary>
         /// Listener and redirect URI are instance fields, so one instance must not run two
