@@ -44,6 +44,10 @@ namespace PriveVex
         public static string ProbeAddress(string address) =>
             Environment.GetEnvironmentVariable("PRIVEVEX_PROBE_HOST") is { Length: > 0 } host ? host : address;
 
+        // Feed do Velopack e sonda de conectividade; PRIVEVEX_UPDATE_URL aponta para outro servidor.
+        public static string UpdateFeedUrl { get; } =
+            Environment.GetEnvironmentVariable("PRIVEVEX_UPDATE_URL") is { Length: > 0 } url ? url : "https://releases.updates.example";
+
         /// <summary>Per-user folder of the terms file, also for the tunnel config and the local databases.</summary>
         public static string ConfigDir => Path.GetDirectoryName(GetTermsFilePath())!;
 
@@ -367,7 +371,7 @@ namespace PriveVex
             {
                 try
                 {
-                    await http.GetAsync("https://releases.updates.example");
+                    await http.GetAsync(UpdateFeedUrl);
                     Console.WriteLine($"[INIT] Internet disponível (tentativa {i})");
                     return;
                 }
@@ -390,7 +394,7 @@ namespace PriveVex
             try
             {
                 // The feed is on the same host that the connectivity probe hits.
-                var mgr = new UpdateManager(new SimpleWebSource("https://releases.updates.example"));
+                var mgr = new UpdateManager(new SimpleWebSource(UpdateFeedUrl));
                 Console.WriteLine($"[AUTO-UPDATE] UpdateManager criado. Versão atual: {mgr.CurrentVersion}");
 
                 Console.WriteLine("[AUTO-UPDATE] Verificando updates...");
