@@ -21,7 +21,8 @@ public class Ringlogger
     {
         file = filename;
         this.tag = tag;
-        // Cria o arquivo (ou abre o que existir); diretório ausente lança aqui, como um open.
+        // Cria o arquivo (ou abre o que existir), com a pasta dele se ainda não existir.
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(file))!);
         using var _ = new FileStream(file, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete);
     }
 
