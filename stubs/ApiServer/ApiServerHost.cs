@@ -91,7 +91,8 @@ public sealed class ApiServerHost : IDisposable, IAsyncDisposable
         await _app.DisposeAsync();
     }
 
-    public void Dispose() => StopAsync().GetAwaiter().GetResult();
+    // Off the caller's synchronization context, so a UI thread can dispose it without a deadlock.
+    public void Dispose() => Task.Run(StopAsync).GetAwaiter().GetResult();
 
     public async ValueTask DisposeAsync() => await StopAsync();
 

@@ -1,0 +1,29 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
+
+namespace PriveVex.Tests;
+
+public class StartTests
+{
+    [AvaloniaFact]
+    public async Task First_start_asks_the_terms_and_accepting_opens_the_login_window()
+    {
+        using var backend = await TestSetup.FreshBackend();
+        using var lifetime = new ClassicDesktopStyleApplicationLifetime();
+        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
+
+        var eula = await TestSetup.WaitFor(() => TestSetup.Open<EulaWindow>());
+        var accept = eula.FindControl<Button>("AcceptButton")!;
+        Assert.False(accept.IsEnabled);
+        eula.FindControl<CheckBox>("AcceptCheckBox")!.IsChecked = true;
+        accept.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+        var login = await TestSetup.WaitFor(() => lifetime.MainWindow as LoginWindow);
+        Assert.True(login.IsVisible);
+        await TestSetup.WaitUntil(() => TestSetup.OpenWindows.Count == 1);
+        login.Close();
+    }
+}
