@@ -4,6 +4,7 @@ using ApiServer;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
 
 [assembly: AvaloniaTestApplication(typeof(PriveVex.Tests.TestSetup))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -49,6 +50,19 @@ public static class TestSetup
         // Started off the UI thread: the web host's start must not wait on Avalonia's dispatcher.
         return Task.Run(() => ApiServerHost.Start(BackendUrl));
     }
+
+    /// <summary>Signs in through the login window, as a user does, and returns the main window it opens.</summary>
+    public static async Task<MainWindow> SignIn(string email, string password)
+    {
+        var login = new LoginWindow();
+        login.Show();
+        login.FindControl<TextBox>("UsernameTextBox")!.Text = email;
+        login.FindControl<TextBox>("PasswordTextBox")!.Text = password;
+        Click(login.FindControl<Button>("LoginButton")!);
+        return await WaitFor(() => Open<MainWindow>());
+    }
+
+    public static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     /// <summary>Polls (letting the UI thread run) until the probe gives a value.</summary>
     public static async Task<T> WaitFor<T>(Func<T?> probe, int timeoutMs = 30000) where T : class
