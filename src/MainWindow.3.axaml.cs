@@ -503,6 +503,11 @@ public partial class MainWindow : Window
     {
         try
         {
+            // Fora do Windows o WinRT falha ao iniciar, e o objeto meio criado derruba o processo
+            // depois, no finalizador (fora deste try/catch): a falha é levantada aqui antes.
+            if (!OperatingSystem.IsWindows())
+                throw new PlatformNotSupportedException("notificações do Windows indisponíveis neste sistema");
+
             var logoTexto = Path.Combine(AppContext.BaseDirectory, "Assets", "dornetixLogotexto.png");
 
             var builder = new ToastContentBuilder()
