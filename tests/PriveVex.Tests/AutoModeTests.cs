@@ -1,0 +1,105 @@
+using System.Diagnostics;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless.XUnit;
+using Microsoft.Data.Sqlite;
+using PriveVex.Data;
+
+namespace PriveVex.Tests;
+
+/// <summary>Auto mode, the tray (close hides), "Iniciar minimizado" and the --minimized start.</summary>
+public class AutoModeTests
+{
+    private const string Email = "jogador@example.test";
+    private const string Password = "senha-jogador";
+
+    [AvaloniaFact]
+    public async Task Auto_mode_connects_when_a_catalogued_game_starts_and_disconnects_when_it_ends()
+    {
+        await using var backend = await FreshBackend();
+        backend.Store.SetSubscriptionActive(Email, true);
+        var window = await TestSetup.SignIn(Email, Password);
+        var button = window.FindControl<Button>("ConnectButton")!;
+        await TestSetup.WaitUntil(() => Log(window).Contains("Assinatura ativada")
+            && window.FindControl<StackPanel>("GamesContainer")!.Children.Count == 3);
+
+        window.FindControl<ToggleSwitch>("AutoModeToggle")!.IsChecked = true;
+        Assert.Equal("AUTO", button.Content);
+        Assert.False(window.IsVisible);
+        await TestSetup.WaitUntil(() => backend.Store.FindUserByEmail(Email)!.Seed.AutoMode);
+
+        // "Sleep Arena" lists the process "sleep".
+        using (var game = Process.Start("sleep", "60"))
+        {
+            try
+            {
+                await TestSetup.WaitUntil(() => Log(window).Contains("[Auto] Conectando automaticamente — Sleep Arena"));
+                await TestSetup.WaitUntil(() => Equals(button.Content, "DESCONECTAR"));
+            }
+            finally
+            {
+                game.Kill();
+            }
+        }
+        await TestSetup.WaitUntil(() => Log(window).Contains("[Auto] Desconectando automaticamente")
+            && Equals(button.Content, "AUTO"));
+
+        window.FindControl<ToggleSwitch>("AutoModeToggle")!.IsChecked = false;
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Auto_mode_saved_on_the_server_returns_at_sign_in_and_closing_then_hides_to_the_tray()
+    {
+        await using var backend = await FreshBackend();
+        var user = backend.Store.FindUserByEmail(Email)!;
+        backend.Store.SetAutoMode(user, true);
+        var window = await TestSetup.SignIn(Email, Password);
+        var toggle = window.FindControl<ToggleSwitch>("AutoModeToggle")!;
+        await TestSetup.WaitUntil(() => toggle.IsChecked == true && !window.IsVisible);
+
+        var closed = false;
+        window.Closed += (_, _) => closed = true;
+        window.Show(); // "Abrir DorneTix" in the tray
+        TestSetup.OpenWindows.Remove(window); // a re-shown window raises Opened again
+        window.Close();
+        Assert.False(window.IsVisible);
+        Assert.False(closed);
+
+        toggle.IsChecked = false;
+        await TestSetup.WaitUntil(() => !user.Seed.AutoMode);
+        window.Close();
+        Assert.True(closed);
+    }
+
+    [AvaloniaFact]
+    public async Task Start_minimized_setting_reaches_server_and_session_and_the_next_start_opens_hidden()
+    {
+        await using var backend = await FreshBackend();
+        var window = await TestSetup.SignIn(Email, Password);
+        await TestSetup.WaitUntil(() => Log(window).Contains("Conecte para começar"));
+
+        window.FindControl<CheckBox>("StartWithWindowsCheckBox")!.IsChecked = true;
+        await TestSetup.WaitUntil(() => backend.Store.FindUserByEmail(Email)!.Seed.Minimized);
+        await TestSetup.WaitUntil(() => { using var db = new AppDbContext(); return db.AuthSessions.Any(s => s.IsActive && s.Minimized); });
+        window.Close();
+
+        // The start the OS runs: terms accepted earlier, saved session, "--minimized".
+        File.WriteAllText(Path.Combine(App.ConfigDir, "terms_accepted.txt"), "2026-05-05");
+        using var lifetime = new ClassicDesktopStyleApplicationLifetime { Args = new[] { "--minimized" } };
+        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
+        var restored = await TestSetup.WaitFor(() => lifetime.MainWindow as MainWindow);
+        await TestSetup.WaitUntil(() => !restored.IsVisible && !restored.ShowInTaskbar);
+        Assert.True(restored.FindControl<CheckBox>("StartWithWindowsCheckBox")!.IsChecked);
+        restored.Close();
+    }
+
+    private static string Log(MainWindow window) => window.FindControl<TextBox>("LogBox")!.Text ?? "";
+
+    // The per-user folder (auth.db) is wiped between tests; pooled connections would still hold the old file.
+    private static Task<ApiServer.ApiServerHost> FreshBackend()
+    {
+        SqliteConnection.ClearAllPools();
+        return TestSetup.FreshBackend();
+    }
+}
