@@ -2,7 +2,6 @@ using System.Diagnostics;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
-using Microsoft.Data.Sqlite;
 using PriveVex.Data;
 
 namespace PriveVex.Tests;
@@ -16,7 +15,7 @@ public class AutoModeTests
     [AvaloniaFact]
     public async Task Auto_mode_connects_when_a_catalogued_game_starts_and_disconnects_when_it_ends()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         backend.Store.SetSubscriptionActive(Email, true);
         var window = await TestSetup.SignIn(Email, Password);
         var button = window.FindControl<Button>("ConnectButton")!;
@@ -51,7 +50,7 @@ public class AutoModeTests
     [AvaloniaFact]
     public async Task Auto_mode_saved_on_the_server_returns_at_sign_in_and_closing_then_hides_to_the_tray()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         var user = backend.Store.FindUserByEmail(Email)!;
         backend.Store.SetAutoMode(user, true);
         var window = await TestSetup.SignIn(Email, Password);
@@ -61,7 +60,6 @@ public class AutoModeTests
         var closed = false;
         window.Closed += (_, _) => closed = true;
         window.Show(); // "Abrir DorneTix" in the tray
-        TestSetup.OpenWindows.Remove(window); // a re-shown window raises Opened again
         window.Close();
         Assert.False(window.IsVisible);
         Assert.False(closed);
@@ -75,7 +73,7 @@ public class AutoModeTests
     [AvaloniaFact]
     public async Task Start_minimized_setting_reaches_server_and_session_and_the_next_start_opens_hidden()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         var window = await TestSetup.SignIn(Email, Password);
         await TestSetup.WaitUntil(() => Log(window).Contains("Conecte para começar"));
 
@@ -95,11 +93,4 @@ public class AutoModeTests
     }
 
     private static string Log(MainWindow window) => window.FindControl<TextBox>("LogBox")!.Text ?? "";
-
-    // The per-user folder (auth.db) is wiped between tests; pooled connections would still hold the old file.
-    private static Task<ApiServer.ApiServerHost> FreshBackend()
-    {
-        SqliteConnection.ClearAllPools();
-        return TestSetup.FreshBackend();
-    }
 }

@@ -5,6 +5,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Interactivity;
+using Microsoft.Data.Sqlite;
 
 [assembly: AvaloniaTestApplication(typeof(PriveVex.Tests.TestSetup))]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -31,7 +32,11 @@ public static class TestSetup
 
     public static AppBuilder BuildAvaloniaApp()
     {
-        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) => OpenWindows.Add((Window)s!));
+        // A window shown again after Hide raises Opened again: it is listed once.
+        Window.WindowOpenedEvent.AddClassHandler(typeof(Window), (s, _) =>
+        {
+            if (!OpenWindows.Contains((Window)s!)) OpenWindows.Add((Window)s!);
+        });
         Window.WindowClosedEvent.AddClassHandler(typeof(Window), (s, _) => OpenWindows.Remove((Window)s!));
         return AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
@@ -44,6 +49,8 @@ public static class TestSetup
     /// <summary>A backend stand-in with its seeded store, over an empty user folder and game cache.</summary>
     public static Task<ApiServerHost> FreshBackend()
     {
+        // Pooled SQLite connections would still hold the deleted auth.db.
+        SqliteConnection.ClearAllPools();
         Directory.Delete(App.ConfigDir, true);
         var data = Path.Combine(AppContext.BaseDirectory, "Data");
         if (Directory.Exists(data)) Directory.Delete(data, true);
