@@ -12,18 +12,31 @@ public class StartTests
     public async Task First_start_asks_the_terms_and_accepting_opens_the_login_window()
     {
         using var backend = await TestSetup.FreshBackend();
-        using var lifetime = new ClassicDesktopStyleApplicationLifetime();
-        new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
+        using (var lifetime = new ClassicDesktopStyleApplicationLifetime())
+        {
+            new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
 
-        var eula = await TestSetup.WaitFor(() => TestSetup.Open<EulaWindow>());
-        var accept = eula.FindControl<Button>("AcceptButton")!;
-        Assert.False(accept.IsEnabled);
-        eula.FindControl<CheckBox>("AcceptCheckBox")!.IsChecked = true;
-        accept.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            var eula = await TestSetup.WaitFor(() => TestSetup.Open<EulaWindow>());
+            // The terms are asked over the splash, which stays until the next window opens.
+            Assert.True(eula.Owner is Window { IsVisible: true });
+            var accept = eula.FindControl<Button>("AcceptButton")!;
+            Assert.False(accept.IsEnabled);
+            eula.FindControl<CheckBox>("AcceptCheckBox")!.IsChecked = true;
+            accept.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
-        var login = await TestSetup.WaitFor(() => lifetime.MainWindow as LoginWindow);
-        Assert.True(login.IsVisible);
-        await TestSetup.WaitUntil(() => TestSetup.OpenWindows.Count == 1);
-        login.Close();
+            var login = await TestSetup.WaitFor(() => lifetime.MainWindow as LoginWindow);
+            Assert.True(login.IsVisible);
+            await TestSetup.WaitUntil(() => TestSetup.OpenWindows.Count == 1);
+            login.Close();
+        }
+
+        // The acceptance is kept: the next start goes straight to the login window.
+        using (var lifetime = new ClassicDesktopStyleApplicationLifetime())
+        {
+            new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
+            var login = await TestSetup.WaitFor(() => lifetime.MainWindow as LoginWindow);
+            Assert.Null(TestSetup.Open<EulaWindow>());
+            login.Close();
+        }
     }
 }
