@@ -11,7 +11,7 @@ public class StartTests
     [AvaloniaFact]
     public async Task First_start_asks_the_terms_and_accepting_opens_the_login_window()
     {
-        using var backend = await TestSetup.FreshBackend();
+        using var backend = await LoginTests.FreshBackend();
         using (var lifetime = new ClassicDesktopStyleApplicationLifetime())
         {
             new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
@@ -38,5 +38,22 @@ public class StartTests
             Assert.Null(TestSetup.Open<EulaWindow>());
             login.Close();
         }
+    }
+
+    [AvaloniaFact]
+    public async Task Header_update_button_opens_the_update_window_whose_check_reports_this_build_as_not_installed()
+    {
+        await using var backend = await LoginTests.FreshBackend();
+        var main = await TestSetup.SignIn("jogador@example.test", "senha-jogador");
+
+        TestSetup.Click(main.FindControl<Button>("UpdatesButton")!);
+        var updates = await TestSetup.WaitFor(() => TestSetup.Open<UpdateWindow>());
+        TestSetup.Click(updates.FindControl<Button>("CheckUpdateButton")!);
+        // A build run from its output folder is not a Velopack install: the check says so.
+        await TestSetup.WaitUntil(() => updates.FindControl<TextBlock>("StatusLabel")!.Text == "Erro ao verificar atualizações");
+        Assert.Contains("not installed", updates.FindControl<TextBox>("LogBox")!.Text);
+        Assert.True(updates.FindControl<Button>("CheckUpdateButton")!.IsEnabled);
+        updates.Close();
+        main.Close();
     }
 }
