@@ -144,6 +144,8 @@ public class LoginTests
         if (!device.HasAnyIdentifier)
         {
             // No id could be read on this machine: the server cannot tell, and the login goes on.
+            // (A Linux network namespace with its own sysfs and a veth with a universal MAC gives
+            // the collector an id: unshare -nm, mount -t sysfs none /sys, ip link add ... type veth.)
             (await TestSetup.WaitFor(() => TestSetup.Open<MainWindow>())).Close();
             return;
         }
