@@ -11,16 +11,6 @@ namespace PriveVex.Tests;
 /// <summary>The login window: email/password, Google sign-in and the device check, against the backend stand-in.</summary>
 public class LoginTests
 {
-    /// <summary>
-    /// TestSetup.FreshBackend deletes the per-user folder; pooled SQLite connections would keep the deleted
-    /// auth.db open and EnsureCreated would then fail, so the pool is emptied first.
-    /// </summary>
-    internal static Task<ApiServer.ApiServerHost> FreshBackend()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        return TestSetup.FreshBackend();
-    }
-
     private static LoginWindow OpenLogin(string email, string password)
     {
         var login = new LoginWindow();
@@ -49,7 +39,7 @@ public class LoginTests
     [AvaloniaFact]
     public async Task Missing_fields_and_a_wrong_password_are_answered_in_the_window()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         var login = OpenLogin("", "");
 
         TestSetup.Click(login.FindControl<Button>("LoginButton")!);
@@ -70,7 +60,7 @@ public class LoginTests
     [AvaloniaFact]
     public async Task Admin_signs_in_with_enter_gets_the_admin_layout_and_a_saved_session()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         var login = OpenLogin("admin@example.test", "senha-admin");
 
         PressEnterIn(login, "PasswordTextBox");
@@ -108,7 +98,7 @@ public class LoginTests
     [AvaloniaFact]
     public async Task Google_sign_in_completes_through_the_browser_page_and_opens_the_main_window()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         var login = new LoginWindow();
         login.Show();
         TestSetup.Click(login.FindControl<Button>("GoogleLoginButton")!);
@@ -134,7 +124,7 @@ public class LoginTests
     [AvaloniaFact]
     public async Task A_device_seen_under_another_account_is_refused_and_its_new_session_removed()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         var device = await new DeviceFingerprintCollector().CollectAsync();
         // The player's sign-in registers this machine's ids with the server.
         (await TestSetup.SignIn("jogador@example.test", "senha-jogador")).Close();

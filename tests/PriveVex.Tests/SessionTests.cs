@@ -39,7 +39,7 @@ public class SessionTests
     [AvaloniaFact]
     public async Task Saved_session_opens_the_main_window_with_the_servers_settings_and_minimized_starts_hidden()
     {
-        await using var backend = await LoginTests.FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         (await TestSetup.SignIn(Player, PlayerPassword)).Close();
         // Changed elsewhere since (the web site): the server now keeps "start minimized" on.
         var web = new ApiService();
@@ -55,7 +55,7 @@ public class SessionTests
     [AvaloniaFact]
     public async Task Logout_returns_to_the_login_window_and_the_next_start_asks_to_sign_in()
     {
-        await using var backend = await LoginTests.FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         (await TestSetup.SignIn(Player, PlayerPassword)).Close();
         var main = Assert.IsType<MainWindow>(await Start());
         Assert.True(main.IsVisible);
@@ -72,7 +72,7 @@ public class SessionTests
     [AvaloniaFact]
     public async Task An_expired_token_is_refreshed_kept_when_the_network_fails_and_dropped_when_refused()
     {
-        var backend = await LoginTests.FreshBackend();
+        var backend = await TestSetup.FreshBackend();
         (await TestSetup.SignIn(Player, PlayerPassword)).Close();
 
         ExpireAccessToken();

@@ -11,7 +11,7 @@ public class StartTests
     [AvaloniaFact]
     public async Task First_start_asks_the_terms_and_accepting_opens_the_login_window()
     {
-        using var backend = await LoginTests.FreshBackend();
+        using var backend = await TestSetup.FreshBackend();
         using (var lifetime = new ClassicDesktopStyleApplicationLifetime())
         {
             new App { ApplicationLifetime = lifetime }.OnFrameworkInitializationCompleted();
@@ -43,7 +43,7 @@ public class StartTests
     [AvaloniaFact]
     public async Task Header_update_button_opens_the_update_window_whose_check_reports_this_build_as_not_installed()
     {
-        await using var backend = await LoginTests.FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         var main = await TestSetup.SignIn("jogador@example.test", "senha-jogador");
 
         TestSetup.Click(main.FindControl<Button>("UpdatesButton")!);
