@@ -10,6 +10,7 @@ public class SisGameCache
     /// </summary>
     public string Uuid { get; set; } = string.Empty;
     public string GameCode { get; set; } = string.Empty;
+    public string? Codename { get; set; }
     public string ProcessNames { get; set; } = string.Empty;
     public string Name { get; set; } = string.Empty;
     public string GameLogoUrl { get; set; } = string.Empty;

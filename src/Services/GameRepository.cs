@@ -73,6 +73,7 @@ namespace PriveVex.Services
                 {
                     // Atualiza
                     existing.GameCode      = game.GameCode;
+                    existing.Codename      = game.Codename;
                     // Process names are stored comma-joined, and a name that itself contains a
                     // comma comes back as two entries when read.
                     existing.ProcessNames  = string.Join(",", game.ProcessName);
@@ -98,6 +99,7 @@ namespace PriveVex.Services
                         Id           = game.Id,
                         Uuid         = game.Uuid,
                         GameCode     = game.GameCode,
+                        Codename     = game.Codename,
                         ProcessNames = string.Join(",", game.ProcessName),
                         SteamAppId   = game.SteamAppId,
                         Name = game.Name,
@@ -142,6 +144,7 @@ namespace PriveVex.Services
                     Id = g.Id,
                     Uuid = g.Uuid,
                     GameCode = g.GameCode,
+                    Codename = g.Codename,
                     ProcessName = string.IsNullOrEmpty(g.ProcessNames) ? new List<string>() : g.ProcessNames.Split(',').ToList(),
                     SteamAppId = g.SteamAppId,
                     Udp = g.Udp,
