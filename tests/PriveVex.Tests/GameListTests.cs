@@ -112,11 +112,11 @@ public class GameListTests
         return TestSetup.FreshBackend();
     }
 
-    private static Border CardOf(StackPanel list, string name) => list.Children.Cast<Border>().Single(c => NameOf(c) == name);
+    internal static Border CardOf(StackPanel list, string name) => list.Children.Cast<Border>().Single(c => NameOf(c) == name);
 
-    private static string NameOf(Border card) => ((Grid)card.Child!).Children.OfType<TextBlock>().Single().Text!;
+    internal static string NameOf(Border card) => ((Grid)card.Child!).Children.OfType<TextBlock>().Single().Text!;
 
-    private static Button ToggleOf(Border card) => ((Grid)card.Child!).Children.OfType<Button>().Single();
+    internal static Button ToggleOf(Border card) => ((Grid)card.Child!).Children.OfType<Button>().Single();
 
     private static List<string> ActiveGamesOnServer(ApiServer.ApiServerHost backend) =>
         backend.Store.FindUserByEmail("jogador@example.test")!.Seed.ActiveGames.ToList();
