@@ -10,7 +10,7 @@ public class GameListTests
     [AvaloniaFact]
     public async Task Signed_in_user_sees_the_catalogue_with_icons_and_its_favourite_marked()
     {
-        await using var backend = await Fresh();
+        await using var backend = await TestSetup.FreshBackend();
         var icons = Path.Combine(AppContext.BaseDirectory, "Assets", "GameIcons");
         if (Directory.Exists(icons)) Directory.Delete(icons, true);
         var window = await TestSetup.SignIn("jogador@example.test", "senha-jogador");
@@ -32,7 +32,7 @@ public class GameListTests
     [AvaloniaFact]
     public async Task Toggles_survive_a_restart_through_the_cache_and_the_server()
     {
-        await using var backend = await Fresh();
+        await using var backend = await TestSetup.FreshBackend();
         backend.Store.SetSubscriptionActive("jogador@example.test", true);
         var window = await TestSetup.SignIn("jogador@example.test", "senha-jogador");
         var list = window.FindControl<StackPanel>("GamesContainer")!;
@@ -68,7 +68,7 @@ public class GameListTests
     [AvaloniaFact]
     public async Task Search_hides_the_other_cards_and_fills_the_other_box()
     {
-        await using var backend = await Fresh();
+        await using var backend = await TestSetup.FreshBackend();
         var window = await TestSetup.SignIn("jogador@example.test", "senha-jogador");
         var list = window.FindControl<StackPanel>("GamesContainer")!;
         await TestSetup.WaitUntil(() => list.Children.Count == 3);
@@ -87,7 +87,7 @@ public class GameListTests
     [AvaloniaFact]
     public async Task Admin_sees_the_list_in_the_admin_layout_and_its_search_box_filters_it()
     {
-        await using var backend = await Fresh();
+        await using var backend = await TestSetup.FreshBackend();
         var window = await TestSetup.SignIn("admin@example.test", "senha-admin");
         var list = window.FindControl<StackPanel>("GamesContainerAdmin")!;
         await TestSetup.WaitUntil(() => list.Children.Count == 3);
@@ -100,16 +100,6 @@ public class GameListTests
         Assert.Equal("Sleep Arena", NameOf((Border)list.Children.Single(c => c.IsVisible)));
         Assert.Equal("sleep", window.FindControl<TextBox>("GameSearchBox")!.Text);
         window.Close();
-    }
-
-    /// <summary>
-    /// TestSetup.FreshBackend deletes the SQLite files under pooled connections, which then still see the old
-    /// tables ("table AuthSessions already exists"): the pools are emptied first.
-    /// </summary>
-    internal static Task<ApiServer.ApiServerHost> Fresh()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        return TestSetup.FreshBackend();
     }
 
     internal static Border CardOf(StackPanel list, string name) => list.Children.Cast<Border>().Single(c => NameOf(c) == name);

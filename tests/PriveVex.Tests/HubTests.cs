@@ -16,7 +16,7 @@ public class HubTests
     [AvaloniaFact]
     public async Task Hub_lists_the_entries_copies_an_address_and_back_returns_to_the_games()
     {
-        await using var backend = await GameListTests.Fresh();
+        await using var backend = await TestSetup.FreshBackend();
         // A real start runs under the desktop lifetime, whose main window's clipboard HubCopyAddress_Click takes;
         // the headless test app has no lifetime and its setter refuses one after start-up.
         var lifetimeField = typeof(Application).GetField("_applicationLifetime", BindingFlags.NonPublic | BindingFlags.Instance)!;
@@ -51,7 +51,7 @@ public class HubTests
     [AvaloniaFact]
     public async Task Join_without_a_paid_subscription_counts_the_play_and_stops_at_the_gate()
     {
-        await using var backend = await GameListTests.Fresh();
+        await using var backend = await TestSetup.FreshBackend();
         var window = await OpenHub("jogador@example.test", "senha-jogador");
         var hub = window.FindControl<StackPanel>("HubGamesContainer")!;
         var log = window.FindControl<TextBox>("LogBox")!;
@@ -70,7 +70,7 @@ public class HubTests
     [AvaloniaFact]
     public async Task Join_with_a_subscription_connects_in_the_required_region_and_shows_the_live_status()
     {
-        await using var backend = await GameListTests.Fresh();
+        await using var backend = await TestSetup.FreshBackend();
         backend.Store.SetSubscriptionActive("jogador@example.test", true);
         var window = await OpenHub("jogador@example.test", "senha-jogador");
         var log = window.FindControl<TextBox>("LogBox")!;
@@ -99,7 +99,7 @@ public class HubTests
     public async Task Minecraft_status_reads_both_description_forms_and_gives_null_when_refused()
     {
         // The stand-in's seeded server answers with a {"text": ...} description.
-        await using var backend = await GameListTests.Fresh();
+        await using var backend = await TestSetup.FreshBackend();
         var status = new MinecraftStatusService();
         var seeded = await status.QueryAsync("127.0.0.1", 25565);
         Assert.NotNull(seeded);
