@@ -720,9 +720,10 @@ public partial class MainWindow : Window
                 var downText = $"{downRate:F2} MB/s";
                 // Verde forte: passou de ~0.01 MB/s (10 KB/s) — humano vê "tá fluindo".
                 // Abaixo disso é ruído de outros processos, fica cinza neutro.
+                // Pincéis imutáveis: este loop roda fora da thread de UI.
                 const double ACTIVITY_THRESHOLD = 0.01;
-                var active   = new SolidColorBrush(Color.FromRgb(0x2e, 0x7d, 0x32)); // forest green activity
-                var ambient  = new SolidColorBrush(Color.FromRgb(0x6e, 0x6e, 0x75)); // muted graphite at idle
+                var active   = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Color.FromRgb(0x2e, 0x7d, 0x32)); // forest green activity
+                var ambient  = new Avalonia.Media.Immutable.ImmutableSolidColorBrush(Color.FromRgb(0x6e, 0x6e, 0x75)); // muted graphite at idle
                 var upBrush   = upRate   > ACTIVITY_THRESHOLD ? active : ambient;
                 var downBrush = downRate > ACTIVITY_THRESHOLD ? active : ambient;
 
