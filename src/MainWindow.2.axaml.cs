@@ -506,6 +506,11 @@ public partial class MainWindow : Window
 									AddLog($"  • {game.Name} marcado como favorito");
 								}
 							}
+							// The reroute started by the constructor may have read _games before
+							// these marks; it starts again with the favorites in place (not under
+							// a connect that already waits on the first one).
+							if (!connected && !_isConnecting)
+								_winDivertInitTask = InitWinDivertGameRerouteAsync();
 						}
 						else
 						{
