@@ -2,6 +2,7 @@ using System.Collections;
 using System.Net;
 using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using PriveVex.Services;
@@ -56,7 +57,9 @@ public class WinDivertTests
         var panel = window.FindControl<WrapPanel>("WinDivertTestButtonsPanel")!;
         var combo = window.FindControl<ComboBox>("WinDivertAddRelayCombo")!;
         var log = window.FindControl<TextBox>("LogBox")!;
-        await TestSetup.WaitUntil(() => panel.Children.Count == 9);
+        // O reroute inicia no construtor e de novo com os favoritos marcados: espera os dois.
+        await TestSetup.WaitUntil(() => Regex.Matches(log.Text ?? "", "catálogo auto-detected|nenhum jogo UDP").Count == 2);
+        Assert.Equal(9, panel.Children.Count);
         Assert.Empty((IEnumerable)combo.ItemsSource!);
         Button Find(string content) => panel.Children.OfType<Button>().Single(b => b.Content as string == content);
 
