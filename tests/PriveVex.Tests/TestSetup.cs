@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using System.Runtime.CompilerServices;
 using ApiServer;
 using Avalonia;
@@ -49,6 +50,7 @@ public static class TestSetup
     /// <summary>A backend stand-in with its seeded store, over an empty user folder and game cache.</summary>
     public static Task<ApiServerHost> FreshBackend()
     {
+        QuitLeftoverWindows();
         // Pooled SQLite connections would still hold the deleted auth.db.
         SqliteConnection.ClearAllPools();
         Directory.Delete(App.ConfigDir, true);
@@ -56,6 +58,21 @@ public static class TestSetup
         if (Directory.Exists(data)) Directory.Delete(data, true);
         // Started off the UI thread: the web host's start must not wait on Avalonia's dispatcher.
         return Task.Run(() => ApiServerHost.Start(BackendUrl));
+    }
+
+    /// <summary>
+    /// Closes what an earlier test left open. A main window still connected or in auto mode only hides on
+    /// Close, so it is closed as the tray's "Sair" does (that item sets the flag, then closes).
+    /// </summary>
+    private static void QuitLeftoverWindows()
+    {
+        foreach (var window in OpenWindows.ToList())
+        {
+            typeof(MainWindow).GetField("_isClosingForReal", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .SetValue(window as MainWindow, true);
+            window.Close();
+        }
+        OpenWindows.Clear();
     }
 
     /// <summary>Signs in through the login window, as a user does, and returns the main window it opens.</summary>

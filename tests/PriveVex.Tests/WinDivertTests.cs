@@ -17,7 +17,7 @@ public class WinDivertTests
     [AvaloniaFact]
     public async Task Admin_connects_in_WinDivert_mode_sees_the_relay_pings_and_disconnect_stops_the_reroute()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         backend.Store.SetSubscriptionActive(Admin, true);
         var window = await TestSetup.SignIn(Admin, "senha-admin");
 
@@ -52,7 +52,7 @@ public class WinDivertTests
     [AvaloniaFact]
     public async Task Admin_panel_kills_isolates_removes_and_adds_back_a_relay()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         var window = await TestSetup.SignIn(Admin, "senha-admin");
         var panel = window.FindControl<WrapPanel>("WinDivertTestButtonsPanel")!;
         var combo = window.FindControl<ComboBox>("WinDivertAddRelayCombo")!;
@@ -84,7 +84,7 @@ public class WinDivertTests
     [AvaloniaFact]
     public async Task Endpoints_left_pending_by_the_last_run_are_reported_at_start()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         var pendingFile = Path.Combine(AppContext.BaseDirectory, "Config", "pending_endpoints.json");
         Directory.CreateDirectory(Path.GetDirectoryName(pendingFile)!);
         File.WriteAllText(pendingFile, "[{\"GameUuid\":\"" + SleepArenaUuid + "\",\"GameName\":\"Sleep Arena\"," +
@@ -106,7 +106,7 @@ public class WinDivertTests
     [Fact]
     public async Task Scorer_routes_through_the_answering_relay_and_falls_back_to_the_whole_pool_when_none_answers()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         var relays = new (string, string, string?, int?, int?)[] { ("127.0.0.2", "wg-mao-1", "MAO", 30, 45), ("127.0.0.3", "wg-orcsp1", "SP", null, null) };
 
         backend.Store.SetRelayAnswering("127.0.0.2", false);
@@ -149,16 +149,6 @@ public class WinDivertTests
         await scorer.WaitForFirstProbeAsync(5000);
         scorer.Stop();
         return scorer.GetActiveRelayHosts();
-    }
-
-    /// <summary>
-    /// FreshBackend apaga a pasta do usuário com auth.db; o pool do SQLite ainda guardaria a conexão ao
-    /// arquivo apagado de um teste anterior.
-    /// </summary>
-    private static Task<ApiServer.ApiServerHost> FreshBackend()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        return TestSetup.FreshBackend();
     }
 
     private static uint Ipv4(string ip) => BitConverter.ToUInt32(IPAddress.Parse(ip).GetAddressBytes());
