@@ -1,6 +1,7 @@
 // STAND-IN: part of stubs/ApiServer, a stand-in of the program's backend and its relays. Each
 // seeded relay answers the client's UDP heartbeat ("PING" / "P" / "W" to port 9988) on its public
-// and private address, and echoes any datagram sent to its WireGuard port on its public address
+// and private address, and echoes any datagram sent to its WireGuard port or its multipath ports
+// (portAkm/portOrcsp/portProxy, framed by the program's multipath router) on its public address
 // (the tunnel stand-in counts those echoes as handshakes). A relay made silent with
 // ApiStore.SetRelayAnswering(publicIp, false) drops everything.
 using System.Net;
@@ -34,13 +35,20 @@ internal sealed class RelayUdpResponder : IDisposable
                     endpoints.Add(new IPEndPoint(IPAddress.Parse(privateIp), HeartbeatPort));
                 if (relay.Port is int wgPort && wgPort != HeartbeatPort)
                     endpoints.Add(new IPEndPoint(IPAddress.Parse(relay.PublicIp), wgPort));
+                foreach (var multipathPort in new[] { relay.PortAkm, relay.PortOrcsp, relay.PortProxy })
+                    if (multipathPort is int port && port != HeartbeatPort)
+                        endpoints.Add(new IPEndPoint(IPAddress.Parse(relay.PublicIp), port));
 
                 foreach (var ep in endpoints)
                 {
                     UdpClient socket;
                     try
                     {
-                        socket = new UdpClient(ep);
+                        // Shared address: the program's multipath router binds the wildcard on
+                        // the same port (51830) as the SP relays' portProxy on this machine.
+                        socket = new UdpClient(ep.AddressFamily);
+                        socket.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                        socket.Client.Bind(ep);
                     }
                     catch (SocketException ex)
                     {
