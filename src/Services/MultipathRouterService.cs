@@ -307,6 +307,7 @@ public class MultipathRouterService
         try
         {
             _cts?.Cancel();
+            LogSessionStats();
             lock (_routesLock)
             {
                 foreach (var r in _routes)
@@ -347,7 +348,6 @@ public class MultipathRouterService
             _loopback = null;
             _cts = null;
             _lastClientEndpoint = null;
-            LogSessionStats();
             _log("[Multipath] parado");
         }
         catch (System.Exception ex) { _log("[Multipath] erro stop: " + ex.Message); }
@@ -899,7 +899,7 @@ public class MultipathRouterService
             // Sem isso, `10.253.0.9` viraria `::ffff:10.253.0.9` no painel.
             var ipDisplay = dest.Address;
             if (ipDisplay.IsIPv4MappedToIPv6) ipDisplay = ipDisplay.MapToIPv4();
-            DisplayDestination = $"{ipDisplay}:{dest.Port}";
+            DisplayDestination = new IPEndPoint(ipDisplay, dest.Port).ToString();
         }
     }
 

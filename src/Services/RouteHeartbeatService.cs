@@ -228,8 +228,8 @@ public class RouteHeartbeatService
         catch { return false; }
     }
 
-    // As rotas chegam como "ip:porta", "[ipv6]:porta" ou "ipv6:porta" (sem colchetes, como o
-    // MultipathRouterService mostra). Todas viram a mesma chave; o endereço é o do relay.
+    // As rotas chegam como "ip:porta", "[ipv6]:porta" ou "ipv6:porta". Todas viram a mesma
+    // chave; o endereço é o do relay.
     private static string NormalizeRoute(string route, out IPAddress? address)
     {
         address = null;
