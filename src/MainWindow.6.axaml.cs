@@ -376,6 +376,7 @@ namespace PriveVex
                         AddLog($"[Multipath] SP trocou sem SwapPeer ({oldSpName} -> {spAfter}) — corrigindo credencial do peer local");
                         if (_multiCarrierAdapter.SwapPeer(newPub, serverEp, 15, newClientPriv))
                         {
+                            _multiCarrier.SetActive(newSpCarrier);
                             _connectedSpName = newSpCarrier.Name;
                             _swapGraceUntil = DateTime.UtcNow.AddSeconds(8);
                             credentialFixed = true;
