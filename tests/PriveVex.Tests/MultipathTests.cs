@@ -22,7 +22,7 @@ public class MultipathTests
     [AvaloniaFact]
     public async Task Multipath_user_connects_through_the_router_and_the_peer_follows_the_live_sp_relay()
     {
-        await using var backend = await TestSetup.FreshBackend();
+        await using var backend = await FreshBackend();
         backend.Store.SetSubscriptionActive("multipath@example.test", true);
         var user = backend.Store.FindUserByEmail("multipath@example.test")!;
         var window = await TestSetup.SignIn("multipath@example.test", "senha-multipath");
@@ -75,6 +75,35 @@ public class MultipathTests
         TestSetup.Click(buttons.Single(b => (string)b.Tag! == x.Name && ((string)b.Content!).StartsWith("→")));
         await TestSetup.WaitUntil(() => user.SpRelay != null);
         Assert.Equal(SpRelays.Single(s => s.Key == PeerKey(window)).Name, user.SpRelay);
+
+        TestSetup.Click(window.FindControl<Button>("ConnectButtonAdmin")!);
+        await TestSetup.WaitUntil(() => (string?)window.FindControl<Button>("ConnectButtonAdmin")!.Content == "CONECTAR");
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Direct_tunnel_swaps_its_peer_to_a_live_relay_when_the_connected_relay_stops_answering()
+    {
+        await using var backend = await FreshBackend();
+        backend.Store.SetSubscriptionActive("admin@example.test", true);
+        var user = backend.Store.FindUserByEmail("admin@example.test")!;
+        var window = await TestSetup.SignIn("admin@example.test", "senha-admin");
+        var log = window.FindControl<TextBox>("LogBox")!;
+        await TestSetup.WaitUntil(() => (log.Text ?? "").Contains("Você já pode conectar"));
+        TestSetup.Click(window.FindControl<Button>("ConnectButtonAdmin")!);
+        await TestSetup.WaitUntil(() => window.FindControl<WrapPanel>("TestSwitchButtonsPanel")!.Children.Count == 6, 60000);
+
+        // Sem multipath o peer é o próprio relay; calado, ele perde cada tick do gerenciador e,
+        // com a janela cheia, o swap proativo (TryAutoSwap) leva o peer a outro relay vivo.
+        var first = Peer(window).Endpoint!;
+        backend.Store.SetRelayAnswering(first.Address.ToString(), false);
+        await TestSetup.WaitUntil(() => !Peer(window).Endpoint!.Equals(first), 90000);
+        var now = Peer(window);
+        var relay = backend.Store.Relays.Single(r => r.PublicIp == now.Endpoint!.Address.ToString());
+        Assert.Equal(51820, now.Endpoint!.Port);
+        Assert.Equal(relay.PublicKey, Convert.ToBase64String(now.PublicKey));
+        await TestSetup.WaitUntil(() => log.Text!.Contains("[AutoSwap] ✓ swap pra " + relay.Name));
+        await TestSetup.WaitUntil(() => user.LastMultiCarrierHeartbeat?.SpRelay == relay.Name);
 
         TestSetup.Click(window.FindControl<Button>("ConnectButtonAdmin")!);
         await TestSetup.WaitUntil(() => (string?)window.FindControl<Button>("ConnectButtonAdmin")!.Content == "CONECTAR");
@@ -188,6 +217,17 @@ public class MultipathTests
             clear.Stop();
             close.Stop();
         }
+    }
+
+    /// <summary>
+    /// TestSetup.FreshBackend apaga a pasta do usuário com o banco de sessão dentro; conexões SQLite
+    /// que ficaram no pool ainda apontam para o arquivo apagado (EnsureCreated falha com "table
+    /// AuthSessions already exists" no login seguinte). O pool é esvaziado antes.
+    /// </summary>
+    private static Task<ApiServer.ApiServerHost> FreshBackend()
+    {
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        return TestSetup.FreshBackend();
     }
 
     private static MultiCarrierManager Manager(params (string Name, string Ip, double Score)[] carriers)
