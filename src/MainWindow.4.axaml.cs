@@ -543,6 +543,12 @@ namespace PriveVex
                 }
                 await Disconnect("manual");
             }
+            else if (_isConnecting)
+            {
+                // Sem conexão, o botão só fica clicável ("DESCONECTAR") na espera da reconexão
+                // automática: o clique encerra essa espera.
+                userRequestedDisconnect = true;
+            }
             else
             {
                 userRequestedDisconnect = false;
