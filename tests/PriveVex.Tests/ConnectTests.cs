@@ -165,6 +165,49 @@ public class ConnectTests
         window.Close();
     }
 
+    [AvaloniaFact]
+    public async Task Kernel_anticheat_favourite_takes_the_WireGuard_path_over_the_WinDivert_setting()
+    {
+        await using var backend = await FreshBackend();
+        var user = backend.Store.FindUserByEmail(Player)!;
+        user.Seed.UseWinDivert = true;
+        backend.Store.SetActiveGames(user, new[] { "20bc4a42-02a8-4280-bf87-3a33caf7f060" }); // Guarded Strike
+        var window = await SignInPaid(backend);
+        var connect = window.FindControl<Button>("ConnectButton")!;
+        var log = window.FindControl<TextBox>("LogBox")!;
+
+        TestSetup.Click(connect);
+        await TestSetup.WaitUntil(() => connect.Content as string == "DESCONECTAR");
+        Assert.Contains("[Modo] Guarded Strike bloqueia driver de kernel -- usando WireGuard", log.Text);
+        Assert.NotNull(Tunnel.Service.GetAdapter(Field<string>(window, "_activeConfigFile")));
+
+        TestSetup.Click(connect);
+        await TestSetup.WaitUntil(() => connect.Content as string == "CONECTAR" && connect.IsEnabled);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task Session_log_the_backend_could_not_take_is_sent_at_the_next_sign_in()
+    {
+        var first = await FreshBackend();
+        var window = await SignInPaid(first);
+        var connect = window.FindControl<Button>("ConnectButton")!;
+        TestSetup.Click(connect);
+        await TestSetup.WaitUntil(() => connect.Content as string == "DESCONECTAR");
+
+        await first.DisposeAsync();
+        TestSetup.Click(connect);
+        await TestSetup.WaitUntil(() => Has(window.FindControl<TextBox>("LogBox")!, "Envio falhou — log de sessao salvo"));
+        await TestSetup.WaitUntil(() => connect.Content as string == "CONECTAR" && connect.IsEnabled);
+        window.Close();
+
+        await using var second = await Task.Run(() => ApiServerHost.Start(TestSetup.BackendUrl));
+        window = await TestSetup.SignIn(Player, PlayerPassword);
+        await TestSetup.WaitUntil(() => StoreList<SessionLogRecord>(second.Store, "_sessionLogs").Any(s =>
+            s.Submitted && s.Payload.GetProperty("disconnectReason").GetString() == "manual"));
+        window.Close();
+    }
+
     internal static Task<ApiServerHost> FreshBackend()
     {
         // The previous test's pooled connection would still see the deleted auth.db.
