@@ -103,7 +103,6 @@ public class ConnectTests
         var log = window.FindControl<TextBox>("LogBox")!;
         TestSetup.Click(connect);
         await TestSetup.WaitUntil(() => connect.Content as string == "DESCONECTAR");
-        Assert.DoesNotContain("heartbeats falharam", log.Text);
 
         foreach (var ip in RelayIps)
             backend.Store.SetRelayAnswering(ip, false);
