@@ -384,9 +384,6 @@ namespace PriveVex.Services
         public async Task<List<GameHubEntry>> GetGameHubAsync()
             => await GetJsonOrDefaultAsync<List<GameHubEntry>>("/hub") ?? new List<GameHubEntry>();
 
-        public Task<bool> CreateOrUpdateHubEntryAsync(GameHubEntry entry)
-            => SendOkAsync(HttpMethod.Post, "/hub", entry);
-
         public Task<bool> IncrementGamePlayAsync(string gameName)
             => SendOkAsync(HttpMethod.Post, "/hub/play", new { gameName });
 

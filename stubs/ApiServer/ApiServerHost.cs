@@ -457,15 +457,6 @@ public sealed class ApiServerHost : IDisposable, IAsyncDisposable
         api.MapGet("/hub", (HttpContext ctx) =>
             Caller(ctx) is null ? Unauthorized() : Results.Json(store.HubViews()));
 
-        api.MapPost("/hub", (HubEntryRecord body, HttpContext ctx) =>
-        {
-            if (Caller(ctx) is not { } caller) return Unauthorized();
-            if (!store.IsAdmin(caller)) return Forbidden();
-            if (string.IsNullOrWhiteSpace(body.GameName) || string.IsNullOrWhiteSpace(body.ServerName) || string.IsNullOrWhiteSpace(body.ConnectAddress))
-                return Error(400, "gameName, serverName e connectAddress são obrigatórios.");
-            return Results.Json(new { id = store.UpsertHubEntry(body) });
-        });
-
         api.MapPost("/hub/play", (PlayRequest body, HttpContext ctx) =>
         {
             if (Caller(ctx) is not { } caller) return Unauthorized();

@@ -491,21 +491,6 @@ public sealed class ApiStore
         }
     }
 
-    /// <summary>Creates the entry (id 0 or unknown id gets a new id) or replaces the one with its id; returns the id.</summary>
-    internal long UpsertHubEntry(HubEntryRecord entry)
-    {
-        lock (_gate)
-        {
-            var existing = _hub.FirstOrDefault(h => h.Id == entry.Id && entry.Id != 0);
-            if (existing != null)
-                _hub.Remove(existing);
-            else
-                entry.Id = _hub.Count == 0 ? 1 : _hub.Max(h => h.Id) + 1;
-            _hub.Add(entry);
-            return entry.Id;
-        }
-    }
-
     /// <summary>Counts one play of a game by the user; null when no game or hub entry has that name.</summary>
     internal int? IncrementPlay(UserRecord user, string gameName)
     {

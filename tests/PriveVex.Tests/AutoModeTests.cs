@@ -27,8 +27,10 @@ public class AutoModeTests
         Assert.False(window.IsVisible);
         await TestSetup.WaitUntil(() => backend.Store.FindUserByEmail(Email)!.Seed.AutoMode);
 
-        // "Sleep Arena" lists the process "sleep".
-        using (var game = Process.Start("sleep", "60"))
+        // "Sleep Arena" lists the process "sleeparena": /bin/sleep started under that name.
+        var exe = Path.Combine(Directory.CreateTempSubdirectory().FullName, "sleeparena");
+        File.CreateSymbolicLink(exe, "/bin/sleep");
+        using (var game = Process.Start(exe, "60"))
         {
             try
             {

@@ -46,7 +46,7 @@ public class ConnectRuleTests
     [AvaloniaFact]
     public async Task Config_takes_the_relays_desiredIPs_or_else_the_subscription_list()
     {
-        await using var backend = await ConnectTests.FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         var window = await TestSetup.SignIn("jogador@example.test", "senha-jogador");
         var key = Convert.ToBase64String(new byte[32]);
         var credential = new UserCredential { publicKey = key, privateKey = key, userLocalIp = "127.0.1.11/32" };

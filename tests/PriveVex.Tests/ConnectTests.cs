@@ -4,7 +4,6 @@ using System.Text.RegularExpressions;
 using ApiServer;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
-using Microsoft.Data.Sqlite;
 using PriveVex.Models;
 
 namespace PriveVex.Tests;
@@ -23,7 +22,7 @@ public class ConnectTests
     [AvaloniaFact]
     public async Task Unpaid_user_sees_the_subscription_alert_with_CONECTAR_disabled_and_the_recheck_running()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         var window = await TestSetup.SignIn(Player, PlayerPassword);
         var log = window.FindControl<TextBox>("LogBox")!;
 
@@ -41,7 +40,7 @@ public class ConnectTests
     [AvaloniaFact]
     public async Task CONECTAR_brings_the_tunnel_up_to_the_chosen_relay_and_DESCONECTAR_takes_it_down()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         var window = await SignInPaid(backend);
         var connect = window.FindControl<Button>("ConnectButton")!;
         var texts = ButtonTexts(connect);
@@ -97,7 +96,7 @@ public class ConnectTests
     [AvaloniaFact]
     public async Task Silent_relays_are_caught_by_the_monitor_which_disconnects_with_the_warning_banner()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         var window = await SignInPaid(backend);
         var connect = window.FindControl<Button>("ConnectButton")!;
         var log = window.FindControl<TextBox>("LogBox")!;
@@ -130,7 +129,7 @@ public class ConnectTests
     [AvaloniaFact]
     public async Task Failed_handshake_ends_in_the_reconnection_wait_which_DESCONECTAR_cancels()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         var window = await SignInPaid(backend);
         var connect = window.FindControl<Button>("ConnectButton")!;
         var log = window.FindControl<TextBox>("LogBox")!;
@@ -167,7 +166,7 @@ public class ConnectTests
     [AvaloniaFact]
     public async Task Kernel_anticheat_favourite_takes_the_WireGuard_path_over_the_WinDivert_setting()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         var user = backend.Store.FindUserByEmail(Player)!;
         user.Seed.UseWinDivert = true;
         backend.Store.SetActiveGames(user, new[] { "20bc4a42-02a8-4280-bf87-3a33caf7f060" }); // Guarded Strike
@@ -188,7 +187,7 @@ public class ConnectTests
     [AvaloniaFact]
     public async Task Session_log_the_backend_could_not_take_is_sent_at_the_next_sign_in()
     {
-        var first = await FreshBackend();
+        var first = await TestSetup.FreshBackend();
         var window = await SignInPaid(first);
         var connect = window.FindControl<Button>("ConnectButton")!;
         TestSetup.Click(connect);
@@ -205,13 +204,6 @@ public class ConnectTests
         await TestSetup.WaitUntil(() => StoreList<SessionLogRecord>(second.Store, "_sessionLogs").Any(s =>
             s.Submitted && s.Payload.GetProperty("disconnectReason").GetString() == "manual"));
         window.Close();
-    }
-
-    internal static Task<ApiServerHost> FreshBackend()
-    {
-        // The previous test's pooled connection would still see the deleted auth.db.
-        SqliteConnection.ClearAllPools();
-        return TestSetup.FreshBackend();
     }
 
     private static async Task<MainWindow> SignInPaid(ApiServerHost backend)

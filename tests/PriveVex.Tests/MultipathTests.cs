@@ -22,7 +22,7 @@ public class MultipathTests
     [AvaloniaFact]
     public async Task Multipath_user_connects_through_the_router_and_the_peer_follows_the_live_sp_relay()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         backend.Store.SetSubscriptionActive("multipath@example.test", true);
         var user = backend.Store.FindUserByEmail("multipath@example.test")!;
         var window = await TestSetup.SignIn("multipath@example.test", "senha-multipath");
@@ -84,9 +84,10 @@ public class MultipathTests
     [AvaloniaFact]
     public async Task Direct_tunnel_swaps_its_peer_to_a_live_relay_when_the_connected_relay_stops_answering()
     {
-        await using var backend = await FreshBackend();
+        await using var backend = await TestSetup.FreshBackend();
         backend.Store.SetSubscriptionActive("admin@example.test", true);
         var user = backend.Store.FindUserByEmail("admin@example.test")!;
+        user.Seed.UseWinDivert = false; // the tunnel path
         var window = await TestSetup.SignIn("admin@example.test", "senha-admin");
         var log = window.FindControl<TextBox>("LogBox")!;
         await TestSetup.WaitUntil(() => (log.Text ?? "").Contains("Você já pode conectar"));
@@ -217,17 +218,6 @@ public class MultipathTests
             clear.Stop();
             close.Stop();
         }
-    }
-
-    /// <summary>
-    /// TestSetup.FreshBackend apaga a pasta do usuário com o banco de sessão dentro; conexões SQLite
-    /// que ficaram no pool ainda apontam para o arquivo apagado (EnsureCreated falha com "table
-    /// AuthSessions already exists" no login seguinte). O pool é esvaziado antes.
-    /// </summary>
-    private static Task<ApiServer.ApiServerHost> FreshBackend()
-    {
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        return TestSetup.FreshBackend();
     }
 
     private static MultiCarrierManager Manager(params (string Name, string Ip, double Score)[] carriers)

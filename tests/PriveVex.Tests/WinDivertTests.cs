@@ -45,7 +45,9 @@ public class WinDivertTests
         TestSetup.Click(connect);
         await TestSetup.WaitUntil(() => connect.Content as string == "CONECTAR");
         await TestSetup.WaitUntil(() => log.Text!.Contains("[WinDivert-reroute] Parado."));
-        await TestSetup.WaitUntil(() => upload.Text == "Desconectado", 5000);
+        // The stats loop stops: the caption goes back to "Status" and the rate gives way to the zeroed counter.
+        var caption = window.FindControl<TextBlock>("UploadCaption")!;
+        await TestSetup.WaitUntil(() => caption.Text == "Status" && !upload.Text!.Contains("MB/s"), 5000);
         window.Close();
     }
 
