@@ -93,20 +93,9 @@ public class SessionCollector
             }
 
             _running = true;
-            _relayName = relayName;
-            _gateway = string.IsNullOrWhiteSpace(gateway) ? null : gateway;
-            _startedAtUtc = DateTime.UtcNow;
+            ResetSession(relayName, string.IsNullOrWhiteSpace(gateway) ? null : gateway, DateTime.UtcNow);
             _endedAtUtc = null;
             _disconnectReason = null;
-            _rxBytes = 0;
-            _txBytes = 0;
-            _baselinePing = null;
-            _lastPingNacional = null;
-            _lastPingDornetix = null;
-            _pingNacionalSum = 0;
-            _pingNacionalCount = 0;
-            _pingDornetixSum = 0;
-            _pingDornetixCount = 0;
 
             AppendLine(_sessionLines, $"Sessão iniciada: relay={relayName ?? "?"} gateway={_gateway ?? "-"}");
 
@@ -135,18 +124,7 @@ public class SessionCollector
             {
                 _sessionLines = _pendingLines;
                 _pendingLines = new Queue<string>();
-                _relayName = null;
-                _gateway = null;
-                _startedAtUtc = now;
-                _rxBytes = 0;
-                _txBytes = 0;
-                _baselinePing = null;
-                _lastPingNacional = null;
-                _lastPingDornetix = null;
-                _pingNacionalSum = 0;
-                _pingNacionalCount = 0;
-                _pingDornetixSum = 0;
-                _pingDornetixCount = 0;
+                ResetSession(null, null, now);
             }
 
             _running = false;
@@ -158,6 +136,23 @@ public class SessionCollector
 
             AppendLine(_sessionLines, $"Sessão encerrada: {reason ?? "-"} rx={_rxBytes} tx={_txBytes}");
         }
+    }
+
+    // Zera os dados de sessão (chamado sob _lock).
+    private void ResetSession(string? relayName, string? gateway, DateTime startedAtUtc)
+    {
+        _relayName = relayName;
+        _gateway = gateway;
+        _startedAtUtc = startedAtUtc;
+        _rxBytes = 0;
+        _txBytes = 0;
+        _baselinePing = null;
+        _lastPingNacional = null;
+        _lastPingDornetix = null;
+        _pingNacionalSum = 0;
+        _pingNacionalCount = 0;
+        _pingDornetixSum = 0;
+        _pingDornetixCount = 0;
     }
 
     /// <summary>Snapshot da sessão (aberta ou fechada) pro backend e pro persister.</summary>

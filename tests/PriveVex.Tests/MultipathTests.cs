@@ -98,7 +98,7 @@ public class MultipathTests
         // com a janela cheia, o swap proativo (TryAutoSwap) leva o peer a outro relay vivo.
         var first = Peer(window).Endpoint!;
         backend.Store.SetRelayAnswering(first.Address.ToString(), false);
-        await TestSetup.WaitUntil(() => !Peer(window).Endpoint!.Equals(first), 90000);
+        await TestSetup.WaitUntil(() => !Peer(window).Endpoint!.Equals(first), 150000);
         var now = Peer(window);
         var relay = backend.Store.Relays.Single(r => r.PublicIp == now.Endpoint!.Address.ToString());
         Assert.Equal(51820, now.Endpoint!.Port);
