@@ -792,12 +792,12 @@ public partial class MainWindow : Window
             if (string.IsNullOrEmpty(ip))
                 continue;
 
-            // An entry without a slash is treated as one IPv4 host (/32); IPv6 hosts get /32 too,
-            // because no address family is checked.
+            // An entry without a slash is treated as one host: /32 for IPv4, /128 for IPv6 (an
+            // address with a colon).
             if (!ip.Contains("/"))
             {
-                // IP simples → /32 (IPv4)
-                ip += "/32";
+                // IP simples → /32 (IPv4) ou /128 (IPv6)
+                ip += ip.Contains(':') ? "/128" : "/32";
             }
             else
             {
