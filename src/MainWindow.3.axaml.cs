@@ -825,8 +825,8 @@ public partial class MainWindow : Window
         if (relay.desiredIPs != null && relay.desiredIPs.Any())
         {
             var raw = string.Join(",", relay.desiredIPs.Where(ip => !string.IsNullOrWhiteSpace(ip)));
-            var normalized = NormalizeIpCidr(raw);
-            if (normalized.Any() && !normalized.Contains("0.0.0.0/0"))
+            var normalized = NormalizeIpCidr(raw).Where(ip => ip != "0.0.0.0/0").ToList();
+            if (normalized.Any())
             {
                 AddLog($"Subscription AllowedIps (desiredIPs): {string.Join(", ", normalized)}");
                 return normalized;
@@ -842,7 +842,7 @@ public partial class MainWindow : Window
         var subscriptionIPs = await _apiService.GetSubscriptionAllowedIPsAsync();
         if (subscriptionIPs.Success && subscriptionIPs.AllowedIPs != null)
         {
-            fallbackList = NormalizeIpCidr(subscriptionIPs.AllowedIPs);
+            fallbackList = NormalizeIpCidr(subscriptionIPs.AllowedIPs).Where(ip => ip != "0.0.0.0/0").ToList();
             // NUNCA adiciona Endpoint — muda o destino no roteamento e causa loop
         }
 

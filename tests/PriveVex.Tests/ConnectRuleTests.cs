@@ -60,10 +60,17 @@ public class ConnectRuleTests
         Assert.Contains("Endpoint = [::1]:51820", config);
         Assert.Contains("AllowedIPs = 127.0.5.0/24, 127.0.6.1/32", config);
 
-        // The default route from the server is never written: the user's subscription list is.
+        // A default route among them is left out and the rest kept; a bare IPv6 host is one /128.
+        relay.desiredIPs = new List<string> { "127.0.5.0/24", "0.0.0.0/0", "fd00::6" };
+        config = await GenerateConfig(window, relay, credential);
+        Assert.Contains("AllowedIPs = 127.0.5.0/24, fd00::6/128" + Environment.NewLine, config);
+
+        // The default route from the server is never written: the user's subscription list is,
+        // less a default route of its own.
+        backend.Store.FindUserByEmail("jogador@example.test")!.Seed.AllowedIPs.Add("0.0.0.0/0");
         relay.desiredIPs = new List<string> { "0.0.0.0/0" };
         config = await GenerateConfig(window, relay, credential);
-        Assert.Contains("AllowedIPs = 127.0.1.0/24", config);
+        Assert.Contains("AllowedIPs = 127.0.1.0/24" + Environment.NewLine, config);
         window.Close();
     }
 
