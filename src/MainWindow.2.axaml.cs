@@ -474,14 +474,15 @@ public partial class MainWindow : Window
 				}
 			}
 
-			// Load games from API
-			_games = await _gameManager.LoadGamesAsync(forceRefresh: true);
+			// Load games from API. The list reaches _games only once its favorites are marked, so
+			// the WinDivert reroute never reads a loaded list that is still unmarked.
+			var games = await _gameManager.LoadGamesAsync(forceRefresh: true);
 
 			// Favorites, UI population, pending endpoint flush and auto mode all run only when at
 			// least one game loaded.
-			if (_games.Count > 0)
+			if (games.Count > 0)
 			{
-				AddLog($"{_games.Count} jogo(s) carregado(s) com sucesso");
+				AddLog($"{games.Count} jogo(s) carregado(s) com sucesso");
 
 				// Load user's active/favorite games
 				if (_userData != null && !string.IsNullOrEmpty(_userData.Uuid))
@@ -499,7 +500,7 @@ public partial class MainWindow : Window
 							foreach (var activeGame in activeGames)
 							{
 								// Favorites not present in the loaded list are silently skipped.
-								var game = _games.FirstOrDefault(g => g.Uuid == activeGame.Uuid);
+								var game = games.FirstOrDefault(g => g.Uuid == activeGame.Uuid);
 								if (game != null)
 								{
 									game.IsOptimized = true;
@@ -523,6 +524,7 @@ public partial class MainWindow : Window
 						AddLog("Jogos carregados sem favoritos - selecione manualmente");
 					}
 				}
+				_games = games;
 
 				// Populate UI with the games
 				await RebuildGameCards();
@@ -545,6 +547,7 @@ public partial class MainWindow : Window
 			}
 			else
 			{
+				_games = games;
 				AddLog("Nenhum jogo disponível no momento");
 			}
 		}
