@@ -342,12 +342,12 @@ namespace PriveVex
         private void GameSearchBox_TextChanged(object? sender, Avalonia.Controls.TextChangedEventArgs e)
         {
             // Sincronizar os dois campos de busca (principal + admin).
-            string searchText = (sender as TextBox)?.Text?.Trim() ?? "";
-            // Each box is updated only if it is not the sender. The text is trimmed, so typing
-            // spaces in one box changes the other box's text.
+            string searchText = (sender as TextBox)?.Text ?? "";
+            // Each box is updated only if it is not the sender. The other box gets the text as
+            // typed, so its echo changes nothing; only the filter uses the trimmed text.
             if (GameSearchBox != null && GameSearchBox != sender) GameSearchBox.Text = searchText;
             if (GameSearchBoxAdmin != null && GameSearchBoxAdmin != sender) GameSearchBoxAdmin.Text = searchText;
-            FilterGamesUI(searchText);
+            FilterGamesUI(searchText.Trim());
         }
 
         private void FilterGamesUI(string searchText)

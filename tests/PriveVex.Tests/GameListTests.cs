@@ -79,6 +79,11 @@ public class GameListTests
         Assert.Equal("Block Craft", NameOf((Border)list.Children.Single(c => c.IsVisible)));
         Assert.Equal("CRAFT", window.FindControl<TextBox>("GameSearchBoxAdmin")!.Text);
 
+        // A word and a space (the next word on its way) stay as typed in both boxes.
+        window.FindControl<TextBox>("GameSearchBox")!.Text = "block ";
+        await TestSetup.WaitUntil(() => window.FindControl<TextBox>("GameSearchBoxAdmin")!.Text == "block ", 5000);
+        Assert.Equal("block ", window.FindControl<TextBox>("GameSearchBox")!.Text);
+
         window.FindControl<TextBox>("GameSearchBox")!.Text = "";
         await TestSetup.WaitUntil(() => list.Children.All(c => c.IsVisible));
         window.Close();
