@@ -1031,8 +1031,8 @@ public partial class MainWindow : Window
                 "        $removed++\r\n" +
                 "    }\r\n" +
                 "}\r\n" +
-                "# (b) rotas IPv6 com InterfaceIndex que nao corresponde a adapter ativo\r\n" +
-                "$validIdx = @((Get-NetAdapter -ErrorAction SilentlyContinue).InterfaceIndex)\r\n" +
+                "# (b) rotas IPv6 com InterfaceIndex que nao corresponde a interface existente (loopback e ocultas incluidas)\r\n" +
+                "$validIdx = @((Get-NetIPInterface -AddressFamily IPv6 -ErrorAction SilentlyContinue).InterfaceIndex)\r\n" +
                 "$orphans = Get-NetRoute -AddressFamily IPv6 -ErrorAction SilentlyContinue |\r\n" +
                 "    Where-Object { $_.InterfaceIndex -ne $null -and $_.InterfaceIndex -notin $validIdx }\r\n" +
                 "foreach ($o in $orphans) {\r\n" +
