@@ -130,6 +130,9 @@ namespace PriveVex
             SetWorking(true);
             AddLog("Iniciando download da atualização...");
             
+            // Disabled while the download runs, so a second click cannot start another one.
+            if (DownloadUpdateButton != null)
+                DownloadUpdateButton.IsEnabled = false;
             if (DownloadProgressBar != null)
                 DownloadProgressBar.IsVisible = true;
             if (ProgressLabel != null)
@@ -159,6 +162,8 @@ namespace PriveVex
                 UpdateStatus("Erro no download", "#FF6464");
             }
             finally
+                if (DownloadUpdateButton != null)
+                    DownloadUpdateButton.IsEnabled = true;
             {
                 // Hides the progress widgets whether the download succeeded or failed.
                 SetWorking(false);
