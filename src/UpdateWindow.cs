@@ -89,11 +89,13 @@ namespace PriveVex
                 
                 _updateInfo = await _updateManager.CheckForUpdatesAsync();
                 
-                // A null result means the server has nothing newer. The download button then stays
-                // disabled, and _updateInfo is left null so the download and apply handlers return
-                // early.
+                // A null result means the server has nothing newer. The download button is then
+                // disabled, even if an earlier check enabled it, and _updateInfo is left null so the
+                // download and apply handlers return early.
                 if (_updateInfo == null)
                 {
+                    if (DownloadUpdateButton != null)
+                        DownloadUpdateButton.IsEnabled = false;
                     AddLog("Você já está usando a versão mais recente!");
                     UpdateStatus("Sistema atualizado", "#64C864");
                 }
@@ -128,11 +130,11 @@ namespace PriveVex
             if (_updateManager == null || _updateInfo == null || !_isInstalled) return;
             
             SetWorking(true);
-            AddLog("Iniciando download da atualização...");
-            
             // Disabled while the download runs, so a second click cannot start another one.
             if (DownloadUpdateButton != null)
                 DownloadUpdateButton.IsEnabled = false;
+            AddLog("Iniciando download da atualização...");
+            
             if (DownloadProgressBar != null)
                 DownloadProgressBar.IsVisible = true;
             if (ProgressLabel != null)
@@ -160,10 +162,10 @@ namespace PriveVex
             {
                 AddLog($"Erro ao baixar atualização: {ex.Message}");
                 UpdateStatus("Erro no download", "#FF6464");
-            }
-            finally
                 if (DownloadUpdateButton != null)
                     DownloadUpdateButton.IsEnabled = true;
+            }
+            finally
             {
                 // Hides the progress widgets whether the download succeeded or failed.
                 SetWorking(false);
