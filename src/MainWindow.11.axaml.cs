@@ -137,8 +137,8 @@ public partial class MainWindow : Window
             if (ConnectButton != null)
             {
                 ConnectButton.Content = "AUTO";
-                // In auto mode the button is disabled here, but the finally block below enables it
-                // again.
+                // In auto mode the button is disabled here, and the finally block below keeps it
+                // so.
                 ConnectButton.IsEnabled = false; // Desabilita manual em auto mode
                 ConnectButton.Background = autoColor;
                 ConnectButton.Foreground = new SolidColorBrush(Color.Parse("#666666"));
@@ -215,9 +215,9 @@ public partial class MainWindow : Window
     }
     finally
     {
-        // Reabilita botões
-        if (ConnectButton != null) ConnectButton.IsEnabled = true;
-        if (ConnectButtonAdmin != null) ConnectButtonAdmin.IsEnabled = true;
+        // Reabilita botões (o de conectar só fora do modo automático)
+        if (ConnectButton != null) ConnectButton.IsEnabled = !_isAutoMode;
+        if (ConnectButtonAdmin != null) ConnectButtonAdmin.IsEnabled = !_isAutoMode;
         if (UpdateRoutesButton != null) UpdateRoutesButton.IsEnabled = true;
         if (UpdateRoutesButtonAdmin != null) UpdateRoutesButtonAdmin.IsEnabled = true;
     }
