@@ -73,10 +73,11 @@ namespace PriveVex
                 };
                 using var proc = Process.Start(psi);
                 if (proc == null) return;
-                // After the wait times out the process is not killed. ReadToEnd then blocks until
-                // the output stream closes.
-                proc.WaitForExit(GetConfigurationTimeoutMs);
+                // Stderr is drained in the background and stdout read before the wait, so a long
+                // listing cannot fill a pipe and leave the process blocked on it.
+                proc.BeginErrorReadLine();
                 var output = proc.StandardOutput.ReadToEnd().Trim();
+                proc.WaitForExit(GetConfigurationTimeoutMs);
                 if (string.IsNullOrEmpty(output))
                 {
                     AddLog("[Diag] nenhuma rota 10.x ou 1.1.1.1 encontrada na tabela");
