@@ -53,6 +53,12 @@ namespace PriveVex
                 AddLog($"[TestSwitch] ...{i}");
                 await Task.Delay(1000);
             }
+            // A disconnect during the countdown stops the manager and clears both fields.
+            if (_multiCarrier == null || _multiCarrierAdapter == null)
+            {
+                AddLog("[TestSwitch] desconectado durante a contagem — troca cancelada");
+                return;
+            }
 
             var newEp = MultiCarrierManager.BuildEndpoint(target2);
             var newPub = MultiCarrierManager.PubKeyBytes(target2);
