@@ -22,7 +22,7 @@ namespace PriveVex
                 if (MultiCarrierManager.IsSpDirectPublic(target.Name))
                 {
                     AddLog($"[TestSwitch] multipath SP swap → {target.Name}");
-                    TryMultipathSwap(force: true);
+                    TryMultipathSwap(force: true, forcedSp: target);
                 }
                 else
                 {
@@ -200,7 +200,7 @@ namespace PriveVex
 
         private static bool IsSpRelayName(string name) => MultiCarrierManager.IsSpDirectPublic(name);
 
-        private bool TryMultipathSwap(bool force = false)
+        private bool TryMultipathSwap(bool force = false, PriveVex.Models.CarrierEndpoint? forcedSp = null)
         {
             if (_multiCarrier == null || _multiCarrierAdapter == null) return false;
 
@@ -208,8 +208,9 @@ namespace PriveVex
             if (currentSp == null) return false;
 
             // The best SP may be the current one; with a live current SP the 10-point rule below
-            // then returns false, and with force it re-swaps onto the same SP.
-            var targetSp = _multiCarrier.Carriers
+            // then returns false, and with force it re-swaps onto the same SP. A forced SP (the
+            // test switch's choice) takes the best SP's place.
+            var targetSp = forcedSp ?? _multiCarrier.Carriers
                 .Where(c => IsSpRelayName(c.Name) && c.HasZenraliaMultipath(c.Name) && c.Score < double.MaxValue)
                 .OrderBy(c => c.Score)
                 .FirstOrDefault();

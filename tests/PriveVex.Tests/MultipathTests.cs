@@ -66,8 +66,8 @@ public class MultipathTests
         await TestSetup.WaitUntil(() => Routes(window).SequenceEqual(new[] { y.MaoRoute }));
         await TestSetup.WaitUntil(() => user.LastMultiCarrierHeartbeat is { SpRelay: var sp, MaoCarrier: "wg-mao-1" } && sp == y.Name);
 
-        // Volta o SP; ☠ no SP atual faz o failover de volta; → num SP troca pelo melhor SP vivo e
-        // o informa ao servidor.
+        // Volta o SP; ☠ no SP atual faz o failover de volta; → num SP troca para esse SP e o
+        // informa ao servidor.
         backend.Store.SetRelayAnswering(x.Ip, true);
         await TestSetup.WaitUntil(() => Carrier(window, x.Name).Score < double.MaxValue);
         TestSetup.Click(buttons.Single(b => (string)b.Tag! == y.Name && ((string)b.Content!).StartsWith("☠")));
