@@ -697,9 +697,10 @@ public partial class MainWindow : Window
 
         _ = Task.Run(async () =>
         {
-            // Diff acumulador pra calcular bytes/s a cada 250ms.
-            ulong prevBytesIn  = 0;
-            ulong prevBytesOut = 0;
+            // Diff acumulador pra calcular bytes/s a cada 250ms (o primeiro tick só toma a base:
+            // os contadores já vêm somando desde o início do reroute).
+            ulong? prevBytesIn  = null;
+            ulong? prevBytesOut = null;
 
             while (!ct.IsCancellationRequested)
             {
@@ -716,8 +717,8 @@ public partial class MainWindow : Window
                 // A delta over 250 ms times 4 gives bytes per second, and dividing by 1024² gives
                 // MB/s. Example: 262,144 bytes in 250 ms gives 1.00 MB/s. If the counters restart
                 // lower, the unsigned subtraction wraps around.
-                double upRate   = ((bytesOut - prevBytesOut) * 4) / (1024.0 * 1024.0);   // MB/s sai (250ms ×4 = 1s)
-                double downRate = ((bytesIn  - prevBytesIn)  * 4) / (1024.0 * 1024.0);   // MB/s chega
+                double upRate   = ((bytesOut - (prevBytesOut ?? bytesOut)) * 4) / (1024.0 * 1024.0);   // MB/s sai (250ms ×4 = 1s)
+                double downRate = ((bytesIn  - (prevBytesIn ?? bytesIn))  * 4) / (1024.0 * 1024.0);   // MB/s chega
                 prevBytesIn  = bytesIn;
                 prevBytesOut = bytesOut;
 
