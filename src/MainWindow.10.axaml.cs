@@ -79,8 +79,18 @@ namespace PriveVex
                 {
                 }
 
-                if (this._winDivertTest != null)
-                    await this._winDivertTest.StartAsync();
+                try
+                {
+                    if (this._winDivertTest != null)
+                        await this._winDivertTest.StartAsync();
+                }
+                catch (Exception ex)
+                {
+                    // This path has no finally of its own: a failed start must end the attempt here.
+                    this._isConnecting = false;
+                    this.AddLog("✗ Erro na conexão: " + ex.Message);
+                    return;
+                }
 
                 this._winDivertProcessMonitor?.Start(2000);
                 this.StartAutoModeTrafficWatchdog();
