@@ -697,9 +697,10 @@ public partial class MainWindow : Window
 
         _ = Task.Run(async () =>
         {
-            // Diff acumulador pra calcular bytes/s a cada 250ms.
-            ulong prevBytesIn  = 0;
-            ulong prevBytesOut = 0;
+            // Diff acumulador pra calcular bytes/s a cada 250ms (o primeiro tick só toma a base:
+            // os contadores já vêm somando desde o início do reroute).
+            ulong? prevBytesIn  = null;
+            ulong? prevBytesOut = null;
 
             while (!ct.IsCancellationRequested)
             {
@@ -716,8 +717,8 @@ public partial class MainWindow : Window
                 // A delta over 250 ms times 4 gives bytes per second, and dividing by 1024² gives
                 // MB/s. Example: 262,144 bytes in 250 ms gives 1.00 MB/s. If the counters restart
                 // lower, the unsigned subtraction wraps around.
-                double upRate   = ((bytesOut - prevBytesOut) * 4) / (1024.0 * 1024.0);   // MB/s sai (250ms ×4 = 1s)
-                double downRate = ((bytesIn  - prevBytesIn)  * 4) / (1024.0 * 1024.0);   // MB/s chega
+                double upRate   = ((bytesOut - (prevBytesOut ?? bytesOut)) * 4) / (1024.0 * 1024.0);   // MB/s sai (250ms ×4 = 1s)
+                double downRate = ((bytesIn  - (prevBytesIn ?? bytesIn))  * 4) / (1024.0 * 1024.0);   // MB/s chega
                 prevBytesIn  = bytesIn;
                 prevBytesOut = bytesOut;
 
@@ -792,12 +793,12 @@ public partial class MainWindow : Window
             if (string.IsNullOrEmpty(ip))
                 continue;
 
-            // An entry without a slash is treated as one IPv4 host (/32); IPv6 hosts get /32 too,
-            // because no address family is checked.
+            // An entry without a slash is treated as one host: /32 for IPv4, /128 for IPv6 (an
+            // address with a colon).
             if (!ip.Contains("/"))
             {
-                // IP simples → /32 (IPv4)
-                ip += "/32";
+                // IP simples → /32 (IPv4) ou /128 (IPv6)
+                ip += ip.Contains(':') ? "/128" : "/32";
             }
             else
             {
@@ -825,8 +826,8 @@ public partial class MainWindow : Window
         if (relay.desiredIPs != null && relay.desiredIPs.Any())
         {
             var raw = string.Join(",", relay.desiredIPs.Where(ip => !string.IsNullOrWhiteSpace(ip)));
-            var normalized = NormalizeIpCidr(raw);
-            if (normalized.Any() && !normalized.Contains("0.0.0.0/0"))
+            var normalized = NormalizeIpCidr(raw).Where(ip => ip != "0.0.0.0/0").ToList();
+            if (normalized.Any())
             {
                 AddLog($"Subscription AllowedIps (desiredIPs): {string.Join(", ", normalized)}");
                 return normalized;
@@ -842,7 +843,7 @@ public partial class MainWindow : Window
         var subscriptionIPs = await _apiService.GetSubscriptionAllowedIPsAsync();
         if (subscriptionIPs.Success && subscriptionIPs.AllowedIPs != null)
         {
-            fallbackList = NormalizeIpCidr(subscriptionIPs.AllowedIPs);
+            fallbackList = NormalizeIpCidr(subscriptionIPs.AllowedIPs).Where(ip => ip != "0.0.0.0/0").ToList();
             // NUNCA adiciona Endpoint — muda o destino no roteamento e causa loop
         }
 
@@ -1031,8 +1032,8 @@ public partial class MainWindow : Window
                 "        $removed++\r\n" +
                 "    }\r\n" +
                 "}\r\n" +
-                "# (b) rotas IPv6 com InterfaceIndex que nao corresponde a adapter ativo\r\n" +
-                "$validIdx = @((Get-NetAdapter -ErrorAction SilentlyContinue).InterfaceIndex)\r\n" +
+                "# (b) rotas IPv6 com InterfaceIndex que nao corresponde a interface existente (loopback e ocultas incluidas)\r\n" +
+                "$validIdx = @((Get-NetIPInterface -AddressFamily IPv6 -ErrorAction SilentlyContinue).InterfaceIndex)\r\n" +
                 "$orphans = Get-NetRoute -AddressFamily IPv6 -ErrorAction SilentlyContinue |\r\n" +
                 "    Where-Object { $_.InterfaceIndex -ne $null -and $_.InterfaceIndex -notin $validIdx }\r\n" +
                 "foreach ($o in $orphans) {\r\n" +
