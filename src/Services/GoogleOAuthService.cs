@@ -6,6 +6,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using System.Net.Http;
+using System.Security.Cryptography;
 using System.Text.Json.Serialization;
 using System.Collections.Specialized;
 
@@ -29,11 +30,12 @@ namespace PriveVex.Services
         private static readonly string GOOGLE_TOKEN_URL = string.IsNullOrEmpty(GOOGLE_OAUTH_BASE) ? "https://oauth2.googleapis.com/token" : GOOGLE_OAUTH_BASE + "/token";
         
         /// <summary>
-        /// Listener and redirect URI are instance fields, so one instance must not run two
+        /// Listener, redirect URI and state are instance fields, so one instance must not run two
         /// AuthenticateAsync calls at once.
         /// </summary>
         private HttpListener? _httpListener;
         private string _redirectUri = "";
+        private string _state = "";
         
         // Portas candidatas para o servidor OAuth local. Multiusuário em sessões remotas
         // (RDP/TeamViewer) não compartilha porta — senão o segundo usuário ficaria
@@ -58,7 +60,8 @@ namespace PriveVex.Services
 
                 Console.WriteLine($"[GoogleOAuth] Servidor HTTP iniciado em: {_redirectUri}");
 
-                // Monta URL de autorização
+                // Monta URL de autorização; o state aleatório volta no callback e prova que ele é deste login
+                _state = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
                 var authUrl = BuildAuthorizationUrl();
                 
                 // Abre navegador com a URL de autorização
@@ -89,8 +92,9 @@ namespace PriveVex.Services
                 var code = request.QueryString["code"];
                 
                 // When the user denies consent, the callback arrives without a code, and the
-                // browser still gets an error page.
-                if (string.IsNullOrEmpty(code))
+                // browser still gets an error page. A code without this sign-in's state was not
+                // asked for here and is not exchanged.
+                if (string.IsNullOrEmpty(code) || request.QueryString["state"] != _state)
                 {
                     await SendResponseToUser(response, "Erro: Código de autorização não recebido");
                     return null;
@@ -178,6 +182,7 @@ namespace PriveVex.Services
                 { "client_id", CLIENT_ID },
                 { "redirect_uri", _redirectUri },
                 { "response_type", "code" },
+                { "state", _state },
                 { "scope", "openid email profile" },  // Escopos necessários
                 
                 // Parâmetros opcionais/recomendados

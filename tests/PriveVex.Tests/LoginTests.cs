@@ -99,27 +99,55 @@ public class LoginTests
     public async Task Google_sign_in_completes_through_the_browser_page_and_opens_the_main_window()
     {
         await using var backend = await TestSetup.FreshBackend();
+        // The system's browser opener ("xdg-open" on PATH) stands in here and writes down the address.
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var opened = Path.Combine(folder, "opened");
+        File.WriteAllText(Path.Combine(folder, "xdg-open"), $"#!/bin/sh\necho \"$1\" > '{opened}.tmp' && mv '{opened}.tmp' '{opened}'\n");
+        File.SetUnixFileMode(Path.Combine(folder, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        Environment.SetEnvironmentVariable("PATH", folder + ":" + Environment.GetEnvironmentVariable("PATH"));
         var login = new LoginWindow();
         login.Show();
         TestSetup.Click(login.FindControl<Button>("GoogleLoginButton")!);
 
         // What the browser does: the sign-in page lists the accounts and picking one sends the
-        // browser to the app's loopback callback (the first of its candidate ports here).
-        var query = "client_id=YOUR_GOOGLE_CLIENT_ID&response_type=code&redirect_uri=" + Uri.EscapeDataString("http://localhost:51234/callback");
+        // browser to the app's loopback callback (the first of its candidate ports here) with the state.
+        var url = await TestSetup.WaitFor(() => File.Exists(opened) ? File.ReadAllText(opened).Trim() : null);
         using var browser = new HttpClient();
-        Assert.Contains("jogador@example.test", await browser.GetStringAsync(TestSetup.BackendUrl + "/google/auth?" + query));
-        using var picked = await browser.PostAsync(TestSetup.BackendUrl + "/google/auth", new FormUrlEncodedContent(new Dictionary<string, string>
-        {
-            ["client_id"] = "YOUR_GOOGLE_CLIENT_ID",
-            ["redirect_uri"] = "http://localhost:51234/callback",
-            ["email"] = "jogador@example.test"
-        }));
+        Assert.Contains("jogador@example.test", await browser.GetStringAsync(url));
+        using var picked = await PickGoogleAccount(browser, System.Web.HttpUtility.ParseQueryString(new Uri(url).Query)["state"]!);
         Assert.Contains("Login realizado com sucesso!", await picked.Content.ReadAsStringAsync());
 
         var main = await TestSetup.WaitFor(() => TestSetup.Open<MainWindow>());
         Assert.Equal("jogador@example.test", Assert.Single(ActiveSessions()).UserEmail);
         main.Close();
     }
+
+    [AvaloniaFact]
+    public async Task A_google_callback_without_the_state_of_this_sign_in_is_refused()
+    {
+        await using var backend = await TestSetup.FreshBackend();
+        var login = new LoginWindow();
+        login.Show();
+        TestSetup.Click(login.FindControl<Button>("GoogleLoginButton")!);
+
+        // An account picked on the page of another sign-in: its code comes back with that one's state.
+        using var browser = new HttpClient();
+        using var picked = await PickGoogleAccount(browser, "outro-login");
+        Assert.Contains("Erro", await picked.Content.ReadAsStringAsync());
+        await ErrorShown(login, "Falha ao autenticar com Google. Tente novamente.");
+        Assert.Null(TestSetup.Open<MainWindow>());
+        Assert.Empty(ActiveSessions());
+        login.Close();
+    }
+
+    private static Task<HttpResponseMessage> PickGoogleAccount(HttpClient browser, string state) =>
+        browser.PostAsync(TestSetup.BackendUrl + "/google/auth", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["client_id"] = "YOUR_GOOGLE_CLIENT_ID",
+            ["redirect_uri"] = "http://localhost:51234/callback",
+            ["state"] = state,
+            ["email"] = "jogador@example.test"
+        }));
 
     [AvaloniaFact]
     public async Task A_device_seen_under_another_account_is_refused_and_its_new_session_removed()
