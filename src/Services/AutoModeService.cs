@@ -129,8 +129,10 @@ public class AutoModeService : IDisposable
             catch (Exception ex)
             {
                 OnLog?.Invoke($"[Auto] Erro no scan: {ex.Message}");
-                // A scan that throws waits 10 s instead of the normal interval before retrying.
-                Thread.Sleep(10000); // Espera mais em caso de erro
+                // A scan that throws waits 10 s instead of the normal interval before retrying; Stop's
+                // Interrupt ends this wait and the loop too.
+                try { Thread.Sleep(10000); } // Espera mais em caso de erro
+                catch (ThreadInterruptedException) { break; }
             }
         }
     }

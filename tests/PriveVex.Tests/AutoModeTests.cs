@@ -3,6 +3,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless.XUnit;
 using PriveVex.Data;
+using PriveVex.Models;
+using PriveVex.Services;
 
 namespace PriveVex.Tests;
 
@@ -47,6 +49,23 @@ public class AutoModeTests
 
         window.FindControl<ToggleSwitch>("AutoModeToggle")!.IsChecked = false;
         window.Close();
+    }
+
+    [Fact]
+    public async Task Stop_during_the_wait_after_a_failed_scan_ends_the_scan_thread()
+    {
+        // A scan fails (its connect handler throws here) and the service waits before the next one.
+        using var auto = new AutoModeService();
+        Thread? scanner = null;
+        auto.OnShouldConnect += _ => { scanner = Thread.CurrentThread; throw new InvalidOperationException("falha"); };
+        var failed = new TaskCompletionSource();
+        auto.OnLog += line => { if (line.StartsWith("[Auto] Erro no scan")) failed.TrySetResult(); };
+        auto.SetGameCatalog(new List<SisGame> { new() { Name = "Teste", ProcessName = new() { Process.GetCurrentProcess().ProcessName } } });
+        auto.Start(50);
+        await failed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+
+        auto.Stop();
+        await TestSetup.WaitUntil(() => !scanner!.IsAlive);
     }
 
     [AvaloniaFact]
