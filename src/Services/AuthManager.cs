@@ -52,11 +52,11 @@ namespace PriveVex.Services
                 
                 // Desativa sessões antigas
                 var oldSessions = await db.AuthSessions
-                    .Where(s => s.UserEmail == loginResponse.User.Email && s.IsActive)
+                    .Where(s => s.IsActive)
                     .ToListAsync();
 
-                // Only sessions with the same email are deactivated. Other users' sessions stay
-                // active, and RestoreSessionAsync tells them apart by LastRefreshedAt.
+                // Every active session is deactivated, other users' too, so a logout leaves none
+                // for RestoreSessionAsync to bring back at the next start.
                 foreach (var session in oldSessions)
                 {
                     session.IsActive = false;

@@ -70,6 +70,20 @@ public class SessionTests
     }
 
     [AvaloniaFact]
+    public async Task Logout_after_another_account_signed_in_on_this_machine_leaves_no_session_to_restore()
+    {
+        await using var backend = await TestSetup.FreshBackend();
+        var api = new ApiService();
+        var auth = new AuthManager(api);
+        Assert.True(await auth.SaveSessionAsync(await api.LoginAsync(Player, PlayerPassword)));
+        Assert.True(await auth.SaveSessionAsync(await api.LoginAsync("admin@example.test", "senha-admin")));
+
+        await auth.LogoutAsync();
+        Assert.Empty(LoginTests.ActiveSessions());
+        Assert.False(await new AuthManager(new ApiService()).RestoreSessionAsync());
+    }
+
+    [AvaloniaFact]
     public async Task An_expired_token_is_refreshed_kept_when_the_network_fails_and_dropped_when_refused()
     {
         var backend = await TestSetup.FreshBackend();
