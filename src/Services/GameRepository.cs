@@ -123,6 +123,8 @@ namespace PriveVex.Services
             catch (Exception ex)
             {
                 System.Console.WriteLine("Erro ao salvar jogo: " + ex.Message);
+                // The refused change leaves the shared context, else every later save would retry it.
+                _context.ChangeTracker.Clear();
                 return false;
             }
         }

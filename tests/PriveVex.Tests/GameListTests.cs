@@ -1,5 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using PriveVex.Models;
+using PriveVex.Services;
 
 namespace PriveVex.Tests;
 
@@ -27,6 +29,19 @@ public class GameListTests
         Assert.All(list.Children, c => Assert.IsType<Image>(((Grid)((Border)c).Child!).Children[0] is Border icon ? icon.Child : null));
         Assert.Equal(3, Directory.GetFiles(icons, "*.png").Length);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task A_game_the_cache_refuses_leaves_the_later_games_and_toggles_saved()
+    {
+        await using var backend = await TestSetup.FreshBackend();
+        Assert.True(await new GameRepository().SaveGameAsync(new SisGame { Id = 1, Uuid = "antigo", Name = "Jogo" }));
+
+        // The next start: the server lists that game again under a new uuid and the same id, which the cache refuses.
+        var repository = new GameRepository();
+        Assert.False(await repository.SaveGameAsync(new SisGame { Id = 1, Uuid = "novo", Name = "Jogo" }));
+        Assert.True(await repository.SaveGameAsync(new SisGame { Id = 2, Uuid = "outro", Name = "Outro" }));
+        Assert.True(await repository.UpdateGameOptimizationAsync("outro", true));
     }
 
     [AvaloniaFact]
