@@ -235,6 +235,15 @@ namespace PriveVex.Services
                     }
                     else
                     {
+                        // Falha de rede (timeout, sem conexão): mantém a sessão, como RestoreSessionAsync
+                        if (refreshResult.ErrorMessage != null && 
+                            (refreshResult.ErrorMessage.Contains("conexão", StringComparison.OrdinalIgnoreCase) ||
+                             refreshResult.ErrorMessage.Contains("connection", StringComparison.OrdinalIgnoreCase) ||
+                             refreshResult.ErrorMessage.Contains("rede", StringComparison.OrdinalIgnoreCase) ||
+                             refreshResult.ErrorMessage.Contains("network", StringComparison.OrdinalIgnoreCase) ||
+                             refreshResult.ErrorMessage.Contains("timeout", StringComparison.OrdinalIgnoreCase)))
+                            return false;
+
                         // Invalida a sessão se não conseguir renovar
                         await LogoutAsync();
                         return false;

@@ -104,5 +104,9 @@ public class SessionTests
         var offline = new AuthManager(new ApiService());
         Assert.True(await offline.RestoreSessionAsync());
         Assert.True(offline.IsAuthenticated);
+        // The same while the program runs: the token is not renewed, and the session stays.
+        Assert.False(await offline.EnsureValidTokenAsync());
+        Assert.True(offline.IsAuthenticated);
+        Assert.NotEmpty(LoginTests.ActiveSessions());
     }
 }
