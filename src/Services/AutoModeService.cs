@@ -91,9 +91,9 @@ public class AutoModeService : IDisposable
     public void Stop()
     {
         _isScanning = false;
-        // Interrupt can throw if the thread is already gone; that is ignored because the flag
-        // alone ends the loop.
-        try { _scanThread?.Interrupt(); } catch { }
+        // Interrupt wakes the thread from its wait and Join lets a scan in progress finish, so the
+        // sets below are not cleared under it nor refilled after the reset.
+        try { _scanThread?.Interrupt(); _scanThread?.Join(); } catch { }
         _scanThread = null;
         // Cleared so a restart treats every running game as new and can fire connect again.
         _detectedGames.Clear();
@@ -169,8 +169,8 @@ public class AutoModeService : IDisposable
             foreach (var procName in game.ProcessName)
             {
                 // Catalog names may carry ".exe" while Process.ProcessName never does; a name like
-                // "game.exe" becomes "game" and is matched case-insensitively.
-                var nameWithoutExt = procName.Replace(".exe", "");
+                // "game.exe" or "Game.EXE" becomes "game" and is matched case-insensitively.
+                var nameWithoutExt = procName.Replace(".exe", "", StringComparison.OrdinalIgnoreCase);
                 if (runningProcesses.Contains(nameWithoutExt))
                 {
                     // Se é um app secundário (Discord, etc), registra mas não conta como "jogo"
@@ -249,9 +249,13 @@ public class AutoModeService : IDisposable
             }
         }
 
-        // Atualiza estado
-        _detectedGames.Clear();
-        foreach (var g in currentGames) _detectedGames.Add(g);
+        // Atualiza estado; a connect still in flight keeps the games it was fired for, so their
+        // closing before the connection is reported still disconnects once it is up.
+        if (hasGames || !_isConnecting)
+        {
+            _detectedGames.Clear();
+            foreach (var g in currentGames) _detectedGames.Add(g);
+        }
         _detectedSecondary.Clear();
         foreach (var s in currentSecondary) _detectedSecondary.Add(s);
     }
