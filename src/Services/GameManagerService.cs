@@ -180,9 +180,9 @@ namespace PriveVex.Services
                 await RefreshGamesFromApiAsync();
                 
                 System.Console.WriteLine("Atualização forçada concluída!");
-                // True means only that no exception escaped; RefreshGamesFromApiAsync swallows its
-                // own failures, so this can be true with nothing fetched.
-                return true;
+                // RefreshGamesFromApiAsync swallows its own failures, so success is read from the
+                // emptied cache: true only when the refresh put games back into it.
+                return (await _gameRepository.GetAllCachedGamesAsync()).Count > 0;
             }
             catch (Exception ex)
             {
