@@ -135,12 +135,12 @@ public class MultipathRouterService
     private long _totalSent;
     private long _totalDedup;
 
-    // Janela de dedup por (rota, seq) em dupla-buffer: quando _current passa
-    // de RECV_SEQ_WINDOW entradas vira _previous e um novo _current começa,
-    // evitando crescimento de memória.
+    // Janela de dedup por seq (a mesma seq chega por todas as rotas) em
+    // dupla-buffer: quando _current passa de RECV_SEQ_WINDOW entradas vira
+    // _previous e um novo _current começa, evitando crescimento de memória.
     private const int RECV_SEQ_WINDOW = 4096;
-    private Dictionary<(string Endpoint, uint Seq), long> _recvSeqCurrent = new();
-    private Dictionary<(string Endpoint, uint Seq), long> _recvSeqPrevious = new();
+    private Dictionary<uint, long> _recvSeqCurrent = new();
+    private Dictionary<uint, long> _recvSeqPrevious = new();
     private readonly object _recvSeqLock = new();
 
     // Janela de dedup para pacotes de controle: FNV-1a hash do payload +
@@ -495,22 +495,21 @@ public class MultipathRouterService
                     long now = Environment.TickCount64;
 
                     // Dedup: double-buffer dictionary (current/previous).
-                    var key = (route.DisplayDestination, Seq: seq);
                     lock (_recvSeqLock)
                     {
-                        if (_recvSeqCurrent.TryGetValue(key, out var firstArrival) ||
-                            _recvSeqPrevious.TryGetValue(key, out firstArrival))
+                        if (_recvSeqCurrent.TryGetValue(seq, out var firstArrival) ||
+                            _recvSeqPrevious.TryGetValue(seq, out firstArrival))
                         {
                             Interlocked.Increment(ref _totalDedup);
                             Interlocked.Increment(ref route.RecvDup);
                             UpdateInterPathJitter(now - firstArrival);
                             continue;
                         }
-                        _recvSeqCurrent[key] = now;
+                        _recvSeqCurrent[seq] = now;
                         if (_recvSeqCurrent.Count > RECV_SEQ_WINDOW)
                         {
                             _recvSeqPrevious = _recvSeqCurrent;
-                            _recvSeqCurrent = new Dictionary<(string, uint), long>();
+                            _recvSeqCurrent = new Dictionary<uint, long>();
                         }
                     }
 

@@ -141,6 +141,11 @@ public class MultipathTests
             var data = new byte[] { 0xAA, 0, 0, 0, 8, 0x55, 4, 6 };
             await routeV6.SendAsync(data, data.Length, up6.RemoteEndPoint);
             Assert.Equal(new byte[] { 4, 6 }, (await Receive(game)).Buffer);
+            // A mesma seq pela outra rota é cópia: só a seguinte chega ao jogo.
+            await routeV4.SendAsync(data, data.Length, up4.RemoteEndPoint);
+            var next = new byte[] { 0xAA, 0, 0, 0, 9, 0x55, 4, 7 };
+            await routeV4.SendAsync(next, next.Length, up4.RemoteEndPoint);
+            Assert.Equal(new byte[] { 4, 7 }, (await Receive(game)).Buffer);
 
             // Consultas pela rota IPv6 escrita como o resto do programa escreve ("[ip]:porta").
             Assert.Equal(2, router.GetRecentArrivals(v6));
@@ -151,7 +156,8 @@ public class MultipathTests
             router.Stop();
         }
         Assert.Contains(lines, l => l.StartsWith("[Multipath] stats sessao: enviados=1"));
-        Assert.Contains(lines, l => l == $"[Multipath]   {v6}: recv=2 dup=0");
+        Assert.Contains(lines, l => l == $"[Multipath]   {v4}: recv=2 dup=1");
+        Assert.Contains(lines, l => l == $"[Multipath]   {v6}: recv=1 dup=1");
     }
 
     [Fact]
