@@ -143,6 +143,9 @@ public class RelayPingService
 
     private async Task<int> PingUdpAsync(string ipAddress)
     {
+        // The ping moves to the thread pool before anything blocks, so the receive below never
+        // holds the caller's thread and the relays' pings wait side by side.
+        await Task.CompletedTask.ConfigureAwait(ConfigureAwaitOptions.ForceYielding);
         var pingTimes = new List<int>();
         var payload = Encoding.UTF8.GetBytes("PING");
         UdpClient? udpClient = null;
@@ -167,7 +170,7 @@ public class RelayPingService
                     var remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
                     // Receive is called synchronously because ReceiveTimeout only applies to
                     // synchronous receives. The measured time covers both send and receive, and
-                    // this call blocks a thread for up to 2000ms.
+                    // this call blocks a pool thread for up to 2000ms.
                     udpClient.Receive(ref remoteEndPoint);
                     
                     sw.Stop();

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -41,6 +42,17 @@ public class ConnectRuleTests
         {
             responders.ForEach(r => r.Dispose());
         }
+    }
+
+    [Fact]
+    public async Task Silent_relays_are_pinged_side_by_side()
+    {
+        var service = new RelayPingService();
+        var watch = Stopwatch.StartNew();
+        var pings = Enumerable.Range(1, 3).Select(i => service.PingIpAsync($"127.0.9.{i}")).ToArray();
+        Assert.All(await Task.WhenAll(pings), ping => Assert.Equal(int.MaxValue, ping));
+        // Each waits out its 2 s timeout once; one after another the three would take 6 s.
+        Assert.InRange(watch.ElapsedMilliseconds, 0, 4000);
     }
 
     [AvaloniaFact]
