@@ -65,8 +65,8 @@ public class ProcessNetworkMonitor : IDisposable
             if (_monitoredProcesses.TryGetValue(name, out var tuple))
             {
                 _monitoredProcesses.Remove(name);
-                // Removing the process also drops every endpoint recorded for its game, even if
-                // another monitored process maps to that same game.
+                // The game's endpoints stay while another monitored process still maps to it.
+                if (_monitoredProcesses.Values.Any(p => p.gameName == tuple.gameName)) return;
                 _detectedEndpointsByGame.Remove(tuple.gameName);
                 _firstSeenByGame.Remove(tuple.gameName);
             }

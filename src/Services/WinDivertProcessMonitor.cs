@@ -93,6 +93,8 @@ public class WinDivertProcessMonitor : IDisposable
             if (_monitoredProcesses.TryGetValue(name, out var entry))
             {
                 _monitoredProcesses.Remove(name);
+                // The game's endpoints stay while another monitored process still maps to it.
+                if (_monitoredProcesses.Values.Any(p => p.GameName == entry.GameName)) return;
                 _detectedEndpointsByGame.Remove(entry.GameName);
                 _firstSeenByGame.Remove(entry.GameName);
             }

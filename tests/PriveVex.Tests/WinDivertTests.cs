@@ -1,4 +1,5 @@
 using System.Collections;
+using System.Diagnostics;
 using System.Net;
 using System.Reflection;
 using System.Text;
@@ -106,6 +107,29 @@ public class WinDivertTests
     }
 
     [Fact]
+    public void Monitors_keep_watching_a_game_when_one_of_its_two_processes_is_removed()
+    {
+        // Este processo faz de jogo; o outro processo do mesmo jogo sai da lista.
+        var etw = new ProcessNetworkMonitor();
+        var divert = new WinDivertProcessMonitor();
+        etw.AddProcess(Process.GetCurrentProcess().ProcessName, "Sleep Arena");
+        etw.AddProcess("sleeparena-helper", "Sleep Arena");
+        etw.RemoveProcess("sleeparena-helper");
+        divert.AddProcess(Process.GetCurrentProcess().ProcessName, "Sleep Arena");
+        divert.AddProcess("sleeparena-helper", "Sleep Arena");
+        divert.RemoveProcess("sleeparena-helper");
+
+        // Sem ETW nem captura aqui: a leitura dos PIDs e dois eventos, o segundo após 800 ms, vão direto.
+        var monitors = new object[] { etw, divert };
+        foreach (var m in monitors) CallMonitor(m, "RefreshPidCache");
+        foreach (var m in monitors) CallMonitor(m, "ProcessNetworkEvent", Environment.ProcessId, "198.51.100.7", 27015, "UDP");
+        Thread.Sleep(900);
+        foreach (var m in monitors) CallMonitor(m, "ProcessNetworkEvent", Environment.ProcessId, "198.51.100.7", 27015, "UDP");
+        Assert.Equal(("198.51.100.7", 27015, "UDP"), etw.GetDetectedEndpoints("Sleep Arena").Single());
+        Assert.Equal(("198.51.100.7", 27015, "UDP"), divert.GetDetectedEndpoints("Sleep Arena").Single());
+    }
+
+    [Fact]
     public async Task Scorer_routes_through_the_answering_relay_and_falls_back_to_the_whole_pool_when_none_answers()
     {
         await using var backend = await TestSetup.FreshBackend();
@@ -152,6 +176,9 @@ public class WinDivertTests
         scorer.Stop();
         return scorer.GetActiveRelayHosts();
     }
+
+    private static void CallMonitor(object monitor, string name, params object[] args) =>
+        monitor.GetType().GetMethod(name, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(monitor, args);
 
     private static uint Ipv4(string ip) => BitConverter.ToUInt32(IPAddress.Parse(ip).GetAddressBytes());
 
