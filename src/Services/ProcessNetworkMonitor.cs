@@ -13,10 +13,11 @@ namespace PriveVex.Services;
 public class ProcessNetworkMonitor : IDisposable
 {
     private readonly Dictionary<string, (string gameName, bool udp, bool tcp)> _monitoredProcesses = new(StringComparer.OrdinalIgnoreCase);
+    // Guards every collection below that the tracing and refresh threads share with the callers.
     private readonly object _monitoredProcessesLock = new();
     private readonly Dictionary<string, HashSet<(string ip, int port, string protocol)>> _detectedEndpointsByGame = new();
     private readonly Dictionary<string, Dictionary<(string ip, int port, string protocol), DateTime>> _firstSeenByGame = new();
-    private readonly Dictionary<int, (string processName, string gameName, bool udp, bool tcp)> _pidCache = new();
+    private Dictionary<int, (string processName, string gameName, bool udp, bool tcp)> _pidCache = new();
     private DateTime _lastPidRefresh = DateTime.MinValue;
     private readonly HashSet<uint> _processDetectedOnce = new();
     private readonly HashSet<string> _loggedCandidates = new(StringComparer.OrdinalIgnoreCase);
@@ -37,9 +38,12 @@ public class ProcessNetworkMonitor : IDisposable
     /// </summary>
     public void SetRelayIps(IEnumerable<string> ips)
     {
-        _relayIps.Clear();
-        foreach (var ip in ips.Where(i => !string.IsNullOrEmpty(i)))
-            _relayIps.Add(ip);
+        lock (_monitoredProcessesLock)
+        {
+            _relayIps.Clear();
+            foreach (var ip in ips.Where(i => !string.IsNullOrEmpty(i)))
+                _relayIps.Add(ip);
+        }
     }
 
     public void AddProcess(string processName, string gameName, bool udp = true, bool tcp = false)
@@ -50,11 +54,11 @@ public class ProcessNetworkMonitor : IDisposable
         lock (_monitoredProcessesLock)
         {
             _monitoredProcesses[name] = (gameName, udp, tcp);
+            // Creating the endpoint set here is required: ProcessNetworkEvent ignores any game that
+            // has no set.
+            if (!_detectedEndpointsByGame.ContainsKey(gameName))
+                _detectedEndpointsByGame[gameName] = new HashSet<(string ip, int port, string protocol)>();
         }
-        // Creating the endpoint set here is required: ProcessNetworkEvent ignores any game that
-        // has no set.
-        if (!_detectedEndpointsByGame.ContainsKey(gameName))
-            _detectedEndpointsByGame[gameName] = new HashSet<(string ip, int port, string protocol)>();
     }
 
     public void RemoveProcess(string processName)
@@ -78,26 +82,28 @@ public class ProcessNetworkMonitor : IDisposable
         lock (_monitoredProcessesLock)
         {
             _monitoredProcesses.Clear();
+            _detectedEndpointsByGame.Clear();
+            _firstSeenByGame.Clear();
+            _pidCache.Clear();
         }
-        _detectedEndpointsByGame.Clear();
-        _firstSeenByGame.Clear();
         _processDetectedOnce.Clear();
-        _pidCache.Clear();
         _consecutiveEmptyByProcess.Clear();
     }
 
     public List<(string ip, int port, string protocol)> GetDetectedEndpoints(string gameName)
     {
         // A copy is returned, so callers can enumerate it while new endpoints are being added.
-        if (_detectedEndpointsByGame.TryGetValue(gameName, out var endpoints))
-            return endpoints.ToList();
+        lock (_monitoredProcessesLock)
+            if (_detectedEndpointsByGame.TryGetValue(gameName, out var endpoints))
+                return endpoints.ToList();
         return new List<(string ip, int port, string protocol)>();
     }
 
     public List<(string ip, int port, string protocol)> GetAllDetectedEndpoints()
     {
         // Distinct merges endpoints that were seen under more than one game.
-        return _detectedEndpointsByGame.Values.SelectMany(e => e).Distinct().ToList();
+        lock (_monitoredProcessesLock)
+            return _detectedEndpointsByGame.Values.SelectMany(e => e).Distinct().ToList();
     }
 
     public bool IsMonitoring => _isMonitoring;
@@ -251,46 +257,52 @@ public class ProcessNetworkMonitor : IDisposable
         // dropped before any lookup. Only public peers can ever become endpoints.
         if (string.IsNullOrEmpty(ip) || IsIgnoredIp(ip)) return;
 
-        // Verifica se o PID pertence a um processo monitorado (cache rápido)
-        if (!_pidCache.TryGetValue(pid, out var match)) return;
-
-        var (procName, gameName, udpEnabled, tcpEnabled) = match;
-
-        // Verifica se o protocolo é permitido para este processo
-        if (protocol == "UDP" && !udpEnabled) return;
-        if (protocol == "TCP" && !tcpEnabled) return;
-
-        if (!_detectedEndpointsByGame.TryGetValue(gameName, out var endpoints)) return;
-
+        string procName, gameName;
         var endpoint = (ip, port, protocol);
-        if (endpoints.Contains(endpoint)) return;
-
-        // Persistência mínima: não confirma um endpoint até ele aparecer de forma contínua por
-        // MinSustainedMs -- endpoints que aparecem e somem antes disso nunca passam daqui.
-        if (!_firstSeenByGame.TryGetValue(gameName, out var firstSeen))
+        // The caches below are shared with the refresh thread and the callers, so they are read
+        // and changed under the lock; the log and the event fire after it.
+        lock (_monitoredProcessesLock)
         {
-            firstSeen = new Dictionary<(string ip, int port, string protocol), DateTime>();
-            _firstSeenByGame[gameName] = firstSeen;
+            // Verifica se o PID pertence a um processo monitorado (cache rápido)
+            if (!_pidCache.TryGetValue(pid, out var match)) return;
+
+            (procName, gameName, var udpEnabled, var tcpEnabled) = match;
+
+            // Verifica se o protocolo é permitido para este processo
+            if (protocol == "UDP" && !udpEnabled) return;
+            if (protocol == "TCP" && !tcpEnabled) return;
+
+            if (!_detectedEndpointsByGame.TryGetValue(gameName, out var endpoints)) return;
+
+            if (endpoints.Contains(endpoint)) return;
+
+            // Persistência mínima: não confirma um endpoint até ele aparecer de forma contínua por
+            // MinSustainedMs -- endpoints que aparecem e somem antes disso nunca passam daqui.
+            if (!_firstSeenByGame.TryGetValue(gameName, out var firstSeen))
+            {
+                firstSeen = new Dictionary<(string ip, int port, string protocol), DateTime>();
+                _firstSeenByGame[gameName] = firstSeen;
+            }
+
+            var now = DateTime.UtcNow;
+            if (!firstSeen.TryGetValue(endpoint, out var seenAt))
+            {
+                firstSeen[endpoint] = now;
+                return;
+            }
+
+            // Confirmation needs a second event for the same endpoint at least 800 ms after the first.
+            // An endpoint seen only once is never confirmed, and its first-seen entry stays until the
+            // game is removed or cleared. Example: the first packet at t=0 and the next at t=500 ms
+            // leave it pending; one at t=900 ms confirms it.
+            if ((now - seenAt).TotalMilliseconds < MinSustainedMs) return;
+
+            // Removing the pending entry before adding to the confirmed set keeps each endpoint in
+            // only one of the two collections. The Contains check above then stops any repeat log or
+            // event for it.
+            firstSeen.Remove(endpoint);
+            endpoints.Add(endpoint);
         }
-
-        var now = DateTime.UtcNow;
-        if (!firstSeen.TryGetValue(endpoint, out var seenAt))
-        {
-            firstSeen[endpoint] = now;
-            return;
-        }
-
-        // Confirmation needs a second event for the same endpoint at least 800 ms after the first.
-        // An endpoint seen only once is never confirmed, and its first-seen entry stays until the
-        // game is removed or cleared. Example: the first packet at t=0 and the next at t=500 ms
-        // leave it pending; one at t=900 ms confirms it.
-        if ((now - seenAt).TotalMilliseconds < MinSustainedMs) return;
-
-        // Removing the pending entry before adding to the confirmed set keeps each endpoint in
-        // only one of the two collections. The Contains check above then stops any repeat log or
-        // event for it.
-        firstSeen.Remove(endpoint);
-        endpoints.Add(endpoint);
         OnLog?.Invoke($"[Monitor] {gameName} ({procName}): {protocol} {ip}:{port}");
 
         OnNewEndpointsDetected?.Invoke(gameName, procName, new List<(string ip, int port, string protocol)> { endpoint });
@@ -298,9 +310,9 @@ public class ProcessNetworkMonitor : IDisposable
 
     private void RefreshPidCache()
     {
-        // The cache is emptied before it is rebuilt, so events handled during the rebuild find no
-        // PID and are dropped. Exited processes also leave the cache this way.
-        _pidCache.Clear();
+        // The cache is rebuilt aside and swapped in at the end, so events handled during the
+        // rebuild still find their PID. Exited processes leave the cache this way.
+        var pidCache = new Dictionary<int, (string processName, string gameName, bool udp, bool tcp)>();
         // Cópia curta do dicionário sob lock em vez de segurar o lock durante o trabalho lento por tick.
         KeyValuePair<string, (string gameName, bool udp, bool tcp)>[] snapshot;
         lock (_monitoredProcessesLock)
@@ -377,7 +389,7 @@ public class ProcessNetworkMonitor : IDisposable
                     }
                     // Several processes can share a name, and each PID gets its own entry. If two
                     // monitored names resolve to the same PID, the later snapshot entry wins.
-                    _pidCache[p.Id] = (kvp.Key, kvp.Value.gameName, kvp.Value.udp, kvp.Value.tcp);
+                    pidCache[p.Id] = (kvp.Key, kvp.Value.gameName, kvp.Value.udp, kvp.Value.tcp);
                     p.Dispose();
                 }
             }
@@ -393,6 +405,8 @@ public class ProcessNetworkMonitor : IDisposable
                 }
             }
         }
+        lock (_monitoredProcessesLock)
+            _pidCache = pidCache;
     }
 
     /// <summary>
@@ -410,7 +424,8 @@ public class ProcessNetworkMonitor : IDisposable
     {
         // Relay IPs are matched by exact string, so the format must be the same as the
         // IPAddress.ToString output produced by the ETW handlers.
-        if (_relayIps.Contains(ip)) return true;
+        lock (_monitoredProcessesLock)
+            if (_relayIps.Contains(ip)) return true;
         foreach (var prefix in IgnoredPrefixes)
             if (ip.StartsWith(prefix)) return true;
         return false;

@@ -12,8 +12,8 @@ namespace PriveVex.Services;
 public class WinDivertProcessMonitor : IDisposable
 {
     /// <summary>
-    /// Keys are process names without ".exe", compared case-insensitively; only this map is guarded
-    /// by the lock.
+    /// Keys are process names without ".exe", compared case-insensitively. The lock guards this map
+    /// and every collection below that the receive and refresh threads share with the callers.
     /// </summary>
     private readonly Dictionary<string, (string GameName, bool Udp, bool Tcp)> _monitoredProcesses = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _monitoredProcessesLock = new object();
@@ -24,10 +24,10 @@ public class WinDivertProcessMonitor : IDisposable
     /// </summary>
     private readonly Dictionary<string, Dictionary<(string, int, string), DateTime>> _firstSeenByGame = new();
     /// <summary>
-    /// Rebuilt from scratch by the refresh thread every 3 s and read by the receive thread, so a
-    /// PID is unknown until the next refresh.
+    /// Rebuilt from scratch by the refresh thread every 3 s and swapped in whole, then read by the
+    /// receive thread, so a PID is unknown until the next refresh.
     /// </summary>
-    private readonly Dictionary<int, (string Process, string GameName, bool Udp, bool Tcp)> _pidCache = new();
+    private Dictionary<int, (string Process, string GameName, bool Udp, bool Tcp)> _pidCache = new();
     private IntPtr _handle = IntPtr.Zero;
     private Thread? _recvThread;
     private Thread? _pidRefreshThread;
@@ -67,9 +67,12 @@ public class WinDivertProcessMonitor : IDisposable
     /// </summary>
     public void SetRelayIps(IEnumerable<string> ips)
     {
-        _relayIps.Clear();
-        foreach (var i in ips.Where(i => !string.IsNullOrEmpty(i)))
-            _relayIps.Add(i);
+        lock (_monitoredProcessesLock)
+        {
+            _relayIps.Clear();
+            foreach (var i in ips.Where(i => !string.IsNullOrEmpty(i)))
+                _relayIps.Add(i);
+        }
     }
 
     public void AddProcess(string processName, string gameName, bool udp = true, bool tcp = false)
@@ -78,11 +81,13 @@ public class WinDivertProcessMonitor : IDisposable
         // extension.
         var name = processName.Replace(".exe", "");
         lock (_monitoredProcessesLock)
+        {
             _monitoredProcesses[name] = (gameName, udp, tcp);
-        // The endpoint set must exist before events are accepted, since ProcessNetworkEvent drops
-        // events for games with no set.
-        if (!_detectedEndpointsByGame.ContainsKey(gameName))
-            _detectedEndpointsByGame[gameName] = new HashSet<(string, int, string)>();
+            // The endpoint set must exist before events are accepted, since ProcessNetworkEvent
+            // drops events for games with no set.
+            if (!_detectedEndpointsByGame.ContainsKey(gameName))
+                _detectedEndpointsByGame[gameName] = new HashSet<(string, int, string)>();
+        }
     }
 
     public void RemoveProcess(string processName)
@@ -104,25 +109,29 @@ public class WinDivertProcessMonitor : IDisposable
     public void ClearAll()
     {
         lock (_monitoredProcessesLock)
+        {
             _monitoredProcesses.Clear();
-        _detectedEndpointsByGame.Clear();
-        _firstSeenByGame.Clear();
+            _detectedEndpointsByGame.Clear();
+            _firstSeenByGame.Clear();
+            _pidCache.Clear();
+        }
         _processDetectedOnce.Clear();
-        _pidCache.Clear();
         _consecutiveEmptyByProcess.Clear();
     }
 
     public List<(string IP, int Port, string Protocol)> GetDetectedEndpoints(string gameName)
     {
-        if (_detectedEndpointsByGame.TryGetValue(gameName, out var endpoints))
-            return endpoints.ToList();
+        lock (_monitoredProcessesLock)
+            if (_detectedEndpointsByGame.TryGetValue(gameName, out var endpoints))
+                return endpoints.ToList();
 
         return new List<(string, int, string)>();
     }
 
     public List<(string IP, int Port, string Protocol)> GetAllDetectedEndpoints()
     {
-        return _detectedEndpointsByGame.Values.SelectMany(e => e).Distinct().ToList();
+        lock (_monitoredProcessesLock)
+            return _detectedEndpointsByGame.Values.SelectMany(e => e).Distinct().ToList();
     }
 
     public bool Start()
@@ -297,51 +306,57 @@ public class WinDivertProcessMonitor : IDisposable
         if (string.IsNullOrEmpty(ip) || IsIgnoredIp(ip))
             return;
 
-        // Events from PIDs not yet in the cache are dropped, not queued.
-        if (!_pidCache.TryGetValue(pid, out var cache))
-            return;
-
-        var (processName, gameName, enableUdp, enableTcp) = cache;
-        if (protocol == "UDP" && !enableUdp) return;
-        if (protocol == "TCP" && !enableTcp) return;
-
-        if (!_detectedEndpointsByGame.TryGetValue(gameName, out var endpoints))
-            return;
-
+        string processName, gameName;
         var key = (ip, port, protocol);
-        // Already confirmed endpoints are never reported again while the game stays registered.
-        if (endpoints.Contains(key))
-            return;
-
-        // Filtro de duração sustentada: a primeira observação arma o sensor,
-        // uma nova observação após MinSustainedMs registra o endpoint.
-        if (!_firstSeenByGame.TryGetValue(gameName, out var firstSeenMap))
+        // The caches below are shared with the refresh thread and the callers, so they are read
+        // and changed under the lock; the log and the event fire after it.
+        lock (_monitoredProcessesLock)
         {
-            firstSeenMap = new Dictionary<(string, int, string), DateTime>();
-            _firstSeenByGame[gameName] = firstSeenMap;
-        }
+            // Events from PIDs not yet in the cache are dropped, not queued.
+            if (!_pidCache.TryGetValue(pid, out var cache))
+                return;
 
-        var now = DateTime.UtcNow;
-        if (!firstSeenMap.TryGetValue(key, out var firstSeen))
-        {
-            firstSeenMap[key] = now;
-            return;
-        }
-        // Example: first sighting at 0 ms, second at 500 ms is ignored, a third at 900 ms
-        // registers; a sighting that never repeats stays armed.
-        if ((now - firstSeen).TotalMilliseconds < MinSustainedMs)
-            return;
+            (processName, gameName, var enableUdp, var enableTcp) = cache;
+            if (protocol == "UDP" && !enableUdp) return;
+            if (protocol == "TCP" && !enableTcp) return;
 
-        // The pending entry is removed once the endpoint moves into the confirmed set.
-        firstSeenMap.Remove(key);
-        endpoints.Add(key);
+            if (!_detectedEndpointsByGame.TryGetValue(gameName, out var endpoints))
+                return;
+
+            // Already confirmed endpoints are never reported again while the game stays registered.
+            if (endpoints.Contains(key))
+                return;
+
+            // Filtro de duração sustentada: a primeira observação arma o sensor,
+            // uma nova observação após MinSustainedMs registra o endpoint.
+            if (!_firstSeenByGame.TryGetValue(gameName, out var firstSeenMap))
+            {
+                firstSeenMap = new Dictionary<(string, int, string), DateTime>();
+                _firstSeenByGame[gameName] = firstSeenMap;
+            }
+
+            var now = DateTime.UtcNow;
+            if (!firstSeenMap.TryGetValue(key, out var firstSeen))
+            {
+                firstSeenMap[key] = now;
+                return;
+            }
+            // Example: first sighting at 0 ms, second at 500 ms is ignored, a third at 900 ms
+            // registers; a sighting that never repeats stays armed.
+            if ((now - firstSeen).TotalMilliseconds < MinSustainedMs)
+                return;
+
+            // The pending entry is removed once the endpoint moves into the confirmed set.
+            firstSeenMap.Remove(key);
+            endpoints.Add(key);
+        }
         OnLog?.Invoke($"[MonitorAlt] {gameName} ({processName}): {protocol} {ip}:{port}");
         OnNewEndpointsDetected?.Invoke(gameName, processName, new List<(string, int, string)> { key });
     }
 
     private void RefreshPidCache()
     {
-        _pidCache.Clear();
+        var pidCache = new Dictionary<int, (string Process, string GameName, bool Udp, bool Tcp)>();
         KeyValuePair<string, (string GameName, bool Udp, bool Tcp)>[] monitoredSnapshot;
         lock (_monitoredProcessesLock)
             monitoredSnapshot = _monitoredProcesses.ToArray();
@@ -414,7 +429,7 @@ public class WinDivertProcessMonitor : IDisposable
                     }
                     // The same PID is rewritten on every refresh, so settings changed through
                     // AddProcess take effect within one cycle.
-                    _pidCache[proc.Id] = (kv.Key, kv.Value.GameName, kv.Value.Udp, kv.Value.Tcp);
+                    pidCache[proc.Id] = (kv.Key, kv.Value.GameName, kv.Value.Udp, kv.Value.Tcp);
                     proc.Dispose();
                 }
             }
@@ -429,12 +444,15 @@ public class WinDivertProcessMonitor : IDisposable
                 }
             }
         }
+        lock (_monitoredProcessesLock)
+            _pidCache = pidCache;
     }
 
     private bool IsIgnoredIp(string ip)
     {
-        if (_relayIps.Contains(ip))
-            return true;
+        lock (_monitoredProcessesLock)
+            if (_relayIps.Contains(ip))
+                return true;
         // Relay addresses are checked first, so they are never reported even when they are public.
         foreach (var prefix in IgnoredPrefixes)
             if (ip.StartsWith(prefix))
