@@ -53,7 +53,8 @@ public class WinDivertProcessMonitor : IDisposable
         "0.", "10.", "127.", "169.254.",
         "172.16.", "172.17.", "172.18.", "172.19.", "172.20.", "172.21.", "172.22.", "172.23.",
         "172.24.", "172.25.", "172.26.", "172.27.", "172.28.", "172.29.", "172.30.", "172.31.",
-        "192.168.", "224.", "239.", "255."
+        "192.168.", "224.", "225.", "226.", "227.", "228.", "229.", "230.", "231.", "232.", "233.",
+        "234.", "235.", "236.", "237.", "238.", "239.", "255."
     };
 
     public event Action<string, string, List<(string IP, int Port, string Protocol)>>? OnNewEndpointsDetected;
@@ -79,7 +80,7 @@ public class WinDivertProcessMonitor : IDisposable
     {
         // Removes ".exe" anywhere in the name so it matches Process.ProcessName, which has no
         // extension.
-        var name = processName.Replace(".exe", "");
+        var name = processName.Replace(".exe", "", StringComparison.OrdinalIgnoreCase);
         lock (_monitoredProcessesLock)
         {
             _monitoredProcesses[name] = (gameName, udp, tcp);
@@ -92,7 +93,7 @@ public class WinDivertProcessMonitor : IDisposable
 
     public void RemoveProcess(string processName)
     {
-        var name = processName.Replace(".exe", "");
+        var name = processName.Replace(".exe", "", StringComparison.OrdinalIgnoreCase);
         lock (_monitoredProcessesLock)
         {
             if (_monitoredProcesses.TryGetValue(name, out var entry))
