@@ -199,6 +199,9 @@ public class ProcessNetworkMonitor : IDisposable
             // under it is stopped first. Creating it otherwise fails.
             using var session = new TraceEventSession(KernelTraceEventParser.KernelSessionName, TraceEventSessionOptions.Create);
             _etwSession = session;
+            // A Stop that came before the session was stored could not stop it; returning here
+            // disposes the session, which stops it.
+            if (!_isMonitoring) return;
 
             // Habilita provedor de rede do kernel
             session.EnableKernelProvider(

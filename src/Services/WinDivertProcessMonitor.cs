@@ -233,6 +233,9 @@ public class WinDivertProcessMonitor : IDisposable
     private unsafe void RunRecvLoop()
     {
         var addr = new WinDivertNative.Address();
+        // The loop keeps the handle it started with, so a quick Stop and Start that opens a new
+        // handle ends this loop instead of leaving it beside the new one.
+        var handle = _handle;
 
         while (_isMonitoring)
         {
@@ -242,7 +245,7 @@ public class WinDivertProcessMonitor : IDisposable
             {
                 // Socket-layer events carry no packet data, so a null buffer of length 0 is passed
                 // and only the address is filled.
-                ok = WinDivertNative.Recv(_handle, null!, 0, out recvLen, ref addr);
+                ok = WinDivertNative.Recv(handle, null!, 0, out recvLen, ref addr);
             }
             catch (Exception e)
             {
@@ -253,7 +256,7 @@ public class WinDivertProcessMonitor : IDisposable
 
             if (!ok)
             {
-                if (!_isMonitoring)
+                if (!_isMonitoring || handle != _handle)
                     break;
                 // A failed Recv while still monitoring is retried at once without a delay.
                 continue;
