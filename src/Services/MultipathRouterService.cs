@@ -294,6 +294,8 @@ public class MultipathRouterService
                             try { old.Cts.Cancel(); } catch { }
                             try { old.OutSocket.Close(); } catch { }
                             _routes.Remove(old);
+                            // O snapshot do total perde a parte da rota que saiu, senão a soma menor lê zero.
+                            Interlocked.Add(ref _lastTotalArrivalsSnapshot, -(Interlocked.Read(ref old.RecvCount) + Interlocked.Read(ref old.RecvDup)));
                             _log($"[Multipath] - {old.DisplayDestination} (drenagem concluída)");
                         }
                     }
@@ -341,6 +343,7 @@ public class MultipathRouterService
             }
             lock (_jitterLock) { _interPathJitterEwmaMs = 20.0; }
             _sendSeq = 0;
+            Interlocked.Exchange(ref _lastTotalArrivalsSnapshot, 0);
 
             try { _loopback?.Close(); } catch { }
             try { _loopbackTask?.Wait(TimeSpan.FromMilliseconds(300)); } catch { }
