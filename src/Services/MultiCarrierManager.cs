@@ -80,6 +80,8 @@ namespace PriveVex.Services
         private List<CarrierEndpoint> _carriers = new();
         private Dictionary<string, Queue<double>> _rttHistory = new();
         private Dictionary<string, int> _lossWindow = new(); // count of lost probes in current window
+        // The probes of a round update both histories in parallel, and a reload rebuilds them.
+        private readonly object _historyLock = new();
         private readonly Queue<string> _swapWinHistory = new();
         // Janela separada para a decisão do SP direto como 2ª rota.
         private readonly Queue<bool> _spDirectWinHistory = new();
@@ -132,12 +134,15 @@ namespace PriveVex.Services
                     Server = r.server,
                 });
             }
-            // The histories must be rebuilt here. UpdateProbe indexes both dictionaries directly,
-            // so a carrier with no entry would throw inside the loop.
+            // The histories must be rebuilt here. UpdateProbe skips a carrier with no entry, such
+            // as one from a probe round still in flight over the old list.
             _carriers = list;
-            _rttHistory.Clear();
-            _lossWindow.Clear();
-            foreach (var c in _carriers) { _rttHistory[c.Name] = new Queue<double>(); _lossWindow[c.Name] = 0; }
+            lock (_historyLock)
+            {
+                _rttHistory.Clear();
+                _lossWindow.Clear();
+                foreach (var c in _carriers) { _rttHistory[c.Name] = new Queue<double>(); _lossWindow[c.Name] = 0; }
+            }
             _log($"[MultiCarrier] {_carriers.Count} carriers carregados: {string.Join(", ", _carriers.Select(c => c.Name))}");
             OnCarriersLoaded?.Invoke(_carriers);
         }
@@ -168,7 +173,8 @@ namespace PriveVex.Services
             // not leave two loops probing in parallel.
             _cts?.Cancel();
             _cts = new CancellationTokenSource();
-            _ = Task.Run(() => HeartbeatLoopAsync(_cts.Token));
+            var token = _cts.Token;
+            _ = Task.Run(() => HeartbeatLoopAsync(token));
             _log("[MultiCarrier] iniciado");
         }
         public void Stop() { _cts?.Cancel(); _log("[MultiCarrier] parado"); }
@@ -257,23 +263,26 @@ namespace PriveVex.Services
         /// </summary>
         private void UpdateProbe(CarrierEndpoint c, bool success, double rtt)
         {
-            var hist = _rttHistory[c.Name];
-            if (success)
+            lock (_historyLock)
             {
-                if (hist.Count >= RttHistorySize) hist.Dequeue();
-                hist.Enqueue(rtt);
-                c.AvgRttMs = hist.Average();
-                c.LastSeenUtc = DateTime.UtcNow;
-                // Decay loss when success
-                _lossWindow[c.Name] = Math.Max(0, _lossWindow[c.Name] - 1);
+                if (!_rttHistory.TryGetValue(c.Name, out var hist)) return;
+                if (success)
+                {
+                    if (hist.Count >= RttHistorySize) hist.Dequeue();
+                    hist.Enqueue(rtt);
+                    c.AvgRttMs = hist.Average();
+                    c.LastSeenUtc = DateTime.UtcNow;
+                    // Decay loss when success
+                    _lossWindow[c.Name] = Math.Max(0, _lossWindow[c.Name] - 1);
+                }
+                else
+                {
+                    _lossWindow[c.Name] = Math.Min(LossWindowSize, _lossWindow[c.Name] + 1);
+                }
+                // Loss is recomputed on every probe. A carrier with no history still produces a valid
+                // percentage.
+                c.LossPct = 100.0 * _lossWindow[c.Name] / LossWindowSize;
             }
-            else
-            {
-                _lossWindow[c.Name] = Math.Min(LossWindowSize, _lossWindow[c.Name] + 1);
-            }
-            // Loss is recomputed on every probe. A carrier with no history still produces a valid
-            // percentage.
-            c.LossPct = 100.0 * _lossWindow[c.Name] / LossWindowSize;
         }
 
         /// <summary>
