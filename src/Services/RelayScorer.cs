@@ -50,6 +50,8 @@ public class RelayScorer
     // Histórico para o caminho SP hysteresis.
     private RelayState? _lastSpHost;
     private readonly Queue<string?> _spWinHistory = new();
+    // The heartbeat loop and RemoveRelay (caller's thread) both change the MAO/SP hysteresis state.
+    private readonly object _hysteresisLock = new();
 
     // GetActiveRelayHosts -> cached do heartbeat (atualiza a cada probe).
     // WaitForFirstProbeAsync bloqueia ate _cachedActiveHosts
@@ -183,10 +185,13 @@ public class RelayScorer
         _rttHistory.TryRemove(st.Host, out _);
         _lossWindow.TryRemove(st.Host, out _);
         _forcedDeadUntil.TryRemove(st.Host, out _);
-        // Se for o MAO atualmente selecionado, limpa o estado de race + histórico pra recomputar no próximo probe.
-        if (_lastMaoHost?.Host == st.Host) { _lastMaoHost = null; _maoWinHistory.Clear(); }
-        // Estado do caminho SP tb.
-        if (_lastSpHost?.Host == st.Host) { _lastSpHost = null; _spWinHistory.Clear(); }
+        lock (_hysteresisLock)
+        {
+            // Se for o MAO atualmente selecionado, limpa o estado de race + histórico pra recomputar no próximo probe.
+            if (_lastMaoHost?.Host == st.Host) { _lastMaoHost = null; _maoWinHistory.Clear(); }
+            // Estado do caminho SP tb.
+            if (_lastSpHost?.Host == st.Host) { _lastSpHost = null; _spWinHistory.Clear(); }
+        }
         _log($"[RelayScorer] TESTE: {st.Name}({st.Host}) removido do pool de vez");
         return true;
     }
@@ -387,7 +392,8 @@ public class RelayScorer
                 ComputeScores();
                 // Scores must be computed before the active hosts, because RecomputeActiveHosts
                 // reads Score and hysteresis state from this tick.
-                _cachedActiveHosts = RecomputeActiveHosts();
+                lock (_hysteresisLock)
+                    _cachedActiveHosts = RecomputeActiveHosts();
                 // TrySetResult is needed because the TCS is set on every tick after the first. It
                 // fires even when the active list is the full pool after all probes failed.
                 _firstProbeDone.TrySetResult(true);
@@ -457,7 +463,8 @@ public class RelayScorer
 
     private void UpdateProbe(RelayState r, bool success, double rtt)
     {
-        var hist = _rttHistory[r.Host];
+        // A relay removed while its probe was in flight has no history left and is skipped.
+        if (!_rttHistory.TryGetValue(r.Host, out var hist)) return;
         if (success)
         {
             if (hist.Count >= RttHistorySize) hist.Dequeue();
