@@ -660,19 +660,21 @@ public class WinDivertGameReroute
     public void Stop()
     {
         _cts?.Cancel();
-        if (_networkHandle != IntPtr.Zero)
+        // A handle is closed by whoever takes it out of its field first, Stop or its loop's finally.
+        nint networkHandle = Interlocked.Exchange(ref _networkHandle, IntPtr.Zero);
+        if (networkHandle != IntPtr.Zero)
         {
-            try { WinDivertNative.Close(_networkHandle); } catch { }
-            _networkHandle = IntPtr.Zero;
+            try { WinDivertNative.Close(networkHandle); } catch { }
         }
-        if (_shadowHandle != IntPtr.Zero)
+        nint shadowHandle = Interlocked.Exchange(ref _shadowHandle, IntPtr.Zero);
+        if (shadowHandle != IntPtr.Zero)
         {
-            try { WinDivertNative.Close(_shadowHandle); } catch { }
-            _shadowHandle = IntPtr.Zero;
+            try { WinDivertNative.Close(shadowHandle); } catch { }
         }
         foreach (var kv in _socketLearnHandles)
         {
-            try { WinDivertNative.Close(kv.Value); } catch { }
+            if (_socketLearnHandles.TryRemove(kv.Key, out _))
+                try { WinDivertNative.Close(kv.Value); } catch { }
         }
         _socketLearnHandles.Clear();
         _scorer.Stop();
@@ -794,6 +796,7 @@ public class WinDivertGameReroute
         {
             if (_sessions.TryRemove(key.Port, out var evicted))
             {
+                try { _ownRelayPorts.TryRemove((ushort)((IPEndPoint)evicted.Socket.Client.LocalEndPoint).Port, out _); } catch { }
                 try { evicted.Socket.Dispose(); } catch { }
             }
         }
@@ -831,6 +834,7 @@ public class WinDivertGameReroute
                         _logQuiet($"[WinDivert-reroute] - porta do {processName} fechada: {protoName}:{localPort}");
                         if (_sessions.TryRemove(localPort, out var closedSession))
                         {
+                            try { _ownRelayPorts.TryRemove((ushort)((IPEndPoint)closedSession.Socket.Client.LocalEndPoint).Port, out _); } catch { }
                             try { closedSession.Socket.Dispose(); } catch { }
                         }
                     }
@@ -848,8 +852,8 @@ public class WinDivertGameReroute
         }
         finally
         {
-            _socketLearnHandles.TryRemove(pid, out _);
-            WinDivertNative.Close(handle);
+            if (_socketLearnHandles.TryRemove(pid, out _))
+                WinDivertNative.Close(handle);
         }
     }
 
@@ -1009,7 +1013,8 @@ public class WinDivertGameReroute
                 try { AvRevertMmThreadCharacteristics(boostHandle); } catch { }
                 _threadAlreadyBoosted = false;
             }
-            WinDivertNative.Close(handle);
+            if (Interlocked.CompareExchange(ref _networkHandle, IntPtr.Zero, handle) == handle)
+                WinDivertNative.Close(handle);
         }
     }
 
@@ -1144,7 +1149,8 @@ public class WinDivertGameReroute
         }
         finally
         {
-            WinDivertNative.Close(handle);
+            if (Interlocked.CompareExchange(ref _shadowHandle, IntPtr.Zero, handle) == handle)
+                WinDivertNative.Close(handle);
         }
     }
 
