@@ -112,6 +112,8 @@ public class WinDivertGameReroute
     private Dictionary<string, List<(string, int?, int?)>> _routesByProcessName = new(StringComparer.OrdinalIgnoreCase);
     private Dictionary<string, List<(int, int)>> _portRangesByProcessName = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<int, byte> _trackedPids = new();
+    // Process names whose catalog routes are being cycled; one cycler per name until Stop.
+    private readonly ConcurrentDictionary<string, byte> _cyclingProcessNames = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<ushort, long> _echoSentTicks = new();
     private readonly ConcurrentDictionary<ushort, long> _sniffLastTicks = new();
 
@@ -685,6 +687,7 @@ public class WinDivertGameReroute
         _sessions.Clear();
         _ownRelayPorts.Clear();
         _trackedPids.Clear();
+        _cyclingProcessNames.Clear();
         _knownPorts.Clear();
         _consecutiveEmptyByProcessName.Clear();
         IsRunning = false;
@@ -746,7 +749,7 @@ public class WinDivertGameReroute
                                     }
                                     _log($"[WinDivert-reroute] {routes.Count} rota(s) de catálogo carregada(s) pra {processName}");
                                 }
-                                else
+                                else if (_cyclingProcessNames.TryAdd(processName, 0))
                                 {
                                     _log($"[WinDivert-reroute] {processName} tem {routes.Count} rota(s) de catálogo -- ciclando de {CatalogChunkSize} em {CatalogChunkSize} (confia principalmente em porta local + ETW)");
                                     Task.Run(() => CycleCatalogRoutes(routes, ct));
