@@ -143,9 +143,6 @@ public class RelayPingService
 
     private async Task<int> PingUdpAsync(string ipAddress)
     {
-        // The ping moves to the thread pool before anything blocks, so the receive below never
-        // holds the caller's thread and the relays' pings wait side by side.
-        await Task.CompletedTask.ConfigureAwait(ConfigureAwaitOptions.ForceYielding);
         var pingTimes = new List<int>();
         var payload = Encoding.UTF8.GetBytes("PING");
         UdpClient? udpClient = null;
@@ -169,9 +166,11 @@ public class RelayPingService
                     // Tenta receber resposta; timeout ou ICMP unreachable geram SocketException
                     var remoteEndPoint = new IPEndPoint(IPAddress.Any, 0);
                     // Receive is called synchronously because ReceiveTimeout only applies to
-                    // synchronous receives. The measured time covers both send and receive, and
-                    // this call blocks a pool thread for up to 2000ms.
-                    udpClient.Receive(ref remoteEndPoint);
+                    // synchronous receives. It blocks a thread of its own for up to 2000ms, so the
+                    // caller's thread stays free and the relays' pings wait side by side. The
+                    // measured time covers both send and receive.
+                    await Task.Factory.StartNew(() => udpClient.Receive(ref remoteEndPoint), CancellationToken.None,
+                        TaskCreationOptions.LongRunning, TaskScheduler.Default).ConfigureAwait(false);
                     
                     sw.Stop();
                     var pingMs = (int)sw.ElapsedMilliseconds;
