@@ -135,12 +135,12 @@ public class MultipathRouterService
     private long _totalSent;
     private long _totalDedup;
 
-    // Janela de dedup por (rota, seq) em dupla-buffer: quando _current passa
-    // de RECV_SEQ_WINDOW entradas vira _previous e um novo _current começa,
-    // evitando crescimento de memória.
+    // Janela de dedup por seq (a mesma seq chega por todas as rotas) em
+    // dupla-buffer: quando _current passa de RECV_SEQ_WINDOW entradas vira
+    // _previous e um novo _current começa, evitando crescimento de memória.
     private const int RECV_SEQ_WINDOW = 4096;
-    private Dictionary<(string Endpoint, uint Seq), long> _recvSeqCurrent = new();
-    private Dictionary<(string Endpoint, uint Seq), long> _recvSeqPrevious = new();
+    private Dictionary<uint, long> _recvSeqCurrent = new();
+    private Dictionary<uint, long> _recvSeqPrevious = new();
     private readonly object _recvSeqLock = new();
 
     // Janela de dedup para pacotes de controle: FNV-1a hash do payload +
@@ -294,6 +294,8 @@ public class MultipathRouterService
                             try { old.Cts.Cancel(); } catch { }
                             try { old.OutSocket.Close(); } catch { }
                             _routes.Remove(old);
+                            // O snapshot do total perde a parte da rota que saiu, senão a soma menor lê zero.
+                            Interlocked.Add(ref _lastTotalArrivalsSnapshot, -(Interlocked.Read(ref old.RecvCount) + Interlocked.Read(ref old.RecvDup)));
                             _log($"[Multipath] - {old.DisplayDestination} (drenagem concluída)");
                         }
                     }
@@ -341,6 +343,7 @@ public class MultipathRouterService
             }
             lock (_jitterLock) { _interPathJitterEwmaMs = 20.0; }
             _sendSeq = 0;
+            Interlocked.Exchange(ref _lastTotalArrivalsSnapshot, 0);
 
             try { _loopback?.Close(); } catch { }
             try { _loopbackTask?.Wait(TimeSpan.FromMilliseconds(300)); } catch { }
@@ -495,22 +498,21 @@ public class MultipathRouterService
                     long now = Environment.TickCount64;
 
                     // Dedup: double-buffer dictionary (current/previous).
-                    var key = (route.DisplayDestination, Seq: seq);
                     lock (_recvSeqLock)
                     {
-                        if (_recvSeqCurrent.TryGetValue(key, out var firstArrival) ||
-                            _recvSeqPrevious.TryGetValue(key, out firstArrival))
+                        if (_recvSeqCurrent.TryGetValue(seq, out var firstArrival) ||
+                            _recvSeqPrevious.TryGetValue(seq, out firstArrival))
                         {
                             Interlocked.Increment(ref _totalDedup);
                             Interlocked.Increment(ref route.RecvDup);
                             UpdateInterPathJitter(now - firstArrival);
                             continue;
                         }
-                        _recvSeqCurrent[key] = now;
+                        _recvSeqCurrent[seq] = now;
                         if (_recvSeqCurrent.Count > RECV_SEQ_WINDOW)
                         {
                             _recvSeqPrevious = _recvSeqCurrent;
-                            _recvSeqCurrent = new Dictionary<(string, uint), long>();
+                            _recvSeqCurrent = new Dictionary<uint, long>();
                         }
                     }
 

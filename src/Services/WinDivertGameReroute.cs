@@ -112,6 +112,8 @@ public class WinDivertGameReroute
     private Dictionary<string, List<(string, int?, int?)>> _routesByProcessName = new(StringComparer.OrdinalIgnoreCase);
     private Dictionary<string, List<(int, int)>> _portRangesByProcessName = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<int, byte> _trackedPids = new();
+    // Process names whose catalog routes are being cycled; one cycler per name until Stop.
+    private readonly ConcurrentDictionary<string, byte> _cyclingProcessNames = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<ushort, long> _echoSentTicks = new();
     private readonly ConcurrentDictionary<ushort, long> _sniffLastTicks = new();
 
@@ -660,19 +662,21 @@ public class WinDivertGameReroute
     public void Stop()
     {
         _cts?.Cancel();
-        if (_networkHandle != IntPtr.Zero)
+        // A handle is closed by whoever takes it out of its field first, Stop or its loop's finally.
+        nint networkHandle = Interlocked.Exchange(ref _networkHandle, IntPtr.Zero);
+        if (networkHandle != IntPtr.Zero)
         {
-            try { WinDivertNative.Close(_networkHandle); } catch { }
-            _networkHandle = IntPtr.Zero;
+            try { WinDivertNative.Close(networkHandle); } catch { }
         }
-        if (_shadowHandle != IntPtr.Zero)
+        nint shadowHandle = Interlocked.Exchange(ref _shadowHandle, IntPtr.Zero);
+        if (shadowHandle != IntPtr.Zero)
         {
-            try { WinDivertNative.Close(_shadowHandle); } catch { }
-            _shadowHandle = IntPtr.Zero;
+            try { WinDivertNative.Close(shadowHandle); } catch { }
         }
         foreach (var kv in _socketLearnHandles)
         {
-            try { WinDivertNative.Close(kv.Value); } catch { }
+            if (_socketLearnHandles.TryRemove(kv.Key, out _))
+                try { WinDivertNative.Close(kv.Value); } catch { }
         }
         _socketLearnHandles.Clear();
         _scorer.Stop();
@@ -683,6 +687,7 @@ public class WinDivertGameReroute
         _sessions.Clear();
         _ownRelayPorts.Clear();
         _trackedPids.Clear();
+        _cyclingProcessNames.Clear();
         _knownPorts.Clear();
         _consecutiveEmptyByProcessName.Clear();
         IsRunning = false;
@@ -744,7 +749,7 @@ public class WinDivertGameReroute
                                     }
                                     _log($"[WinDivert-reroute] {routes.Count} rota(s) de catálogo carregada(s) pra {processName}");
                                 }
-                                else
+                                else if (_cyclingProcessNames.TryAdd(processName, 0))
                                 {
                                     _log($"[WinDivert-reroute] {processName} tem {routes.Count} rota(s) de catálogo -- ciclando de {CatalogChunkSize} em {CatalogChunkSize} (confia principalmente em porta local + ETW)");
                                     Task.Run(() => CycleCatalogRoutes(routes, ct));
@@ -794,6 +799,7 @@ public class WinDivertGameReroute
         {
             if (_sessions.TryRemove(key.Port, out var evicted))
             {
+                try { _ownRelayPorts.TryRemove((ushort)((IPEndPoint)evicted.Socket.Client.LocalEndPoint).Port, out _); } catch { }
                 try { evicted.Socket.Dispose(); } catch { }
             }
         }
@@ -831,6 +837,7 @@ public class WinDivertGameReroute
                         _logQuiet($"[WinDivert-reroute] - porta do {processName} fechada: {protoName}:{localPort}");
                         if (_sessions.TryRemove(localPort, out var closedSession))
                         {
+                            try { _ownRelayPorts.TryRemove((ushort)((IPEndPoint)closedSession.Socket.Client.LocalEndPoint).Port, out _); } catch { }
                             try { closedSession.Socket.Dispose(); } catch { }
                         }
                     }
@@ -848,8 +855,8 @@ public class WinDivertGameReroute
         }
         finally
         {
-            _socketLearnHandles.TryRemove(pid, out _);
-            WinDivertNative.Close(handle);
+            if (_socketLearnHandles.TryRemove(pid, out _))
+                WinDivertNative.Close(handle);
         }
     }
 
@@ -1009,7 +1016,8 @@ public class WinDivertGameReroute
                 try { AvRevertMmThreadCharacteristics(boostHandle); } catch { }
                 _threadAlreadyBoosted = false;
             }
-            WinDivertNative.Close(handle);
+            if (Interlocked.CompareExchange(ref _networkHandle, IntPtr.Zero, handle) == handle)
+                WinDivertNative.Close(handle);
         }
     }
 
@@ -1144,7 +1152,8 @@ public class WinDivertGameReroute
         }
         finally
         {
-            WinDivertNative.Close(handle);
+            if (Interlocked.CompareExchange(ref _shadowHandle, IntPtr.Zero, handle) == handle)
+                WinDivertNative.Close(handle);
         }
     }
 

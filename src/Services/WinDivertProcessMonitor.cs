@@ -12,8 +12,8 @@ namespace PriveVex.Services;
 public class WinDivertProcessMonitor : IDisposable
 {
     /// <summary>
-    /// Keys are process names without ".exe", compared case-insensitively; only this map is guarded
-    /// by the lock.
+    /// Keys are process names without ".exe", compared case-insensitively. The lock guards this map
+    /// and every collection below that the receive and refresh threads share with the callers.
     /// </summary>
     private readonly Dictionary<string, (string GameName, bool Udp, bool Tcp)> _monitoredProcesses = new(StringComparer.OrdinalIgnoreCase);
     private readonly object _monitoredProcessesLock = new object();
@@ -24,10 +24,10 @@ public class WinDivertProcessMonitor : IDisposable
     /// </summary>
     private readonly Dictionary<string, Dictionary<(string, int, string), DateTime>> _firstSeenByGame = new();
     /// <summary>
-    /// Rebuilt from scratch by the refresh thread every 3 s and read by the receive thread, so a
-    /// PID is unknown until the next refresh.
+    /// Rebuilt from scratch by the refresh thread every 3 s and swapped in whole, then read by the
+    /// receive thread, so a PID is unknown until the next refresh.
     /// </summary>
-    private readonly Dictionary<int, (string Process, string GameName, bool Udp, bool Tcp)> _pidCache = new();
+    private Dictionary<int, (string Process, string GameName, bool Udp, bool Tcp)> _pidCache = new();
     private IntPtr _handle = IntPtr.Zero;
     private Thread? _recvThread;
     private Thread? _pidRefreshThread;
@@ -53,7 +53,8 @@ public class WinDivertProcessMonitor : IDisposable
         "0.", "10.", "127.", "169.254.",
         "172.16.", "172.17.", "172.18.", "172.19.", "172.20.", "172.21.", "172.22.", "172.23.",
         "172.24.", "172.25.", "172.26.", "172.27.", "172.28.", "172.29.", "172.30.", "172.31.",
-        "192.168.", "224.", "239.", "255."
+        "192.168.", "224.", "225.", "226.", "227.", "228.", "229.", "230.", "231.", "232.", "233.",
+        "234.", "235.", "236.", "237.", "238.", "239.", "255."
     };
 
     public event Action<string, string, List<(string IP, int Port, string Protocol)>>? OnNewEndpointsDetected;
@@ -67,32 +68,39 @@ public class WinDivertProcessMonitor : IDisposable
     /// </summary>
     public void SetRelayIps(IEnumerable<string> ips)
     {
-        _relayIps.Clear();
-        foreach (var i in ips.Where(i => !string.IsNullOrEmpty(i)))
-            _relayIps.Add(i);
+        lock (_monitoredProcessesLock)
+        {
+            _relayIps.Clear();
+            foreach (var i in ips.Where(i => !string.IsNullOrEmpty(i)))
+                _relayIps.Add(i);
+        }
     }
 
     public void AddProcess(string processName, string gameName, bool udp = true, bool tcp = false)
     {
         // Removes ".exe" anywhere in the name so it matches Process.ProcessName, which has no
         // extension.
-        var name = processName.Replace(".exe", "");
+        var name = processName.Replace(".exe", "", StringComparison.OrdinalIgnoreCase);
         lock (_monitoredProcessesLock)
+        {
             _monitoredProcesses[name] = (gameName, udp, tcp);
-        // The endpoint set must exist before events are accepted, since ProcessNetworkEvent drops
-        // events for games with no set.
-        if (!_detectedEndpointsByGame.ContainsKey(gameName))
-            _detectedEndpointsByGame[gameName] = new HashSet<(string, int, string)>();
+            // The endpoint set must exist before events are accepted, since ProcessNetworkEvent
+            // drops events for games with no set.
+            if (!_detectedEndpointsByGame.ContainsKey(gameName))
+                _detectedEndpointsByGame[gameName] = new HashSet<(string, int, string)>();
+        }
     }
 
     public void RemoveProcess(string processName)
     {
-        var name = processName.Replace(".exe", "");
+        var name = processName.Replace(".exe", "", StringComparison.OrdinalIgnoreCase);
         lock (_monitoredProcessesLock)
         {
             if (_monitoredProcesses.TryGetValue(name, out var entry))
             {
                 _monitoredProcesses.Remove(name);
+                // The game's endpoints stay while another monitored process still maps to it.
+                if (_monitoredProcesses.Values.Any(p => p.GameName == entry.GameName)) return;
                 _detectedEndpointsByGame.Remove(entry.GameName);
                 _firstSeenByGame.Remove(entry.GameName);
             }
@@ -102,25 +110,29 @@ public class WinDivertProcessMonitor : IDisposable
     public void ClearAll()
     {
         lock (_monitoredProcessesLock)
+        {
             _monitoredProcesses.Clear();
-        _detectedEndpointsByGame.Clear();
-        _firstSeenByGame.Clear();
+            _detectedEndpointsByGame.Clear();
+            _firstSeenByGame.Clear();
+            _pidCache.Clear();
+        }
         _processDetectedOnce.Clear();
-        _pidCache.Clear();
         _consecutiveEmptyByProcess.Clear();
     }
 
     public List<(string IP, int Port, string Protocol)> GetDetectedEndpoints(string gameName)
     {
-        if (_detectedEndpointsByGame.TryGetValue(gameName, out var endpoints))
-            return endpoints.ToList();
+        lock (_monitoredProcessesLock)
+            if (_detectedEndpointsByGame.TryGetValue(gameName, out var endpoints))
+                return endpoints.ToList();
 
         return new List<(string, int, string)>();
     }
 
     public List<(string IP, int Port, string Protocol)> GetAllDetectedEndpoints()
     {
-        return _detectedEndpointsByGame.Values.SelectMany(e => e).Distinct().ToList();
+        lock (_monitoredProcessesLock)
+            return _detectedEndpointsByGame.Values.SelectMany(e => e).Distinct().ToList();
     }
 
     public bool Start()
@@ -221,6 +233,9 @@ public class WinDivertProcessMonitor : IDisposable
     private unsafe void RunRecvLoop()
     {
         var addr = new WinDivertNative.Address();
+        // The loop keeps the handle it started with, so a quick Stop and Start that opens a new
+        // handle ends this loop instead of leaving it beside the new one.
+        var handle = _handle;
 
         while (_isMonitoring)
         {
@@ -230,7 +245,7 @@ public class WinDivertProcessMonitor : IDisposable
             {
                 // Socket-layer events carry no packet data, so a null buffer of length 0 is passed
                 // and only the address is filled.
-                ok = WinDivertNative.Recv(_handle, null!, 0, out recvLen, ref addr);
+                ok = WinDivertNative.Recv(handle, null!, 0, out recvLen, ref addr);
             }
             catch (Exception e)
             {
@@ -241,7 +256,7 @@ public class WinDivertProcessMonitor : IDisposable
 
             if (!ok)
             {
-                if (!_isMonitoring)
+                if (!_isMonitoring || handle != _handle)
                     break;
                 // A failed Recv while still monitoring is retried at once without a delay.
                 continue;
@@ -295,51 +310,57 @@ public class WinDivertProcessMonitor : IDisposable
         if (string.IsNullOrEmpty(ip) || IsIgnoredIp(ip))
             return;
 
-        // Events from PIDs not yet in the cache are dropped, not queued.
-        if (!_pidCache.TryGetValue(pid, out var cache))
-            return;
-
-        var (processName, gameName, enableUdp, enableTcp) = cache;
-        if (protocol == "UDP" && !enableUdp) return;
-        if (protocol == "TCP" && !enableTcp) return;
-
-        if (!_detectedEndpointsByGame.TryGetValue(gameName, out var endpoints))
-            return;
-
+        string processName, gameName;
         var key = (ip, port, protocol);
-        // Already confirmed endpoints are never reported again while the game stays registered.
-        if (endpoints.Contains(key))
-            return;
-
-        // Filtro de duração sustentada: a primeira observação arma o sensor,
-        // uma nova observação após MinSustainedMs registra o endpoint.
-        if (!_firstSeenByGame.TryGetValue(gameName, out var firstSeenMap))
+        // The caches below are shared with the refresh thread and the callers, so they are read
+        // and changed under the lock; the log and the event fire after it.
+        lock (_monitoredProcessesLock)
         {
-            firstSeenMap = new Dictionary<(string, int, string), DateTime>();
-            _firstSeenByGame[gameName] = firstSeenMap;
-        }
+            // Events from PIDs not yet in the cache are dropped, not queued.
+            if (!_pidCache.TryGetValue(pid, out var cache))
+                return;
 
-        var now = DateTime.UtcNow;
-        if (!firstSeenMap.TryGetValue(key, out var firstSeen))
-        {
-            firstSeenMap[key] = now;
-            return;
-        }
-        // Example: first sighting at 0 ms, second at 500 ms is ignored, a third at 900 ms
-        // registers; a sighting that never repeats stays armed.
-        if ((now - firstSeen).TotalMilliseconds < MinSustainedMs)
-            return;
+            (processName, gameName, var enableUdp, var enableTcp) = cache;
+            if (protocol == "UDP" && !enableUdp) return;
+            if (protocol == "TCP" && !enableTcp) return;
 
-        // The pending entry is removed once the endpoint moves into the confirmed set.
-        firstSeenMap.Remove(key);
-        endpoints.Add(key);
+            if (!_detectedEndpointsByGame.TryGetValue(gameName, out var endpoints))
+                return;
+
+            // Already confirmed endpoints are never reported again while the game stays registered.
+            if (endpoints.Contains(key))
+                return;
+
+            // Filtro de duração sustentada: a primeira observação arma o sensor,
+            // uma nova observação após MinSustainedMs registra o endpoint.
+            if (!_firstSeenByGame.TryGetValue(gameName, out var firstSeenMap))
+            {
+                firstSeenMap = new Dictionary<(string, int, string), DateTime>();
+                _firstSeenByGame[gameName] = firstSeenMap;
+            }
+
+            var now = DateTime.UtcNow;
+            if (!firstSeenMap.TryGetValue(key, out var firstSeen))
+            {
+                firstSeenMap[key] = now;
+                return;
+            }
+            // Example: first sighting at 0 ms, second at 500 ms is ignored, a third at 900 ms
+            // registers; a sighting that never repeats stays armed.
+            if ((now - firstSeen).TotalMilliseconds < MinSustainedMs)
+                return;
+
+            // The pending entry is removed once the endpoint moves into the confirmed set.
+            firstSeenMap.Remove(key);
+            endpoints.Add(key);
+        }
         OnLog?.Invoke($"[MonitorAlt] {gameName} ({processName}): {protocol} {ip}:{port}");
         OnNewEndpointsDetected?.Invoke(gameName, processName, new List<(string, int, string)> { key });
     }
 
     private void RefreshPidCache()
     {
-        _pidCache.Clear();
+        var pidCache = new Dictionary<int, (string Process, string GameName, bool Udp, bool Tcp)>();
         KeyValuePair<string, (string GameName, bool Udp, bool Tcp)>[] monitoredSnapshot;
         lock (_monitoredProcessesLock)
             monitoredSnapshot = _monitoredProcesses.ToArray();
@@ -412,7 +433,7 @@ public class WinDivertProcessMonitor : IDisposable
                     }
                     // The same PID is rewritten on every refresh, so settings changed through
                     // AddProcess take effect within one cycle.
-                    _pidCache[proc.Id] = (kv.Key, kv.Value.GameName, kv.Value.Udp, kv.Value.Tcp);
+                    pidCache[proc.Id] = (kv.Key, kv.Value.GameName, kv.Value.Udp, kv.Value.Tcp);
                     proc.Dispose();
                 }
             }
@@ -427,12 +448,15 @@ public class WinDivertProcessMonitor : IDisposable
                 }
             }
         }
+        lock (_monitoredProcessesLock)
+            _pidCache = pidCache;
     }
 
     private bool IsIgnoredIp(string ip)
     {
-        if (_relayIps.Contains(ip))
-            return true;
+        lock (_monitoredProcessesLock)
+            if (_relayIps.Contains(ip))
+                return true;
         // Relay addresses are checked first, so they are never reported even when they are public.
         foreach (var prefix in IgnoredPrefixes)
             if (ip.StartsWith(prefix))
