@@ -359,6 +359,10 @@ namespace PriveVex
                 AddLog("[RouteSwap] MAO: " + (oldMaoName ?? oldMao) + " -> " + (currentMaoName ?? currentMao));
             }
 
+            // Without the router (direct tunnel) the peer is the relay itself and TryAutoSwap moves it;
+            // 127.0.0.1:51830 below is the router's address.
+            if (_multipathRouter == null || !_multipathRouter.IsRunning) return;
+
             // SP mudou sem passar por SwapPeer: corrige a credencial do peer local.
             string? spAfter = _multiCarrier.CurrentMultipathSpName;
             bool credentialFixed = false;
