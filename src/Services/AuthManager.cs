@@ -162,12 +162,7 @@ namespace PriveVex.Services
                     else
                     {
                         // Se o erro for de rede (timeout, sem conexão), manter sessão ativa
-                        if (refreshResult.ErrorMessage != null && 
-                            (refreshResult.ErrorMessage.Contains("conexão", StringComparison.OrdinalIgnoreCase) ||
-                             refreshResult.ErrorMessage.Contains("connection", StringComparison.OrdinalIgnoreCase) ||
-                             refreshResult.ErrorMessage.Contains("rede", StringComparison.OrdinalIgnoreCase) ||
-                             refreshResult.ErrorMessage.Contains("network", StringComparison.OrdinalIgnoreCase) ||
-                             refreshResult.ErrorMessage.Contains("timeout", StringComparison.OrdinalIgnoreCase)))
+                        if (IsNetworkError(refreshResult.ErrorMessage))
                         {
                             // The session is kept with a token that may already be expired. The
                             // caller gets true, and the next request has to cope with it.
@@ -236,12 +231,7 @@ namespace PriveVex.Services
                     else
                     {
                         // Falha de rede (timeout, sem conexão): mantém a sessão, como RestoreSessionAsync
-                        if (refreshResult.ErrorMessage != null && 
-                            (refreshResult.ErrorMessage.Contains("conexão", StringComparison.OrdinalIgnoreCase) ||
-                             refreshResult.ErrorMessage.Contains("connection", StringComparison.OrdinalIgnoreCase) ||
-                             refreshResult.ErrorMessage.Contains("rede", StringComparison.OrdinalIgnoreCase) ||
-                             refreshResult.ErrorMessage.Contains("network", StringComparison.OrdinalIgnoreCase) ||
-                             refreshResult.ErrorMessage.Contains("timeout", StringComparison.OrdinalIgnoreCase)))
+                        if (IsNetworkError(refreshResult.ErrorMessage))
                             return false;
 
                         // Invalida a sessão se não conseguir renovar
@@ -288,6 +278,17 @@ namespace PriveVex.Services
             _currentSession = null;
             _apiService.Logout();
         }
+
+        /// <summary>
+        /// Um erro de rede (timeout, sem conexão) no refresh mantém a sessão ativa
+        /// </summary>
+        private static bool IsNetworkError(string? message) =>
+            message != null &&
+            (message.Contains("conexão", StringComparison.OrdinalIgnoreCase) ||
+             message.Contains("connection", StringComparison.OrdinalIgnoreCase) ||
+             message.Contains("rede", StringComparison.OrdinalIgnoreCase) ||
+             message.Contains("network", StringComparison.OrdinalIgnoreCase) ||
+             message.Contains("timeout", StringComparison.OrdinalIgnoreCase));
 
         /// <summary>
         /// Obtém a data de expiração do token JWT
