@@ -1,7 +1,0 @@
-using Avalonia.Controls;
-
-namespace PriveVex;
-
-public partial class MainWindow : Window
-{
-}
