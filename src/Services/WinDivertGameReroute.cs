@@ -592,9 +592,9 @@ public class WinDivertGameReroute
     {
         try
         {
-            bool lenOk = WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueLength, 16384ul);
-            bool timeOk = WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueTime, 8000ul);
-            bool sizeOk = WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueSize, 33554432ul);
+            bool lenOk = WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueLength, WinDivertNative.QueueLengthMax);
+            bool timeOk = WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueTime, WinDivertNative.QueueTimeMaxMs);
+            bool sizeOk = WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueSize, WinDivertNative.QueueSizeMax);
             if (!lenOk || !timeOk || !sizeOk)
             {
                 _logQuiet($"[WinDivert-reroute] ⚠ handle {handleLabel}: SetParam parcial (len={lenOk} time={timeOk} size={sizeOk}, erro {Marshal.GetLastWin32Error()}) -- segue com defaults onde falhou");
@@ -903,15 +903,15 @@ public class WinDivertGameReroute
             return;
         }
         _networkHandle = handle;
-        if (!WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueLength, 16384ul))
+        if (!WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueLength, WinDivertNative.QueueLengthMax))
         {
             _log($"[WinDivert-reroute] ⚠ falha ao ajustar QueueLength (erro {Marshal.GetLastWin32Error()})");
         }
-        if (!WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueTime, 8000ul))
+        if (!WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueTime, WinDivertNative.QueueTimeMaxMs))
         {
             _log($"[WinDivert-reroute] ⚠ falha ao ajustar QueueTime (erro {Marshal.GetLastWin32Error()})");
         }
-        if (!WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueSize, 33554432ul))
+        if (!WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueSize, WinDivertNative.QueueSizeMax))
         {
             _log($"[WinDivert-reroute] ⚠ falha ao ajustar QueueSize (erro {Marshal.GetLastWin32Error()})");
         }
@@ -1054,15 +1054,15 @@ public class WinDivertGameReroute
             return;
         }
         _shadowHandle = handle;
-        if (!WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueLength, 16384ul))
+        if (!WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueLength, WinDivertNative.QueueLengthMax))
         {
             _log($"[WinDivert-sniff] ⚠ falha ao ajustar QueueLength (erro {Marshal.GetLastWin32Error()})");
         }
-        if (!WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueTime, 8000ul))
+        if (!WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueTime, WinDivertNative.QueueTimeMaxMs))
         {
             _log($"[WinDivert-sniff] ⚠ falha ao ajustar QueueTime (erro {Marshal.GetLastWin32Error()})");
         }
-        if (!WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueSize, 33554432ul))
+        if (!WinDivertNative.SetParam(handle, WinDivertNative.Param.QueueSize, WinDivertNative.QueueSizeMax))
         {
             _log($"[WinDivert-sniff] ⚠ falha ao ajustar QueueSize (erro {Marshal.GetLastWin32Error()})");
         }
