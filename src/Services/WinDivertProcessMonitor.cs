@@ -71,8 +71,8 @@ public class WinDivertProcessMonitor : IDisposable
         lock (_monitoredProcessesLock)
         {
             _relayIps.Clear();
-            foreach (var i in ips.Where(i => !string.IsNullOrEmpty(i)))
-                _relayIps.Add(i);
+            foreach (var ip in ips.Where(i => !string.IsNullOrEmpty(i)))
+                _relayIps.Add(ip);
         }
     }
 
@@ -317,10 +317,10 @@ public class WinDivertProcessMonitor : IDisposable
         lock (_monitoredProcessesLock)
         {
             // Events from PIDs not yet in the cache are dropped, not queued.
-            if (!_pidCache.TryGetValue(pid, out var cache))
+            if (!_pidCache.TryGetValue(pid, out var entry))
                 return;
 
-            (processName, gameName, var enableUdp, var enableTcp) = cache;
+            (processName, gameName, var enableUdp, var enableTcp) = entry;
             if (protocol == "UDP" && !enableUdp) return;
             if (protocol == "TCP" && !enableTcp) return;
 
