@@ -66,13 +66,13 @@ public class ProcessNetworkMonitor : IDisposable
         var name = processName.Replace(".exe", "", StringComparison.OrdinalIgnoreCase);
         lock (_monitoredProcessesLock)
         {
-            if (_monitoredProcesses.TryGetValue(name, out var tuple))
+            if (_monitoredProcesses.TryGetValue(name, out var entry))
             {
                 _monitoredProcesses.Remove(name);
                 // The game's endpoints stay while another monitored process still maps to it.
-                if (_monitoredProcesses.Values.Any(p => p.gameName == tuple.gameName)) return;
-                _detectedEndpointsByGame.Remove(tuple.gameName);
-                _firstSeenByGame.Remove(tuple.gameName);
+                if (_monitoredProcesses.Values.Any(p => p.gameName == entry.gameName)) return;
+                _detectedEndpointsByGame.Remove(entry.gameName);
+                _firstSeenByGame.Remove(entry.gameName);
             }
         }
     }
@@ -329,13 +329,13 @@ public class ProcessNetworkMonitor : IDisposable
                 var processes = System.Diagnostics.Process.GetProcessesByName(kvp.Key);
                 if (processes.Length == 0)
                 {
-                    _consecutiveEmptyByProcess.TryGetValue(kvp.Key, out var empty);
-                    empty++;
-                    _consecutiveEmptyByProcess[kvp.Key] = empty;
+                    _consecutiveEmptyByProcess.TryGetValue(kvp.Key, out var emptyCount);
+                    emptyCount++;
+                    _consecutiveEmptyByProcess[kvp.Key] = emptyCount;
                     // Ticks are 3 s apart, so the warning fires at 15 s of absence, then at 30 s,
                     // 60 s, 90 s and so on. The candidate scan below runs only at the 5th tick,
                     // once per absence streak.
-                    if (empty == 5 || (empty > 5 && empty % 10 == 0))
+                    if (emptyCount == 5 || (emptyCount > 5 && emptyCount % 10 == 0))
                     {
                         // Além de reportar a ausência, lista (uma vez) todo processo do sistema cujo nome
                         // bate aproximado com o alvo -- ver FuzzyProcessCandidates.
@@ -347,8 +347,8 @@ public class ProcessNetworkMonitor : IDisposable
                             totalSystemProcs = allSystemProcesses.Length;
                         }
                         catch { }
-                        OnLog?.Invoke($"[Monitor] ⚠ '{kvp.Key}' não encontrado há {empty * 3}s consecutivos (GetProcessesByName vazio, sem exceção) -- total de processos no sistema agora: {totalSystemProcs}");
-                        if (empty == 5 && allSystemProcesses != null)
+                        OnLog?.Invoke($"[Monitor] ⚠ '{kvp.Key}' não encontrado há {emptyCount * 3}s consecutivos (GetProcessesByName vazio, sem exceção) -- total de processos no sistema agora: {totalSystemProcs}");
+                        if (emptyCount == 5 && allSystemProcesses != null)
                         {
                             foreach (var proc in allSystemProcesses)
                             {
