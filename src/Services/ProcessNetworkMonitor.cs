@@ -326,7 +326,7 @@ public class ProcessNetworkMonitor : IDisposable
         {
             try
             {
-                var processes = System.Diagnostics.Process.GetProcessesByName(kvp.Key);
+                var processes = Process.GetProcessesByName(kvp.Key);
                 if (processes.Length == 0)
                 {
                     _consecutiveEmptyByProcess.TryGetValue(kvp.Key, out var emptyCount);
@@ -340,10 +340,10 @@ public class ProcessNetworkMonitor : IDisposable
                         // Além de reportar a ausência, lista (uma vez) todo processo do sistema cujo nome
                         // bate aproximado com o alvo -- ver FuzzyProcessCandidates.
                         int totalSystemProcs = -1;
-                        System.Diagnostics.Process[]? allSystemProcesses = null;
+                        Process[]? allSystemProcesses = null;
                         try
                         {
-                            allSystemProcesses = System.Diagnostics.Process.GetProcesses();
+                            allSystemProcesses = Process.GetProcesses();
                             totalSystemProcs = allSystemProcesses.Length;
                         }
                         catch { }
@@ -354,7 +354,7 @@ public class ProcessNetworkMonitor : IDisposable
                             {
                                 try
                                 {
-                                    if (PriveVex.Services.FuzzyProcessCandidates.IsFuzzyCandidate(proc.ProcessName, kvp.Value.gameName, kvp.Key))
+                                    if (FuzzyProcessCandidates.IsFuzzyCandidate(proc.ProcessName, kvp.Value.gameName, kvp.Key))
                                     {
                                         // The key joins the game and candidate names, so each pair
                                         // is reported at most once for the object's lifetime.
