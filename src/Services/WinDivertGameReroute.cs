@@ -50,7 +50,7 @@ public class WinDivertGameReroute
     private int _relaySendErrors;
     private int _relayReplyProcessErrors;
     private int _reinjectErrors;
-    private int _noSessionErrors;
+    private int _noInboundTemplateErrors;
     private int _fakeInjectErrors;
     private int _nonIpv4UdpSkipped;
     private int _echoDiagErrors;
@@ -1764,7 +1764,7 @@ public class WinDivertGameReroute
 
                 if (!_lastInboundTemplate.HasValue || _networkHandle == IntPtr.Zero)
                 {
-                    LogThrottled(ref _noSessionErrors, "[WinDivert-reroute] ⚠ ainda sem template de interface (nenhum inbound real visto ainda) — não dá pra injetar");
+                    LogThrottled(ref _noInboundTemplateErrors, "[WinDivert-reroute] ⚠ ainda sem template de interface (nenhum inbound real visto ainda) — não dá pra injetar");
                     continue;
                 }
                 byte[] fakePacket = BuildFakeInboundPacket(srcIp, srcPort, session.LocalIp, localPort, payload);
