@@ -253,8 +253,8 @@ public class RelayScorer
         }
 
         var edgeCandidates = alive.Where(r => !IsSpDirect(r.Region)).ToList();
-        var directTo = alive.Where(r => !IsSpDirect(r.Region)).ToList();
-        var bestMao  = directTo.OrderBy(MaoSelectionScore).FirstOrDefault();
+        var maoCandidates = alive.Where(r => !IsSpDirect(r.Region)).ToList();
+        var bestMao  = maoCandidates.OrderBy(MaoSelectionScore).FirstOrDefault();
 
         // Sticky MAO: preserva _lastMaoHost enquanto o candidato nao vencer
         // por MaoSwitchDiffThresholdMs na maioria da janela de ticks.
@@ -339,8 +339,8 @@ public class RelayScorer
             // orcsp, which may come from an edge candidate plus backhaul, not by its own Score
             // alone.
             var lastEff    = _lastSpHost.Name.ToLowerInvariant().Contains("akm-relay") ? akmScore : orcsScore;
-            var disp       = lastEff - bestSpEgress;
-            _spWinHistory.Enqueue(disp >= MaoSwitchDiffThresholdMs ? bestSpEdge.Host : null);
+            var advantage  = lastEff - bestSpEgress;
+            _spWinHistory.Enqueue(advantage >= MaoSwitchDiffThresholdMs ? bestSpEdge.Host : null);
             while (_spWinHistory.Count > MaoSwitchWindowTicks) _spWinHistory.Dequeue();
             if (_spWinHistory.Count >= MaoSwitchWindowTicks)
             {
@@ -360,16 +360,16 @@ public class RelayScorer
         }
 
         // Secundario: melhor relay vivo fora o MAO, pelo score efetivo.
-        var easy = alive.Where(r => activeMao == null || r.Host != activeMao.Host).OrderBy(EffectiveScore).FirstOrDefault();
-        if (easy != null)
+        var secondary = alive.Where(r => activeMao == null || r.Host != activeMao.Host).OrderBy(EffectiveScore).FirstOrDefault();
+        if (secondary != null)
         {
             bool maoStale = activeMao == null || (DateTime.UtcNow - activeMao.LastSeenUtc).TotalMilliseconds > RecentTroubleThresholdMs;
             // A secondary is added when its effective score, which includes SP backhaul for non-SP
             // relays, is within 15 ms of the MAO, or when the MAO has not answered for more than
             // 10 s.
-            bool competitive = activeMao == null || EffectiveScore(easy) - EffectiveScore(activeMao) <= SecondaryCompetitiveThresholdMs;
+            bool competitive = activeMao == null || EffectiveScore(secondary) - EffectiveScore(activeMao) <= SecondaryCompetitiveThresholdMs;
             if (maoStale || competitive)
-                result.Add(easy.Host);
+                result.Add(secondary.Host);
         }
 
         return result;
@@ -521,24 +521,24 @@ public class RelayScorer
         var current = _cachedActiveHosts;
         if (current.Count == 0) return;
 
-        double? maoPing = null;
-        double? othersPing = null;
+        double? lowestRttPing = null;
+        double? estimatedPing = null;
         foreach (var host in current)
         {
             var relay = _relays.FirstOrDefault(x => x.Host == host);
             if (relay == null || relay.AvgRttMs < 0) continue;
             // This reports the lowest RTT among the active hosts; it is not tied to the selected
             // MAO.
-            if (maoPing == null || relay.AvgRttMs < maoPing)
-                maoPing = relay.AvgRttMs;
+            if (lowestRttPing == null || relay.AvgRttMs < lowestRttPing)
+                lowestRttPing = relay.AvgRttMs;
             // SP-region relays take no backhaul. For other relays the backhaul is added; for
             // example a 20 ms relay with SpBackhaulPingMs = 12 gives 32.
-            var others = relay.AvgRttMs + (IsSpDirect(relay.Region) ? 0 : (SpBackhaulPingMs ?? 0));
-            if (othersPing == null || others < othersPing)
-                othersPing = others;
+            var estimated = relay.AvgRttMs + (IsSpDirect(relay.Region) ? 0 : (SpBackhaulPingMs ?? 0));
+            if (estimatedPing == null || estimated < estimatedPing)
+                estimatedPing = estimated;
         }
-        if (maoPing != null) OnRelayPingUpdated?.Invoke((int)Math.Round(maoPing.Value));
-        if (othersPing != null) OnEstimatedPingUpdated?.Invoke((int)Math.Round(othersPing.Value));
+        if (lowestRttPing != null) OnRelayPingUpdated?.Invoke((int)Math.Round(lowestRttPing.Value));
+        if (estimatedPing != null) OnEstimatedPingUpdated?.Invoke((int)Math.Round(estimatedPing.Value));
     }
 
     // Score de selecao do MAO: bonus para o relay do mesmo provedor (SameNetworkHost).
