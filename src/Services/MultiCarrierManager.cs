@@ -362,30 +362,30 @@ namespace PriveVex.Services
         {
             // Circuit breaker honrado.
             if (allRoutesCircuitOpen && _lastMultipathSp != null) _lastMultipathSp.Score = double.MaxValue;
-            var routes_list = new List<string>();
+            var routes = new List<string>();
 
             // === SP relay ===
             var spRelay = _lastMultipathSp;
             var wantedSpSticky = spRelay != null;
             // Se o SP ainda está vivo, mantém (sticky). Se DEAD, troca pra outro SP vivo.
             if (spRelay == null || spRelay.Score == double.MaxValue) {
-                var byBest = _carriers.Where(c => IsSpDirect(c.Name) && c.Score < double.MaxValue)
+                var bestSp = _carriers.Where(c => IsSpDirect(c.Name) && c.Score < double.MaxValue)
                                       .OrderBy(c => c.Score).FirstOrDefault();
-                if (spRelay == null || spRelay.Score >= double.MaxValue || byBest == null || byBest.Name == spRelay.Name
-                    || (spRelay.Score - byBest.Score) >= MultipathDiffThresholdMs)
+                if (spRelay == null || spRelay.Score >= double.MaxValue || bestSp == null || bestSp.Name == spRelay.Name
+                    || (spRelay.Score - bestSp.Score) >= MultipathDiffThresholdMs)
                 {
-                    if (wantedSpSticky && byBest != null && byBest.Name != spRelay.Name)
+                    if (wantedSpSticky && bestSp != null && bestSp.Name != spRelay.Name)
                     {
-                        _log($"[Multipath] SP morto ({spRelay.Name}), troca → {byBest.Name} — fica single-path (só MAO) por {SingleRouteCooldownAfterDeathMs/1000}s");
+                        _log($"[Multipath] SP morto ({spRelay.Name}), troca → {bestSp.Name} — fica single-path (só MAO) por {SingleRouteCooldownAfterDeathMs/1000}s");
                         // After a forced SP change, the second route is suppressed for 10s. This
                         // gives the new pair time to settle before extra paths are added.
                         _forceSingleRouteUntil = DateTime.UtcNow.AddMilliseconds(SingleRouteCooldownAfterDeathMs);
                     }
-                    spRelay = byBest;
+                    spRelay = bestSp;
                 }
                 if (spRelay != null) _lastMultipathSp = spRelay; // sticky: SP só mudará quando o atual ficar DEAD
             }
-            if (spRelay == null) return routes_list;
+            if (spRelay == null) return routes;
 
             // === ROTA 1: MAO pareado com o SP relay ===
             if (_lastMaoCarrier != null && _lastMaoCarrier.Score < double.MaxValue)
@@ -434,11 +434,11 @@ namespace PriveVex.Services
             else if (bestMao != null && bestMao.Name != _lastMaoCarrier.Name)
             {
                 var diffBeforeSwap = MaoSelectionScore(_lastMaoCarrier) - MaoSelectionScore(bestMao);
-                var winLocMag = diffBeforeSwap >= MultipathDiffThresholdMs;
+                var wonByMargin = diffBeforeSwap >= MultipathDiffThresholdMs;
                 // Ticks where the gap is under 10ms, or where a different candidate leads, count
                 // as null and push the swap further away. So 12 of the last 15 ticks must favour
                 // the same MAO before it replaces the active one.
-                _maoWinHistory.Enqueue(winLocMag ? bestMao.Name : null);
+                _maoWinHistory.Enqueue(wonByMargin ? bestMao.Name : null);
                 while (_maoWinHistory.Count > SwapDecisionWindow) _maoWinHistory.Dequeue();
                 if (_maoWinHistory.Count >= SwapDecisionWindow)
                 {
@@ -458,12 +458,12 @@ namespace PriveVex.Services
             var mao1Ep = activeMao?.ZenraliaMultipathEndpointFor(spRelay.Name);
             if (mao1Ep == null)
             {
-                var pairB = spRelay.EndpointForMultipath; // only SP puro without dict MAO
-                if (!string.IsNullOrEmpty(pairB))
-                    routes_list.Add(pairB);
-                return routes_list;
+                var spOnlyEp = spRelay.EndpointForMultipath; // only SP puro without dict MAO
+                if (!string.IsNullOrEmpty(spOnlyEp))
+                    routes.Add(spOnlyEp);
+                return routes;
             }
-            routes_list.Add(mao1Ep);
+            routes.Add(mao1Ep);
 
             // During the cooldown all second-route state is reset. When the cooldown ends, the
             // SP-direct and alt-MAO decisions start again from empty windows.
@@ -475,7 +475,7 @@ namespace PriveVex.Services
                 _altMaoWinHistory.Clear();
                 _altMaoIncludeHistory.Clear();
                 _altMaoIncluded = false;
-                return routes_list;
+                return routes;
             }
 
             // SP direto como 2ª rota: compete contra o MAO ativo na janela de decisão.
@@ -516,7 +516,7 @@ namespace PriveVex.Services
                         _spDirectIncluded = wantInclude;
                     }
                 }
-                if (_spDirectIncluded) routes_list.Add(spDirectEp);
+                if (_spDirectIncluded) routes.Add(spDirectEp);
             }
             else
             {
@@ -580,8 +580,8 @@ namespace PriveVex.Services
                 else if (mao2Pref != null && _lastAltMaoCarrier != null && mao2Pref.Name != _lastAltMaoCarrier.Name)
                 {
                     var diffBeforeSwap = MaoSelectionScore(_lastAltMaoCarrier) - MaoSelectionScore(mao2Pref);
-                    var winLocMag = diffBeforeSwap >= MultipathDiffThresholdMs;
-                    _altMaoWinHistory.Enqueue(winLocMag ? mao2Pref.Name : null);
+                    var wonByMargin = diffBeforeSwap >= MultipathDiffThresholdMs;
+                    _altMaoWinHistory.Enqueue(wonByMargin ? mao2Pref.Name : null);
                     while (_altMaoWinHistory.Count > SwapDecisionWindow) _altMaoWinHistory.Dequeue();
                     if (_altMaoWinHistory.Count >= SwapDecisionWindow &&
                         _altMaoWinHistory.Count(n => n == mao2Pref.Name) >= (int)Math.Ceiling(SwapDecisionWindow * SwapWinRatio))
@@ -598,13 +598,13 @@ namespace PriveVex.Services
                     // passes. Inclusion effectively depends only on the alt having an endpoint.
                     _altMaoIncludeHistory.Enqueue(true);
                     while (_altMaoIncludeHistory.Count > AltMaoIncludeWindowTicks) _altMaoIncludeHistory.Dequeue();
-                    bool beijouAlt = _altMaoIncluded;
+                    bool wasAltIncluded = _altMaoIncluded;
                     _altMaoIncluded = _altMaoIncludeHistory.Count < AltMaoIncludeWindowTicks
                         || _altMaoIncludeHistory.Count(w => w == true) >= (int)Math.Ceiling(AltMaoIncludeWindowTicks * SpDirectWinRatio);
-                    if (_altMaoIncluded && !beijouAlt)
+                    if (_altMaoIncluded && !wasAltIncluded)
                         _log($"[Multipath] fallback MAO1+MAO2: Route 2 = {altMaoCarrier.Name} (server={altMaoCarrier.Server}, Route 1 = {activeMao.Name}/{activeMao.Server})");
                     if (_altMaoIncluded)
-                        routes_list.Add(altMaoMultipathEp);
+                        routes.Add(altMaoMultipathEp);
                 }
                 else
                 {
@@ -620,7 +620,7 @@ namespace PriveVex.Services
                 _altMaoIncluded = false;
             }
 
-            return routes_list;
+            return routes;
         }
 
         /// <summary>
@@ -710,8 +710,8 @@ namespace PriveVex.Services
             bool isSame = (topChallenger.Name == currentActive.Name);
             // The challenger must lead by at least 15ms in proactive score. A tie or a smaller gap
             // records null for the tick.
-            var winMag = (currentP - topChallengerP) >= SwitchMinScoreDiffMs;
-            string winner = (!isSame && winMag) ? topChallenger.Name : null; // null = sem challenger convincente neste tick
+            var wonByMargin = (currentP - topChallengerP) >= SwitchMinScoreDiffMs;
+            string winner = (!isSame && wonByMargin) ? topChallenger.Name : null; // null = sem challenger convincente neste tick
             RecordTickWinner(winner);
 
             // Janela incompleta = sem troca (proteção anti-ping-pong no começo).
