@@ -243,7 +243,7 @@ namespace PriveVex.Services
                     var done = await Task.WhenAny(recvTask, timeout);
                     if (done == recvTask && !recvTask.IsFaulted)
                     {
-                        var r = recvTask.Result;
+                        _ = recvTask.Result;
                         // The measured RTT includes the send call and the socket setup, not only
                         // the time on the wire.
                         rtt = sw.Elapsed.TotalMilliseconds;
@@ -633,8 +633,7 @@ namespace PriveVex.Services
             // MaybeSwitch still runs its normal path.
             var alive = _carriers.Where(c => c.Score < double.MaxValue).ToList();
             if (alive.Count == 0) return false;
-            var minScore = alive.Min(c => c.Score);
-            return minScore > 80;
+            return alive.Min(c => c.Score) > 80;
         }
 
         /// <summary>

@@ -715,8 +715,7 @@ public class MultipathRouterService
     {
         double ewma;
         lock (_jitterLock) { ewma = _interPathJitterEwmaMs; }
-        var wait = (int)Math.Clamp(ewma * REORDER_WAIT_SAFETY_FACTOR, REORDER_WAIT_MIN_MS, REORDER_WAIT_MAX_MS);
-        return wait;
+        return (int)Math.Clamp(ewma * REORDER_WAIT_SAFETY_FACTOR, REORDER_WAIT_MIN_MS, REORDER_WAIT_MAX_MS);
     }
 
     // ---------------

@@ -248,8 +248,7 @@ public class RelayScorer
 
         if (_singlePathOnly)
         {
-            var bestSingleOne = alive.OrderBy(r => r.Score).First();
-            return new List<string> { bestSingleOne.Host };
+            return new List<string> { alive.OrderBy(r => r.Score).First().Host };
         }
 
         var edgeCandidates = alive.Where(r => !IsSpDirect(r.Region)).ToList();
