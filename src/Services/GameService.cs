@@ -65,12 +65,10 @@ namespace PriveVex.Services
                 
                 // Case-insensitive matching lets JSON keys in any casing bind to the model's
                 // properties; a JSON body of "null" yields null.
-                var games = JsonSerializer.Deserialize<List<SisGame>>(json, new JsonSerializerOptions
+                return JsonSerializer.Deserialize<List<SisGame>>(json, new JsonSerializerOptions
                 {
                     PropertyNameCaseInsensitive = true
                 });
-
-                return games;
             }
             catch (Exception ex)
             {
@@ -100,12 +98,10 @@ namespace PriveVex.Services
 
                 var json = await response.Content.ReadAsStringAsync();
                 
-                var game = JsonSerializer.Deserialize<SisGame>(json, new JsonSerializerOptions
+                return JsonSerializer.Deserialize<SisGame>(json, new JsonSerializerOptions
                 {
                     PropertyNameCaseInsensitive = true
                 });
-
-                return game;
             }
             catch (Exception ex)
             {
