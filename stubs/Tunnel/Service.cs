@@ -10,7 +10,7 @@
 //   pro Endpoint de cada peer, somando os bytes em TxBytes; cada resposta vinda desse endpoint
 //   soma em RxBytes. LastHandshake vira a hora UTC da resposta na primeira resposta depois do
 //   Add/SwapPeer e, com respostas seguindo, de novo quando o último tem 120 s ou mais (o
-//   programa trata handshake refeito em menos de 100 s como instabilidade, MainWindow.3).
+//   programa trata handshake refeito em menos de 100 s como instabilidade, MainWindow.TunnelAndTray).
 //   Relay que para de responder fica com LastHandshake parado.
 // - Service.Remove(conf, wait) derruba (para o timer e os sockets; some do registro na hora).
 // - Service.GetAdapter(conf) devolve um handle (Dispose não derruba o túnel) ou null.
