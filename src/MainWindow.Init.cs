@@ -175,19 +175,19 @@ public partial class MainWindow : Window
 							{
 								if (hasIpRange)
 								{
-									if (!fullRoutesByProcess.TryGetValue(gp, out var list1))
+									if (!fullRoutesByProcess.TryGetValue(gp, out var fullRoutes))
 									{
-										fullRoutesByProcess[gp] = list1 = new List<(string, int?, int?)>();
+										fullRoutesByProcess[gp] = fullRoutes = new List<(string, int?, int?)>();
 									}
-									list1.Add((route.IpCidr, portStart, portEnd));
+									fullRoutes.Add((route.IpCidr, portStart, portEnd));
 								}
 								else
 								{
-									if (!portOnlyRangesByProcess.TryGetValue(gp, out var list2))
+									if (!portOnlyRangesByProcess.TryGetValue(gp, out var portRanges))
 									{
-										portOnlyRangesByProcess[gp] = list2 = new List<(int, int)>();
+										portOnlyRangesByProcess[gp] = portRanges = new List<(int, int)>();
 									}
-									list2.Add((portStart, portEnd));
+									portRanges.Add((portStart, portEnd));
 								}
 							}
 							if (hasIpRange)
