@@ -328,8 +328,7 @@ public partial class MainWindow : Window
 		_winDivertInitLock = new SemaphoreSlim(1, 1);
 		_lastNewIpTime = DateTime.MinValue;
 		InitializeComponent();
-	    // The cast to object forces a reference null check on the generated control field.
-	    if ((object)AppVersionLabel != null)
+	    if (AppVersionLabel != null)
 	    {
 	        var v = typeof(MainWindow).Assembly.GetName().Version;
 	        AppVersionLabel.Text = v != null ? $"v{v.Major}.{v.Minor}.{v.Build} Tucumã" : "v?";
