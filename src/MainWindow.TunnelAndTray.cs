@@ -165,16 +165,16 @@ public partial class MainWindow : Window
                             // The guard stays off for the first 15 seconds of a session, even with
                             // a full window, so the initial handshake and setup traffic are never
                             // judged.
-                            if (sessionAge > 15)
+                            if (sessionAge > BandwidthGuardGraceSeconds)
                             {
                                 var avg = _bandwidthMbpsSamples.Average();
-                                if (avg > 7)
+                                if (avg > BandwidthGuardMbpsThreshold)
                                 {
                                     AddLog($"⚠ Uso de banda incompatível com jogo: {avg:F1} Mbps média em {BandwidthGuardWindowSeconds}s → desconectando");
                                     _sessionCollector.Log($"Bandwidth guard: avg={avg:F1}Mbps threshold=7Mbps");
                                     // The 10-minute cooldown is stored here and enforced
                                     // elsewhere; this loop only sets it.
-                                    _bandwidthGuardCooldownUntil = DateTime.UtcNow.AddMinutes(10);
+                                    _bandwidthGuardCooldownUntil = DateTime.UtcNow.AddMinutes(BandwidthGuardCooldownMinutes);
                                     TriggerDisconnect($"Uso incompatível com jogo detectado ({avg:F0} Mbps). O DorneTix é para jogos — desative streams/downloads e reconecte manualmente.");
                                     // Clearing the queue after a trip makes sure the next session
                                     // starts a fresh window and the old high readings are never
