@@ -113,9 +113,9 @@ namespace PriveVex
                 }
                 // Wait times in seconds between internet checks. Each pass uses the next entry,
                 // and once the list runs out the last entry repeats for as long as the loop runs.
-                // For example, the first wait is 15s, the second 30s, then the three constants in
-                // turn.
-                int[] intervaloEscalonado = new[] { 15, 30, SwapCooldownSeconds, HeartbeatMinIntervalSec, BandwidthGuardWindowSeconds };
+                // For example, the first wait is 15s, the second 30s, then 45s, 60s and
+                // 90s.
+                int[] intervaloEscalonado = new[] { 15, 30, 45, 60, 90 };
                 int tentativaSemInternet = 0;
                 while (!userRequestedDisconnect)
                 {
