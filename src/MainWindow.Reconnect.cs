@@ -274,7 +274,7 @@ namespace PriveVex
             // changes, which logs it at once. For example, a change 3s after the last log is
             // written right away.
             bool logDue = (DateTime.UtcNow - _lastCarrierScoreLogAt).TotalSeconds >= 15;
-            if (activeChanged | logDue)
+            if (activeChanged || logDue)
             {
                 // Carriers with Score equal to double.MaxValue are left out, and the rest are
                 // listed from best score to worst.
