@@ -97,9 +97,9 @@ public partial class MainWindow : Window
                         TriggerDisconnect("O driver de rede não respondeu a tempo. Desconectamos para você reconectar.");
                         continue;
                     }
-                    Tunnel.Driver.Adapter.Interface ifaceTyped = configTask.Result;
+                    Tunnel.Driver.Adapter.Interface iface = configTask.Result;
                     DateTime latest = DateTime.MinValue;
-                    foreach (Tunnel.Driver.Adapter.Peer peer in ifaceTyped.Peers)
+                    foreach (Tunnel.Driver.Adapter.Peer peer in iface.Peers)
                     {
                         // Totals are summed over every peer, and the newest handshake across all
                         // peers is the one tracked.
@@ -625,9 +625,9 @@ public partial class MainWindow : Window
     {
         decimal dLen = bytes;
         string postFix = "";
-        foreach (var postfixL in new[] { "B", "KiB", "MiB", "GiB", "TiB" })
+        foreach (var unit in new[] { "B", "KiB", "MiB", "GiB", "TiB" })
         {
-            postFix = postfixL;
+            postFix = unit;
             // Divides by 1024 until the value is below 1024 or the units run out. Example:
             // 1,572,864 bytes gives "1.5 MiB"; anything past TiB stays in TiB.
             if (dLen < 1024M) break;
