@@ -291,7 +291,6 @@ public partial class MainWindow : Window
             AddLog($"Erro na limpeza de túneis: {ex.Message}");
         }
     }
-    // ─── Application_ApplicationExit + MainWindow_Opened ───
     private void Application_ApplicationExit(object? sender, EventArgs e)
     {
         // Limpa túneis ao fechar o aplicativo
@@ -342,7 +341,6 @@ public partial class MainWindow : Window
         await CheckSubscriptionStatusAsync(false);
     }
 
-    // ─── SetupTrayIcon ───
     private void SetupTrayIcon()
     {
         try
@@ -654,7 +652,6 @@ public partial class MainWindow : Window
         }
     }
 
-    // ─── updateTransferTitle + StartWinDivertStatsLoop + Reset + Stop ───
     private void updateTransferTitle(ulong rx, ulong tx)
     {
         Dispatcher.UIThread.InvokeAsync(() =>

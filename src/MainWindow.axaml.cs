@@ -192,7 +192,7 @@ public partial class MainWindow : Window
     private int? _pendingBaselinePing;
     private const string BaselinePingTarget = "155.133.227.1";
 
-    // Auto-Modus: UI-Schalter, standardmäßig aus (_autoMode, _isAutoMode: MainWindow.9)
+    // Auto-Modus: UI-Schalter, standardmäßig aus (_autoMode, _isAutoMode: MainWindow.AutoMode.cs)
 
     // Watchdog im Auto-Modus.
     private CancellationTokenSource? _autoModeWatchdogCts;
