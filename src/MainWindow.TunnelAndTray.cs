@@ -32,9 +32,6 @@ using Microsoft.Toolkit.Uwp.Notifications;
 
 using System.Management;
 
-
-using System.Runtime.InteropServices;
-
 namespace PriveVex;
 
 public partial class MainWindow : Window
