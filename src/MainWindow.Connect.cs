@@ -73,7 +73,7 @@ namespace PriveVex
                         .DefaultIfEmpty(-1)
                         .Min();
                     if (bestExitPing > 0)
-                        this._winDivertTest?.SetSpBackhaulPingMs(bestExitPing);
+                        this._winDivertReroute?.SetSpBackhaulPingMs(bestExitPing);
                 }
                 catch
                 {
@@ -81,8 +81,8 @@ namespace PriveVex
 
                 try
                 {
-                    if (this._winDivertTest != null)
-                        await this._winDivertTest.StartAsync();
+                    if (this._winDivertReroute != null)
+                        await this._winDivertReroute.StartAsync();
                 }
                 catch (Exception ex)
                 {
@@ -95,7 +95,7 @@ namespace PriveVex
                 this._winDivertProcessMonitor?.Start(2000);
                 this.StartAutoModeTrafficWatchdog();
 
-                var maoCandidatesForHopDetect = (this._winDivertTest?.GetMaoCandidateHosts() ?? new List<(string, string)>())
+                var maoCandidatesForHopDetect = (this._winDivertReroute?.GetMaoCandidateHosts() ?? new List<(string, string)>())
                     .Select(c => new CarrierEndpoint { Name = c.Item1, PublicIpv4 = c.Item2 }).ToList();
                 _ = Task.Run(() => this.DetectUserCarrierByHopsAsync(maoCandidatesForHopDetect));
 
@@ -127,13 +127,13 @@ namespace PriveVex
                 this.UpdateStatus("Conectado");
                 this.UpdateConnectionStatus("Conectado!", "✓", true, 0, 0);
 
-                if (_winDivertTest != null)
+                if (_winDivertReroute != null)
                 {
-                    _winDivertTest.OnRelayPingUpdated += ms => Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+                    _winDivertReroute.OnRelayPingUpdated += ms => Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                     {
                         if (PingDorneTixLabel != null) PingDorneTixLabel.Text = $"{ms} ms";
                     });
-                    _winDivertTest.OnEstimatedPingUpdated += ms => Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+                    _winDivertReroute.OnEstimatedPingUpdated += ms => Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                     {
                         if (PingOurServerLabel != null) PingOurServerLabel.Text = $"{ms} ms";
                     });

@@ -38,13 +38,13 @@ public partial class MainWindow : Window
     connected = false;
 
     // Parar WinDivert (teste)
-    _winDivertTest?.Stop();
+    _winDivertReroute?.Stop();
 
     // Parar WinDivert (teste) - Discord
-    _winDivertDiscordTest?.Stop();
+    _winDivertDiscordReroute?.Stop();
     // Only the Discord test instance is dropped here; the other WinDivert fields are stopped but
     // kept.
-    _winDivertDiscordTest = null;
+    _winDivertDiscordReroute = null;
     
     // Parar WinDivert (outros jogos)
     _winDivertProcessMonitor?.Stop();

@@ -166,7 +166,7 @@ namespace PriveVex
             _processMonitor.AddProcess(processName, gameName, udp, tcp);
             _windivertMonitor.AddProcess(processName, gameName, udp, tcp);
 
-            if (udp && _winDivertTest != null)
+            if (udp && _winDivertReroute != null)
             {
                 // Discord tem sessão dedicada — nunca entra no reroute do jogo.
                 bool discordEntrante = string.Equals(processName, DiscordProcessName, StringComparison.OrdinalIgnoreCase);
@@ -176,7 +176,7 @@ namespace PriveVex
                 {
                     return;
                 }
-                _winDivertTest.AddTrackedProcessName(processName);
+                _winDivertReroute.AddTrackedProcessName(processName);
             }
         }
 
@@ -186,16 +186,16 @@ namespace PriveVex
         {
             // This needs the game reroute to exist already, and it shares that reroute's list of
             // known relays.
-            if (_winDivertDiscordTest != null || _winDivertTest == null) return;
+            if (_winDivertDiscordReroute != null || _winDivertReroute == null) return;
 
             AddLog("[WinDivert-reroute] Discord + jogo detectados juntos -- isolando o Discord numa sessão própria (evita competir com o jogo pelo mesmo processamento)");
-            _winDivertDiscordTest = new WinDivertGameReroute(
+            _winDivertDiscordReroute = new WinDivertGameReroute(
                 msg => AddLog(msg),
                 msg => AddLogQuiet(msg),
                 _winDivertKnownRelays,
                 Array.Empty<string>(),
                 false);
-            _winDivertDiscordTest.Start();
+            _winDivertDiscordReroute.Start();
         }
 
         // Watchdog do modo auto: se 1min após conectar nenhum pacote for reroteado e algum
@@ -222,7 +222,7 @@ namespace PriveVex
 
             // A missing reroute instance gives -1, which counts as "not zero", so the watchdog
             // only acts when the reroute exists and has moved exactly zero packets.
-            int totalReroutedNow = _winDivertTest?.TotalRerouted ?? -1;
+            int totalReroutedNow = _winDivertReroute?.TotalRerouted ?? -1;
             if (totalReroutedNow != 0)
                 return; // houve tráfego otimizado — sessão ok
 

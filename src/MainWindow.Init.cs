@@ -29,7 +29,7 @@ public partial class MainWindow : Window
 	/// </summary>
 	private async Task InitWinDivertGameRerouteAsync()
 	{
-		// Serializes initialization so two runs cannot both replace _winDivertTest and the process
+		// Serializes initialization so two runs cannot both replace _winDivertReroute and the process
 		// monitor at the same time; released in the finally below even on early return.
 		await _winDivertInitLock.WaitAsync();
 		try
@@ -120,7 +120,7 @@ public partial class MainWindow : Window
 					return;
 				}
 
-				_winDivertTest = new WinDivertGameReroute(msg => AddLog(msg), msg => AddLogQuiet(msg), relayEndpoints, detectedUdpProcessNames, _userData?.AllowMultiLeg ?? false);
+				_winDivertReroute = new WinDivertGameReroute(msg => AddLog(msg), msg => AddLogQuiet(msg), relayEndpoints, detectedUdpProcessNames, _userData?.AllowMultiLeg ?? false);
 				// DefaultIfEmpty(-1) keeps Min from throwing when no relay reports an exit ping;
 				// only a positive minimum is passed on, so a zero ping is ignored too.
 				var minExitPingMs = relays
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
 					.Min();
 				if (minExitPingMs > 0)
 				{
-					_winDivertTest.SetSpBackhaulPingMs(minExitPingMs);
+					_winDivertReroute.SetSpBackhaulPingMs(minExitPingMs);
 				}
 
 				// Auto-detected routes of every intercepted game, fetched in parallel and
@@ -200,8 +200,8 @@ public partial class MainWindow : Window
 							}
 						}
 					}
-					_winDivertTest.SetCatalogRoutesByProcess(fullRoutesByProcess);
-					_winDivertTest.SetCatalogPortRangesByProcess(portOnlyRangesByProcess);
+					_winDivertReroute.SetCatalogRoutesByProcess(fullRoutesByProcess);
+					_winDivertReroute.SetCatalogPortRangesByProcess(portOnlyRangesByProcess);
 					AddLog($"[WinDivert-reroute] catálogo auto-detected indexado por processo: {indexedPortOnly} faixa(s) só-porta, {indexedFull} rota(s) completa(s) (porta ambígua) -- ativadas só quando o processo é detectado rodando");
 				}
 				catch (Exception ex)
@@ -220,7 +220,7 @@ public partial class MainWindow : Window
 					{
 						// Null-conditional because the reroute field may be replaced or cleared
 						// while the monitor's event is still firing.
-						_winDivertTest?.AddKnownDestination(ip, port);
+						_winDivertReroute?.AddKnownDestination(ip, port);
 					}
 				};
 				foreach (var game in udpGames)

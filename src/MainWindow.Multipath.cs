@@ -551,7 +551,7 @@ namespace PriveVex
 
         private void WinDivertClearIsolationButton_Click(object? sender, RoutedEventArgs e)
         {
-            _winDivertTest?.ClearIsolatedRelay();
+            _winDivertReroute?.ClearIsolatedRelay();
             AddLog("[WinDivert-reroute] TESTE: isolamento de perna cancelado, rota normal de volta");
         }
 
@@ -564,7 +564,7 @@ namespace PriveVex
                 return;
             }
 
-            bool added = _winDivertTest?.AddRelay(option.Host, option.Name, option.Region) ?? false;
+            bool added = _winDivertReroute?.AddRelay(option.Host, option.Name, option.Region) ?? false;
             AddLog(added ? $"[WinDivert-reroute] TESTE: {option.Name}({option.Host}) devolvido ao pool" : "[WinDivert-reroute] TESTE: falha ao adicionar " + option.Host + " (WinDivert não iniciado?)");
             // Only a successful add rebuilds the buttons, and that rebuild is posted to the UI
             // thread.

@@ -256,9 +256,9 @@ namespace PriveVex
                     _multiCarrier.SameNetworkCarrierName = bestName;
                     AddLog($"[HopDetect] operadora provável do usuário: {bestName} ({bestHops} saltos)");
                 }
-                if (bestHost != null && _winDivertTest != null)
+                if (bestHost != null && _winDivertReroute != null)
                 {
-                    _winDivertTest.SetSameNetworkHost(bestHost);
+                    _winDivertReroute.SetSameNetworkHost(bestHost);
                     AddLog($"[HopDetect] MAO provável do usuário: {bestName} ({bestHops} saltos)");
                 }
             }

@@ -580,8 +580,8 @@ public partial class MainWindow : Window
         // Para os monitors
         _processMonitor.Stop();
         _windivertMonitor.Stop();
-        _winDivertTest?.Stop();
-        _winDivertDiscordTest?.Stop();
+        _winDivertReroute?.Stop();
+        _winDivertDiscordReroute?.Stop();
         _winDivertProcessMonitor?.Stop();
 
         // Para AutoModeController

@@ -25,9 +25,9 @@ namespace PriveVex
         private void RebuildWinDivertTestButtons()
         {
             WinDivertTestButtonsPanel.Children.Clear();
-            // A missing test service counts as an empty pool, so the dropdown lists every registry
+            // A missing reroute counts as an empty pool, so the dropdown lists every registry
             // relay and the empty hint is shown.
-            var knownRelays = _winDivertTest?.GetRelayList() ?? new List<(string, string)>();
+            var knownRelays = _winDivertReroute?.GetRelayList() ?? new List<(string, string)>();
 
             // Rebuild the "+" dropdown with registry relays NOT currently in
             // the active pool, so a relay removed via "✕" can be added back.
@@ -82,7 +82,7 @@ namespace PriveVex
                     {
                         // A null service and a refused kill both give false, so the log shows the
                         // same failure message for either case.
-                        bool ok = _winDivertTest?.KillRelay(host, 4000) ?? false;
+                        bool ok = _winDivertReroute?.KillRelay(host, 4000) ?? false;
                         AddLog(ok
                             ? $"[WinDivert-reroute] TESTE: {host} marcado como morto por 4000ms"
                             : $"[WinDivert-reroute] TESTE: falha ao matar {host} (WinDivert não iniciado?)");
@@ -107,7 +107,7 @@ namespace PriveVex
                     {
                         // 30000ms is the isolation window passed to the service, much longer than
                         // the 4000ms kill.
-                        bool ok = _winDivertTest?.IsolateRelay(host, 30000) ?? false;
+                        bool ok = _winDivertReroute?.IsolateRelay(host, 30000) ?? false;
                         AddLog(ok
                             ? $"[WinDivert-reroute] TESTE: rota forçada SÓ {host} por 30000ms (isolado)"
                             : $"[WinDivert-reroute] TESTE: falha ao isolar {host} (WinDivert não iniciado?)");
@@ -131,7 +131,7 @@ namespace PriveVex
                 {
                     if (s is Button btn && btn.Tag is string host)
                     {
-                        bool ok = _winDivertTest?.RemoveRelay(host) ?? false;
+                        bool ok = _winDivertReroute?.RemoveRelay(host) ?? false;
                         AddLog(ok
                             ? $"[WinDivert-reroute] TESTE: {host} removido do pool de vez"
                             : $"[WinDivert-reroute] TESTE: falha ao remover {host} (WinDivert não iniciado?)");

@@ -87,12 +87,12 @@ public partial class MainWindow : Window
     private readonly WinDivertProcessMonitor _windivertMonitor = new();
 
     /// <summary>WinDivert-basiertes Game-Rerouting.</summary>
-    private WinDivertGameReroute? _winDivertTest;
+    private WinDivertGameReroute? _winDivertReroute;
     private Task? _winDivertInitTask;
-    private WinDivertGameReroute? _winDivertDiscordTest;
+    private WinDivertGameReroute? _winDivertDiscordReroute;
     /// <summary>Contadores de captura/injeção do reroute ativo, lidos pelo stats loop.</summary>
-    private WinDivertGameReroute.TrafficCounter? _windivertCapture => _winDivertTest?.Capture;
-    private WinDivertGameReroute.TrafficCounter? _windivertInject => _winDivertTest?.Inject;
+    private WinDivertGameReroute.TrafficCounter? _windivertCapture => _winDivertReroute?.Capture;
+    private WinDivertGameReroute.TrafficCounter? _windivertInject => _winDivertReroute?.Inject;
     private const string DiscordProcessName = "discord.exe";
     /// <summary>Bekannte Relays mit Host, WinDivert-Port, Name, Region und Backhaul-Pings für UI/WinDivert.</summary>
     private List<(string Host, int Port, string Name, string Region, int? BackhaulAkmMs, int? BackhaulOrcsp1Ms)>? _winDivertKnownRelays;

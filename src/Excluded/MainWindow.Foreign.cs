@@ -386,13 +386,13 @@ namespace PriveVex
             this.UpdateConnectionStatus("Conectado!", "✓", true, 0, 0);
 
             // Wire engine reattach se ja estava ligado
-            if (_winDivertTest != null)
+            if (_winDivertReroute != null)
             {
-                _winDivertTest.OnRelayPingUpdated += ms => Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+                _winDivertReroute.OnRelayPingUpdated += ms => Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     if (PingDorneTixLabel != null) PingDorneTixLabel.Text = $"{ms} ms";
                 });
-                _winDivertTest.OnEstimatedPingUpdated += ms => Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
+                _winDivertReroute.OnEstimatedPingUpdated += ms => Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     if (PingOurServerLabel != null) PingOurServerLabel.Text = $"{ms} ms";
                 });
