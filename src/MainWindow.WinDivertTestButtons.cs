@@ -27,7 +27,7 @@ namespace PriveVex
             WinDivertTestButtonsPanel.Children.Clear();
             // A missing reroute counts as an empty pool, so the dropdown lists every registry
             // relay and the empty hint is shown.
-            var knownRelays = _winDivertReroute?.GetRelayList() ?? new List<(string, string)>();
+            var poolRelays = _winDivertReroute?.GetRelayList() ?? new List<(string, string)>();
 
             // Rebuild the "+" dropdown with registry relays NOT currently in
             // the active pool, so a relay removed via "✕" can be added back.
@@ -36,7 +36,7 @@ namespace PriveVex
                 // Relays are matched by Host, not by name, so two relays with the same name on
                 // different hosts stay separate.
                 var inPoolHosts = new HashSet<string>(
-                    knownRelays.Select(r => r.Host));
+                    poolRelays.Select(r => r.Host));
                 var available = _winDivertKnownRelays
                     .Where(r => !inPoolHosts.Contains(r.Host))
                     .Select(r => new WinDivertRelayOption
@@ -53,7 +53,7 @@ namespace PriveVex
 
             // The dropdown is refreshed before this early return, so an empty pool still offers
             // relays to add back.
-            if (knownRelays.Count == 0)
+            if (poolRelays.Count == 0)
             {
                 if (WinDivertTestEmptyHint != null)
                     WinDivertTestEmptyHint.IsVisible = true;
@@ -61,7 +61,7 @@ namespace PriveVex
             }
             if (WinDivertTestEmptyHint != null)
                 WinDivertTestEmptyHint.IsVisible = false;
-            foreach (var (relayName, relayHost) in knownRelays)
+            foreach (var (relayName, relayHost) in poolRelays)
             {
                 // Kill switch: marks the relay as dead for 4000ms to simulate
                 // a relay outage.
