@@ -167,7 +167,7 @@ public partial class MainWindow : Window
 							// route always keeps its IP range. Max(1, ...) keeps Range from
 							// throwing when the end is below the start, testing only the start
 							// port in that case.
-							var hasIpRange = Enumerable.Any(Enumerable.Range(portStart, Math.Max(1, portEnd - portStart + 1)), ambiguousPorts.Contains);
+							var hasIpRange = Enumerable.Range(portStart, Math.Max(1, portEnd - portStart + 1)).Any(ambiguousPorts.Contains);
 							// Each route is filed under every process name of its game, so the
 							// same route can appear in several per-process lists; the counters
 							// below count routes, not entries.
