@@ -29,7 +29,7 @@ public partial class MainWindow : Window
 	/// </summary>
 	private async Task InitWinDivertGameRerouteAsync()
 	{
-		// Serializes initialization so two runs cannot both replace _winDivertTest and the process
+		// Serializes initialization so two runs cannot both replace _winDivertReroute and the process
 		// monitor at the same time; released in the finally below even on early return.
 		await _winDivertInitLock.WaitAsync();
 		try
@@ -120,7 +120,7 @@ public partial class MainWindow : Window
 					return;
 				}
 
-				_winDivertTest = new WinDivertGameReroute(msg => AddLog(msg), msg => AddLogQuiet(msg), relayEndpoints, detectedUdpProcessNames, _userData?.AllowMultiLeg ?? false);
+				_winDivertReroute = new WinDivertGameReroute(msg => AddLog(msg), msg => AddLogQuiet(msg), relayEndpoints, detectedUdpProcessNames, _userData?.AllowMultiLeg ?? false);
 				// DefaultIfEmpty(-1) keeps Min from throwing when no relay reports an exit ping;
 				// only a positive minimum is passed on, so a zero ping is ignored too.
 				var minExitPingMs = relays
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
 					.Min();
 				if (minExitPingMs > 0)
 				{
-					_winDivertTest.SetSpBackhaulPingMs(minExitPingMs);
+					_winDivertReroute.SetSpBackhaulPingMs(minExitPingMs);
 				}
 
 				// Auto-detected routes of every intercepted game, fetched in parallel and
@@ -167,7 +167,7 @@ public partial class MainWindow : Window
 							// route always keeps its IP range. Max(1, ...) keeps Range from
 							// throwing when the end is below the start, testing only the start
 							// port in that case.
-							var hasIpRange = Enumerable.Any(Enumerable.Range(portStart, Math.Max(1, portEnd - portStart + 1)), ambiguousPorts.Contains);
+							var hasIpRange = Enumerable.Range(portStart, Math.Max(1, portEnd - portStart + 1)).Any(ambiguousPorts.Contains);
 							// Each route is filed under every process name of its game, so the
 							// same route can appear in several per-process lists; the counters
 							// below count routes, not entries.
@@ -175,19 +175,19 @@ public partial class MainWindow : Window
 							{
 								if (hasIpRange)
 								{
-									if (!fullRoutesByProcess.TryGetValue(gp, out var list1))
+									if (!fullRoutesByProcess.TryGetValue(gp, out var fullRoutes))
 									{
-										fullRoutesByProcess[gp] = list1 = new List<(string, int?, int?)>();
+										fullRoutesByProcess[gp] = fullRoutes = new List<(string, int?, int?)>();
 									}
-									list1.Add((route.IpCidr, portStart, portEnd));
+									fullRoutes.Add((route.IpCidr, portStart, portEnd));
 								}
 								else
 								{
-									if (!portOnlyRangesByProcess.TryGetValue(gp, out var list2))
+									if (!portOnlyRangesByProcess.TryGetValue(gp, out var portRanges))
 									{
-										portOnlyRangesByProcess[gp] = list2 = new List<(int, int)>();
+										portOnlyRangesByProcess[gp] = portRanges = new List<(int, int)>();
 									}
-									list2.Add((portStart, portEnd));
+									portRanges.Add((portStart, portEnd));
 								}
 							}
 							if (hasIpRange)
@@ -200,8 +200,8 @@ public partial class MainWindow : Window
 							}
 						}
 					}
-					_winDivertTest.SetCatalogRoutesByProcess(fullRoutesByProcess);
-					_winDivertTest.SetCatalogPortRangesByProcess(portOnlyRangesByProcess);
+					_winDivertReroute.SetCatalogRoutesByProcess(fullRoutesByProcess);
+					_winDivertReroute.SetCatalogPortRangesByProcess(portOnlyRangesByProcess);
 					AddLog($"[WinDivert-reroute] catálogo auto-detected indexado por processo: {indexedPortOnly} faixa(s) só-porta, {indexedFull} rota(s) completa(s) (porta ambígua) -- ativadas só quando o processo é detectado rodando");
 				}
 				catch (Exception ex)
@@ -220,7 +220,7 @@ public partial class MainWindow : Window
 					{
 						// Null-conditional because the reroute field may be replaced or cleared
 						// while the monitor's event is still firing.
-						_winDivertTest?.AddKnownDestination(ip, port);
+						_winDivertReroute?.AddKnownDestination(ip, port);
 					}
 				};
 				foreach (var game in udpGames)
@@ -328,8 +328,7 @@ public partial class MainWindow : Window
 		_winDivertInitLock = new SemaphoreSlim(1, 1);
 		_lastNewIpTime = DateTime.MinValue;
 		InitializeComponent();
-	    // The cast to object forces a reference null check on the generated control field.
-	    if ((object)AppVersionLabel != null)
+	    if (AppVersionLabel != null)
 	    {
 	        var v = typeof(MainWindow).Assembly.GetName().Version;
 	        AppVersionLabel.Text = v != null ? $"v{v.Major}.{v.Minor}.{v.Build} Tucumã" : "v?";

@@ -113,9 +113,9 @@ namespace PriveVex
                 }
                 // Wait times in seconds between internet checks. Each pass uses the next entry,
                 // and once the list runs out the last entry repeats for as long as the loop runs.
-                // For example, the first wait is 15s, the second 30s, then the three constants in
-                // turn.
-                int[] intervaloEscalonado = new[] { 15, 30, SwapCooldownSeconds, HeartbeatMinIntervalSec, BandwidthGuardWindowSeconds };
+                // For example, the first wait is 15s, the second 30s, then 45s, 60s and
+                // 90s.
+                int[] intervaloEscalonado = new[] { 15, 30, 45, 60, 90 };
                 int tentativaSemInternet = 0;
                 while (!userRequestedDisconnect)
                 {
@@ -256,9 +256,9 @@ namespace PriveVex
                     _multiCarrier.SameNetworkCarrierName = bestName;
                     AddLog($"[HopDetect] operadora provável do usuário: {bestName} ({bestHops} saltos)");
                 }
-                if (bestHost != null && _winDivertTest != null)
+                if (bestHost != null && _winDivertReroute != null)
                 {
-                    _winDivertTest.SetSameNetworkHost(bestHost);
+                    _winDivertReroute.SetSameNetworkHost(bestHost);
                     AddLog($"[HopDetect] MAO provável do usuário: {bestName} ({bestHops} saltos)");
                 }
             }
@@ -274,7 +274,7 @@ namespace PriveVex
             // changes, which logs it at once. For example, a change 3s after the last log is
             // written right away.
             bool logDue = (DateTime.UtcNow - _lastCarrierScoreLogAt).TotalSeconds >= 15;
-            if (activeChanged | logDue)
+            if (activeChanged || logDue)
             {
                 // Carriers with Score equal to double.MaxValue are left out, and the rest are
                 // listed from best score to worst.

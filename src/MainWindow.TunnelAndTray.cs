@@ -32,9 +32,6 @@ using Microsoft.Toolkit.Uwp.Notifications;
 
 using System.Management;
 
-
-using System.Runtime.InteropServices;
-
 namespace PriveVex;
 
 public partial class MainWindow : Window
@@ -97,9 +94,9 @@ public partial class MainWindow : Window
                         TriggerDisconnect("O driver de rede não respondeu a tempo. Desconectamos para você reconectar.");
                         continue;
                     }
-                    Tunnel.Driver.Adapter.Interface ifaceTyped = configTask.Result;
+                    Tunnel.Driver.Adapter.Interface iface = configTask.Result;
                     DateTime latest = DateTime.MinValue;
-                    foreach (Tunnel.Driver.Adapter.Peer peer in ifaceTyped.Peers)
+                    foreach (Tunnel.Driver.Adapter.Peer peer in iface.Peers)
                     {
                         // Totals are summed over every peer, and the newest handshake across all
                         // peers is the one tracked.
@@ -165,16 +162,16 @@ public partial class MainWindow : Window
                             // The guard stays off for the first 15 seconds of a session, even with
                             // a full window, so the initial handshake and setup traffic are never
                             // judged.
-                            if (sessionAge > 15)
+                            if (sessionAge > BandwidthGuardGraceSeconds)
                             {
                                 var avg = _bandwidthMbpsSamples.Average();
-                                if (avg > 7)
+                                if (avg > BandwidthGuardMbpsThreshold)
                                 {
                                     AddLog($"⚠ Uso de banda incompatível com jogo: {avg:F1} Mbps média em {BandwidthGuardWindowSeconds}s → desconectando");
                                     _sessionCollector.Log($"Bandwidth guard: avg={avg:F1}Mbps threshold=7Mbps");
                                     // The 10-minute cooldown is stored here and enforced
                                     // elsewhere; this loop only sets it.
-                                    _bandwidthGuardCooldownUntil = DateTime.UtcNow.AddMinutes(10);
+                                    _bandwidthGuardCooldownUntil = DateTime.UtcNow.AddMinutes(BandwidthGuardCooldownMinutes);
                                     TriggerDisconnect($"Uso incompatível com jogo detectado ({avg:F0} Mbps). O DorneTix é para jogos — desative streams/downloads e reconecte manualmente.");
                                     // Clearing the queue after a trip makes sure the next session
                                     // starts a fresh window and the old high readings are never
@@ -291,7 +288,6 @@ public partial class MainWindow : Window
             AddLog($"Erro na limpeza de túneis: {ex.Message}");
         }
     }
-    // ─── Application_ApplicationExit + MainWindow_Opened ───
     private void Application_ApplicationExit(object? sender, EventArgs e)
     {
         // Limpa túneis ao fechar o aplicativo
@@ -342,7 +338,6 @@ public partial class MainWindow : Window
         await CheckSubscriptionStatusAsync(false);
     }
 
-    // ─── SetupTrayIcon ───
     private void SetupTrayIcon()
     {
         try
@@ -585,8 +580,8 @@ public partial class MainWindow : Window
         // Para os monitors
         _processMonitor.Stop();
         _windivertMonitor.Stop();
-        _winDivertTest?.Stop();
-        _winDivertDiscordTest?.Stop();
+        _winDivertReroute?.Stop();
+        _winDivertDiscordReroute?.Stop();
         _winDivertProcessMonitor?.Stop();
 
         // Para AutoModeController
@@ -625,9 +620,9 @@ public partial class MainWindow : Window
     {
         decimal dLen = bytes;
         string postFix = "";
-        foreach (var postfixL in new[] { "B", "KiB", "MiB", "GiB", "TiB" })
+        foreach (var unit in new[] { "B", "KiB", "MiB", "GiB", "TiB" })
         {
-            postFix = postfixL;
+            postFix = unit;
             // Divides by 1024 until the value is below 1024 or the units run out. Example:
             // 1,572,864 bytes gives "1.5 MiB"; anything past TiB stays in TiB.
             if (dLen < 1024M) break;
@@ -654,7 +649,6 @@ public partial class MainWindow : Window
         }
     }
 
-    // ─── updateTransferTitle + StartWinDivertStatsLoop + Reset + Stop ───
     private void updateTransferTitle(ulong rx, ulong tx)
     {
         Dispatcher.UIThread.InvokeAsync(() =>
