@@ -105,7 +105,7 @@ namespace PriveVex
                 _autoMode.SetGameCatalog(_games);
                 // The catalog is injected before Start, so detection begins with the current game
                 // list.
-                _autoMode.Start(GetConfigurationTimeoutMs);
+                _autoMode.Start(5000);
 
                 AddLog("[Auto] Modo automático ativado — aguardando detecção de jogo...");
 

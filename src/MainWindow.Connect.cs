@@ -417,7 +417,7 @@ namespace PriveVex
 
                         this._pendingBaselinePing = await this.MeasureBaselinePingAsync();
                         await Task.Run(() => this.CleanupStaleTunnels());
-                        await this.WaitForStaleAdaptersGoneAsync(GetConfigurationTimeoutMs);
+                        await this.WaitForStaleAdaptersGoneAsync(5000);
                         await this.FlushStaleRelayEndpointRoutesAsync();
 
                         var endpoints = new List<string>();
@@ -474,7 +474,7 @@ namespace PriveVex
 
                         this._pendingBaselinePing = await this.MeasureBaselinePingAsync();
                         await Task.Run(() => this.CleanupStaleTunnels());
-                        await this.WaitForStaleAdaptersGoneAsync(GetConfigurationTimeoutMs);
+                        await this.WaitForStaleAdaptersGoneAsync(5000);
                         await this.FlushStaleRelayEndpointRoutesAsync();
 
                         restartRelayUuid = this._selectedRelay.uuid;

@@ -588,10 +588,9 @@ namespace PriveVex
                                         AddLog($"⚠ Internet do usuário parece offline — aguardando reconexão (até 60s)...");
                                         _sessionCollector.Log("Internet do usuário offline — aguardando 60s (sem swap)");
                                         bool userInternetBack = false;
-                                        // Polls every 2 s for HeartbeatMinIntervalSec seconds,
-                                        // with the same step as the sleep, and stops early if the
-                                        // session ends. The log text assumes this is 60 s.
-                                        for (int extra = 0; extra < HeartbeatMinIntervalSec && (monitorConnection && connected); extra += 2)
+                                        // Polls every 2 s for 60 seconds, with the same step as
+                                        // the sleep, and stops early if the session ends.
+                                        for (int extra = 0; extra < 60 && (monitorConnection && connected); extra += 2)
                                         {
                                             Thread.Sleep(2000);
                                             bool back = PingIcmp(App.ProbeAddress("203.0.113.10"));

@@ -380,7 +380,7 @@ public partial class MainWindow : Window
         {
             AddLog($"Verificando conectividade com internet ({server})...");
             // Servers are tried in order and the first reply wins.
-            var ping = await PingAddressAsync(server, GetConfigurationTimeoutMs);
+            var ping = await PingAddressAsync(server, 5000);
 
             if (ping > 0)
             {

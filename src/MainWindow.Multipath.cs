@@ -543,7 +543,7 @@ namespace PriveVex
                 return;
             }
             var candidate = routes[^1];
-            bool ok = _multipathRouter.SimulateRouteLoss(candidate, RouteStallGraceSeconds, 1000, 15000);
+            bool ok = _multipathRouter.SimulateRouteLoss(candidate, 20, 1000, 15000);
             AddLog(ok
                 ? $"[TestDegrade] degradando {candidate} com rajadas de 20 pacotes/s por 15s"
                 : $"[TestDegrade] falhou achando a rota {candidate}");

@@ -77,7 +77,7 @@ namespace PriveVex
                 // listing cannot fill a pipe and leave the process blocked on it.
                 proc.BeginErrorReadLine();
                 var output = proc.StandardOutput.ReadToEnd().Trim();
-                proc.WaitForExit(GetConfigurationTimeoutMs);
+                proc.WaitForExit(5000);
                 if (string.IsNullOrEmpty(output))
                 {
                     AddLog("[Diag] nenhuma rota 10.x ou 1.1.1.1 encontrada na tabela");
@@ -86,15 +86,14 @@ namespace PriveVex
                 {
                     var lines = output.Split('\n', StringSplitOptions.RemoveEmptyEntries);
                     AddLog($"[Diag] {lines.Length} rota(s) potencialmente conflitantes:");
-                    // At most RouteStallGraceSeconds lines are logged, and the rest are summed up
-                    // in one line.
-                    foreach (var line in lines.Take(RouteStallGraceSeconds))
+                    // At most 20 lines are logged, and the rest are summed up in one line.
+                    foreach (var line in lines.Take(20))
                     {
                         AddLog("[Diag] " + line.TrimEnd());
                     }
-                    if (lines.Length > RouteStallGraceSeconds)
+                    if (lines.Length > 20)
                     {
-                        AddLog($"[Diag] ... e mais {lines.Length - RouteStallGraceSeconds} rota(s)");
+                        AddLog($"[Diag] ... e mais {lines.Length - 20} rota(s)");
                     }
                 }
             }
@@ -109,11 +108,11 @@ namespace PriveVex
             // Lê o tail do log direto do ring compartilhado com o Tunnel.
             try
             {
-                // Starting from CursorAll reads the whole shared ring, and only the last
-                // RouteStallGraceSeconds lines are checked.
+                // Starting from CursorAll reads the whole shared ring, and only the last 20 lines
+                // are checked.
                 uint cursor = Tunnel.Ringlogger.CursorAll;
                 var logLines = log.FollowFromCursor(ref cursor)
-                    .TakeLast(RouteStallGraceSeconds);
+                    .TakeLast(20);
                 // The match ignores case and looks for either of the two route-failure messages.
                 // Any read error counts as no conflict.
                 return logLines.Any(l => l.Contains("unable to set routes", StringComparison.OrdinalIgnoreCase)
@@ -425,10 +424,10 @@ namespace PriveVex
             
             // Only a prefix of each public key is logged. Math.Min keeps Substring from throwing
             // when a key is shorter than the prefix.
-            AddLog($"Cliente PublicKey: {userCredential.publicKey.Substring(0, Math.Min(RouteStallGraceSeconds, userCredential.publicKey.Length))}...");
+            AddLog($"Cliente PublicKey: {userCredential.publicKey.Substring(0, Math.Min(20, userCredential.publicKey.Length))}...");
             AddLog($"Cliente Local IP: {userCredential.userLocalIp}");
             AddLog($"Servidor: {endpoint}");
-            AddLog($"Servidor PublicKey: {relay.publicKey.Substring(0, Math.Min(RouteStallGraceSeconds, relay.publicKey.Length))}...");
+            AddLog($"Servidor PublicKey: {relay.publicKey.Substring(0, Math.Min(20, relay.publicKey.Length))}...");
             AddLog($"DNS: {relay.dns}");
             AddLog($"Região: {relay.region ?? "N/A"}");
             AddLog($"Total de AllowedIPs: {allowedIPsList.Count}");
