@@ -127,7 +127,7 @@ namespace PriveVex
             var candidates = _multiCarrier.Carriers
                 .Where(c => c.Name != active?.Name && c.Score < double.MaxValue)
                 .Where(c => !_recentSwapTargets.TryGetValue(c.Name, out var exp)
-                         || (now - exp).TotalSeconds >= 45)  // 45s cooldown
+                         || (now - exp).TotalSeconds >= SwapCooldownSeconds)
                 .Where(c => !_multiCarrier.IsReturnBlocked(active?.Name, c.Name))
                 .OrderBy(c => c.Score)
                 .ToList();
@@ -137,7 +137,7 @@ namespace PriveVex
                 // Only targets still inside the 45s window are listed, matching the filter used
                 // above.
                 var recentNames = string.Join(", ",
-                    _recentSwapTargets.Where(kv => (now - kv.Value).TotalSeconds < 45).Select(kv => kv.Key));
+                    _recentSwapTargets.Where(kv => (now - kv.Value).TotalSeconds < SwapCooldownSeconds).Select(kv => kv.Key));
                 AddLog($"[AutoSwap] todos carriers já tentados no cooldown ({recentNames}) — deixa o fluxo decidir se é internet do user");
                 _sessionCollector.Log($"AutoSwap: cooldown esgotado ({recentNames})");
                 return false;
@@ -457,7 +457,7 @@ namespace PriveVex
 
             // Throttle: only resend when the SP/MAO pair changed or every 60s.
             var spChanged = spRelay != _lastHeartbeatSp || maoCarrier != _lastHeartbeatMao;
-            var due = (DateTime.UtcNow - _lastHeartbeatAt).TotalSeconds >= 60.0;
+            var due = (DateTime.UtcNow - _lastHeartbeatAt).TotalSeconds >= HeartbeatMinIntervalSec;
             if (!spChanged && !due) return;
 
             _lastHeartbeatSp = spRelay;
@@ -518,7 +518,7 @@ namespace PriveVex
 
             // Example: previous MAO score 42, new 39, difference 3 is under 5, so the previous MAO
             // is kept; a difference of 5 or more, or a negative one, lets the new MAO through.
-            if ((prevCarrier.Score - newCarrier.Score) < 5.0)
+            if ((prevCarrier.Score - newCarrier.Score) < MultipathMaoFlapMs)
             {
                 // Diferenca pequena: preserva MAO anterior propondo o prev no lugar.
                 result = proposed.Select(r => r == newMaoEp ? prevMaoEp : r).ToList();
