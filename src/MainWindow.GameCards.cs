@@ -424,7 +424,7 @@ namespace PriveVex
                 // copies the address; both carry ConnectAddress in Tag.
                 if (!hubEntry.PrivateOnly)
                 {
-                    var copyBtn = new Button
+                    var enterBtn = new Button
                     {
                         Content = "ENTRAR",
                         Tag = hubEntry.ConnectAddress,
@@ -432,9 +432,9 @@ namespace PriveVex
                         FontSize = 11,
                         HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center
                     };
-                    copyBtn.Classes.Add("secondary");
-                    copyBtn.Click += HubGoToGame_Click;
-                    actionStack.Children.Add(copyBtn);
+                    enterBtn.Classes.Add("secondary");
+                    enterBtn.Click += HubGoToGame_Click;
+                    actionStack.Children.Add(enterBtn);
                 }
                 else
                 {

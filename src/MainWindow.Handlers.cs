@@ -37,30 +37,30 @@ namespace PriveVex
                 var pending = JsonSerializer.Deserialize<List<PendingGameEndpoints>>(json);
                 if (pending != null && pending.Count > 0)
                 {
-                    foreach (var data in pending)
+                    foreach (var pendingGame in pending)
                     {
                         // Endpoints are compared against known routes only when the game is in the
                         // local list. An unknown game sends all of its endpoints.
-                        var endpoints = data.Endpoints.Select(e => (e.Ip, e.Port, e.Protocol)).ToList();
+                        var endpoints = pendingGame.Endpoints.Select(e => (e.Ip, e.Port, e.Protocol)).ToList();
                         // Filtrar endpoints ja conhecidos
-                        var gameObj = _games.FirstOrDefault(g => g.Uuid == data.GameUuid);
-                        if (gameObj != null)
+                        var game = _games.FirstOrDefault(g => g.Uuid == pendingGame.GameUuid);
+                        if (game != null)
                         {
-                            var newEndpoints = FilterNewEndpoints(gameObj, endpoints);
+                            var newEndpoints = FilterNewEndpoints(game, endpoints);
                             if (newEndpoints.Count > 0)
                             {
-                                await _apiService.ReportDetectedGameIpsAsync(data.GameUuid, data.GameName, newEndpoints);
-                                AddLog($"  ✓ {data.GameName}: {newEndpoints.Count} endpoint(s) novos enviados ({endpoints.Count - newEndpoints.Count} já conhecidos)");
+                                await _apiService.ReportDetectedGameIpsAsync(pendingGame.GameUuid, pendingGame.GameName, newEndpoints);
+                                AddLog($"  ✓ {pendingGame.GameName}: {newEndpoints.Count} endpoint(s) novos enviados ({endpoints.Count - newEndpoints.Count} já conhecidos)");
                             }
                             else
                             {
-                                AddLog($"  ✓ {data.GameName}: todos {endpoints.Count} endpoint(s) já conhecidos");
+                                AddLog($"  ✓ {pendingGame.GameName}: todos {endpoints.Count} endpoint(s) já conhecidos");
                             }
                         }
                         else
                         {
-                            await _apiService.ReportDetectedGameIpsAsync(data.GameUuid, data.GameName, endpoints);
-                            AddLog($"  ✓ {data.GameName}: {endpoints.Count} endpoint(s) enviados");
+                            await _apiService.ReportDetectedGameIpsAsync(pendingGame.GameUuid, pendingGame.GameName, endpoints);
+                            AddLog($"  ✓ {pendingGame.GameName}: {endpoints.Count} endpoint(s) enviados");
                         }
                     }
                 }
@@ -114,24 +114,24 @@ namespace PriveVex
 
                 foreach (var game in gamesToActivate)
                 {
-                    var gameObj = _games.FirstOrDefault(g => g.Uuid == game.Uuid);
-                    if (gameObj != null)
+                    var localGame = _games.FirstOrDefault(g => g.Uuid == game.Uuid);
+                    if (localGame != null)
                     {
-                        gameObj.IsOptimized = true;
-                        gameNames.Add(gameObj.Name);
+                        localGame.IsOptimized = true;
+                        gameNames.Add(localGame.Name);
 
                         // Se o jogo não tem rotas ativas carregadas, buscar rotas
-                        var hasRoutes = gameObj.GameRoute != null && gameObj.GameRoute.Any(r => r.Active);
+                        var hasRoutes = localGame.GameRoute != null && localGame.GameRoute.Any(r => r.Active);
                         if (!hasRoutes)
                         {
-                            gamesNeedingRoutes.Add(gameObj);
+                            gamesNeedingRoutes.Add(localGame);
                         }
 
-                        if (gameObj.ProcessName.Count > 0)
+                        if (localGame.ProcessName.Count > 0)
                         {
-                            foreach (string pn in gameObj.ProcessName)
+                            foreach (string pn in localGame.ProcessName)
                             {
-                                RegisterAutoDetectedProcess(pn, gameObj.Name, gameObj.Udp, gameObj.Tcp);
+                                RegisterAutoDetectedProcess(pn, localGame.Name, localGame.Udp, localGame.Tcp);
                             }
                         }
                     }
@@ -280,25 +280,25 @@ namespace PriveVex
 
                 foreach (var game in newGames)
                 {
-                    var gameObj = _games.FirstOrDefault(g => g.Uuid == game.Uuid);
-                    if (gameObj != null)
+                    var localGame = _games.FirstOrDefault(g => g.Uuid == game.Uuid);
+                    if (localGame != null)
                     {
-                        gameObj.IsOptimized = true;
-                        gameNames.Add(gameObj.Name);
+                        localGame.IsOptimized = true;
+                        gameNames.Add(localGame.Name);
 
-                        var needsFetch = gameObj.GameRoute == null
-                            || !gameObj.GameRoute.Any(r => r.Active);
+                        var needsFetch = localGame.GameRoute == null
+                            || !localGame.GameRoute.Any(r => r.Active);
                         if (needsFetch)
                         {
-                            gamesNeedingRoutes.Add(gameObj);
+                            gamesNeedingRoutes.Add(localGame);
                         }
 
                         // Adiciona os ProcessName do novo jogo para monitoramento
-                        if (gameObj.ProcessName.Count > 0)
+                        if (localGame.ProcessName.Count > 0)
                         {
-                            foreach (string pn in gameObj.ProcessName)
+                            foreach (string pn in localGame.ProcessName)
                             {
-                                RegisterAutoDetectedProcess(pn, gameObj.Name, gameObj.Udp, gameObj.Tcp);
+                                RegisterAutoDetectedProcess(pn, localGame.Name, localGame.Udp, localGame.Tcp);
                             }
                         }
                     }
@@ -716,10 +716,10 @@ namespace PriveVex
                     return true;
                 try
                 {
-                    using var a = Service.GetAdapter(configFile);
-                    if (a != null)
+                    using var adapter = Service.GetAdapter(configFile);
+                    if (adapter != null)
                     {
-                        var peer = a.GetConfiguration().Peers?.FirstOrDefault();
+                        var peer = adapter.GetConfiguration().Peers?.FirstOrDefault();
                         // Handshake WG completo no peer com rx = tunnel pronto.
                         if (peer != null
                             && peer.LastHandshake > DateTime.MinValue

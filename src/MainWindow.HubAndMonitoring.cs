@@ -633,11 +633,11 @@ public partial class MainWindow : Window
                 }
                 // Marcar como aplicado ANTES do próximo reconnect zerar a flag.
                 foreach (var ip in fresh) _liveAppliedAllowedIps.Add(ip);
-                AddLog($"[LiveRoute] +{parsed.Count} IP(s) no túnel sem reconectar ({osRouteCount} rota(s) de OS): {string.Join(", ", parsed.Select(p => p.Item1.ToString()))}");
+                AddLog($"[LiveRoute] +{parsed.Count} IP(s) no túnel sem reconectar ({osRouteCount} rota(s) de OS): {string.Join(", ", parsed.Select(p => p.ip.ToString()))}");
                 // The null-forgiving operator assumes the session collector exists whenever the
                 // tunnel is connected; a null here is caught by the handler below and logged as an
                 // error.
-                _sessionCollector!.Log($"LiveRoute add: {string.Join(",", parsed.Select(p => p.Item1))} os_routes={osRouteCount}/{parsed.Count}");
+                _sessionCollector!.Log($"LiveRoute add: {string.Join(",", parsed.Select(p => p.ip))} os_routes={osRouteCount}/{parsed.Count}");
             }
             else
             {

@@ -38,14 +38,14 @@ namespace PriveVex
                 AddLog("[TestSwitch] manager ou adapter null — conecte primeiro");
                 return;
             }
-            var target2 = _multiCarrier.Carriers.FirstOrDefault(c => c.Name == targetCarrierName);
-            if (target2 == null)
+            var targetCarrier = _multiCarrier.Carriers.FirstOrDefault(c => c.Name == targetCarrierName);
+            if (targetCarrier == null)
             {
                 AddLog($"[TestSwitch] carrier '{targetCarrierName}' não encontrado");
                 return;
             }
 
-            AddLog($"[TestSwitch] ⏱ trocando pra {target2.Name} em {delaySeconds}s — alt-tab pro jogo agora!");
+            AddLog($"[TestSwitch] ⏱ trocando pra {targetCarrier.Name} em {delaySeconds}s — alt-tab pro jogo agora!");
             // Counts down one second at a time so the user can switch to the game before the peer
             // swap happens.
             for (int i = delaySeconds; i > 0; i--)
@@ -60,9 +60,9 @@ namespace PriveVex
                 return;
             }
 
-            var newEp = MultiCarrierManager.BuildEndpoint(target2);
-            var newPub = MultiCarrierManager.PubKeyBytes(target2);
-            var newClientPriv = MultiCarrierManager.ClientPrivKeyBytes(target2);
+            var newEp = MultiCarrierManager.BuildEndpoint(targetCarrier);
+            var newPub = MultiCarrierManager.PubKeyBytes(targetCarrier);
+            var newClientPriv = MultiCarrierManager.ClientPrivKeyBytes(targetCarrier);
             if (newEp == null || newPub == null)
             {
                 AddLog("[TestSwitch] falha montando endpoint/pubkey");
@@ -75,15 +75,15 @@ namespace PriveVex
 
             if (ok)
             {
-                _multiCarrier.SetActive(target2);
+                _multiCarrier.SetActive(targetCarrier);
                 // Usa direto (bypass) — forçar ida específica no teste.
-                _relayGateway = !string.IsNullOrEmpty(target2.PrivateIp) ? target2.PrivateIp : target2.PublicIpv4;
+                _relayGateway = !string.IsNullOrEmpty(targetCarrier.PrivateIp) ? targetCarrier.PrivateIp : targetCarrier.PublicIpv4;
                 // Same 8s grace as the automatic swap, but the target is not added to the cooldown
                 // list or the blocked directions, so test switches do not limit later auto swaps.
                 _swapGraceUntil = DateTime.UtcNow.AddSeconds(8);
-                AddLog($"[TestSwitch] ✓ peer-swap pra {target2.Name} OK ({sw.ElapsedMilliseconds}ms) gateway={_relayGateway}");
+                AddLog($"[TestSwitch] ✓ peer-swap pra {targetCarrier.Name} OK ({sw.ElapsedMilliseconds}ms) gateway={_relayGateway}");
                 UpdateMultipathRoutes();
-                int ping = (int)Math.Round(target2.AvgRttMs);
+                int ping = (int)Math.Round(targetCarrier.AvgRttMs);
                 UpdateStatus($"Conectado - DorneTix Server ({ping}ms){HubStatusSuffix()}");
                 UpdateConnectionStatus("Conectado!", "✓", true, ping, 0);
             }
@@ -126,8 +126,8 @@ namespace PriveVex
             // não o swap para qualquer outro carrier).
             var candidates = _multiCarrier.Carriers
                 .Where(c => c.Name != active?.Name && c.Score < double.MaxValue)
-                .Where(c => !_recentSwapTargets.TryGetValue(c.Name, out var exp)
-                         || (now - exp).TotalSeconds >= SwapCooldownSeconds)
+                .Where(c => !_recentSwapTargets.TryGetValue(c.Name, out var swappedAt)
+                         || (now - swappedAt).TotalSeconds >= SwapCooldownSeconds)
                 .Where(c => !_multiCarrier.IsReturnBlocked(active?.Name, c.Name))
                 .OrderBy(c => c.Score)
                 .ToList();

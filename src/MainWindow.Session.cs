@@ -711,17 +711,17 @@ namespace PriveVex
             try
             {
                 // Content is now a Border (container) with inner Border (knob).
-                var decorator = toggleButton.Content as Border;
-                var iconDisplay = decorator?.Child as Border;
+                var toggleBorder = toggleButton.Content as Border;
+                var toggleKnob = toggleBorder?.Child as Border;
 
                 if (game.IsOptimized)
                 {
                     game.IsOptimized = false;
                     toggleButton.Classes.Remove("active");
-                    if (decorator != null)
-                        decorator.Background = new SolidColorBrush(Color.FromRgb(80, 80, 80));
-                    if (iconDisplay != null)
-                        iconDisplay.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left;
+                    if (toggleBorder != null)
+                        toggleBorder.Background = new SolidColorBrush(Color.FromRgb(80, 80, 80));
+                    if (toggleKnob != null)
+                        toggleKnob.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left;
                     AddLog($"{game.Name}: Removido dos favoritos");
                     await _gameManager.UpdateGameOptimizationAsync(game.Uuid, false);
                 }
@@ -730,10 +730,10 @@ namespace PriveVex
                     game.IsOptimized = true;
                     toggleButton.Classes.Add("active");
                     // Knob slides right.
-                    if (decorator != null)
-                        decorator.Background = new SolidColorBrush(Color.FromRgb(48, 144, 161));
-                    if (iconDisplay != null)
-                        iconDisplay.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right;
+                    if (toggleBorder != null)
+                        toggleBorder.Background = new SolidColorBrush(Color.FromRgb(48, 144, 161));
+                    if (toggleKnob != null)
+                        toggleKnob.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right;
 
                     // Routes are loaded only the first time a game becomes a favourite. Later
                     // toggles reuse game.GameRoute.
@@ -814,22 +814,22 @@ namespace PriveVex
                     var btn = kvp.Value;
                     btn.IsEnabled = enabled;
                     btn.Cursor = enabled ? new Avalonia.Input.Cursor(StandardCursorType.Hand) : new Avalonia.Input.Cursor(StandardCursorType.Arrow);
-                    var decorator = btn.Content as Border;
-                    if (decorator != null)
+                    var toggleBorder = btn.Content as Border;
+                    if (toggleBorder != null)
                     {
                         var gameUuid = btn.Tag as string;
                         var game = _games.Find(g => g.Uuid == gameUuid);
                         if (game != null)
                         {
-                            decorator.Background = game.IsOptimized
+                            toggleBorder.Background = game.IsOptimized
                                 ? new SolidColorBrush(Color.FromRgb(48, 144, 161))
                                 : new SolidColorBrush(Color.FromRgb(80, 80, 80));
-                            decorator.Opacity = 1.0;
-                            decorator.Cursor = enabled ? new Avalonia.Input.Cursor(StandardCursorType.Hand) : new Avalonia.Input.Cursor(StandardCursorType.Arrow);
-                            decorator.IsHitTestVisible = enabled;
-                            var iconDisplay = decorator.Child as Border;
-                            if (iconDisplay != null)
-                                iconDisplay.IsHitTestVisible = enabled;
+                            toggleBorder.Opacity = 1.0;
+                            toggleBorder.Cursor = enabled ? new Avalonia.Input.Cursor(StandardCursorType.Hand) : new Avalonia.Input.Cursor(StandardCursorType.Arrow);
+                            toggleBorder.IsHitTestVisible = enabled;
+                            var toggleKnob = toggleBorder.Child as Border;
+                            if (toggleKnob != null)
+                                toggleKnob.IsHitTestVisible = enabled;
                         }
                     }
                 }
