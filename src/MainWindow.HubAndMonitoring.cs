@@ -186,7 +186,7 @@ public partial class MainWindow : Window
                 AddLog($"✅ Play registrado para '{gameName}' (+1)");
                 
                 // Re-ramba o Hub UI para atualizar a aba do perfil se relevante
-                _ = Dispatcher.UIThread.InvokeAsync(() => ShowUserProfile()); 
+                _ = Dispatcher.UIThread.InvokeAsync(() => RedrawHubCards()); 
             }
             catch (Exception ex)
             {
@@ -196,7 +196,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Redesenha os cards do Hub com o estado atual.</summary>
-    private Task ShowUserProfile() => RebuildHubGameCards();
+    private Task RedrawHubCards() => RebuildHubGameCards();
 
     private void HubGoToGame_Click(object sender, RoutedEventArgs e)
     {
