@@ -171,7 +171,7 @@ public partial class MainWindow : Window
             _gameHubEntries = new List<GameHubEntry>();
         }
 
-        // Cards of the current model (MainWindow.8); the older renderer is kept out of the build.
+        // Cards of the current model (MainWindow.GameCards.cs); the older renderer is kept out of the build.
         await Dispatcher.UIThread.InvokeAsync(RebuildHubGameCards);
     }
 

@@ -4,7 +4,7 @@ namespace PriveVex;
 
 public partial class MainWindow
 {
-    // from MainWindow.5.axaml.cs
+    // from MainWindow.HubAndMonitoring.cs
     /// <summary>
     /// Tenta reconectar automaticamente sem perder tarefas do monitoramento
     /// </summary>
@@ -48,7 +48,7 @@ public partial class MainWindow
         }
     }
 
-    // from MainWindow.6.axaml.cs
+    // from MainWindow.Multipath.cs
         private void RebuildTestSwitchButtons()
         {
             if (TestSwitchButtonsPanel == null) return;
@@ -67,8 +67,8 @@ public partial class MainWindow
             });
         }
 
-    // from MainWindow.5.axaml.cs: PopulateHubUI's renderer for an older GameHubEntry (IconUrl, ServerAddress, ...) and a
-    // HubServersList panel the XAML lacks; RebuildHubGameCards (MainWindow.8) renders today's entries.
+    // from MainWindow.HubAndMonitoring.cs: PopulateHubUI's renderer for an older GameHubEntry (IconUrl, ServerAddress, ...) and a
+    // HubServersList panel the XAML lacks; RebuildHubGameCards (MainWindow.GameCards.cs) renders today's entries.
     private async Task PopulateHubUIOldRenderer()
     {
         await Dispatcher.UIThread.InvokeAsync(async () =>
@@ -507,8 +507,8 @@ public partial class MainWindow
 
         });
     }
-    // from MainWindow.12.axaml.cs: uncalled; it reads relays through a credential service and relay wrapper that exist
-    // nowhere. The tunnel's AllowedIPs come from GetAllowedIPsForConfig (MainWindow.3).
+    // from MainWindow.HubCommands.cs: uncalled; it reads relays through a credential service and relay wrapper that exist
+    // nowhere. The tunnel's AllowedIPs come from GetAllowedIPsForConfig (MainWindow.TunnelAndTray.cs).
         private async Task<List<string>> BuildWireGuardAllowedIpsAsync(Relay relay)
         {
             var allowedIps = new List<string>();
