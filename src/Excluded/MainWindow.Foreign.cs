@@ -205,7 +205,7 @@ namespace PriveVex
             // Busca relays e determina qual é o configurado (outer/baseline + credential).
             // O SP será descoberto dinamicamente pelo parse do config (ver SyncWithExistingTunnel abaixo).
             var relays = await this._apiService.GetRelaysAsync();
-            Relay? deduceredConfiguredRelay = null;
+            Relay? deducedConfiguredRelay = null;
             UserCredential? deducedConfiguredCredential = null;
             bool multipathExisting = false;
 
@@ -247,7 +247,7 @@ namespace PriveVex
                                 if (cleanActiveConfig != null && this.NormalizeConfigForComparison(cleanActiveConfig) == this.NormalizeConfigForComparison(cleanTestConfig))
                                 {
                                     this.AddLog($"Túnel ativo corresponde a: {fullRelay.name} (multipath={multipathExisting})");
-                                    deduceredConfiguredRelay = fullRelay;
+                                    deducedConfiguredRelay = fullRelay;
                                     deducedConfiguredCredential = credential;
                                     break;
                                 }
@@ -260,7 +260,7 @@ namespace PriveVex
                     }
                 }
 
-                if (deduceredConfiguredRelay == null && !multipathExisting)
+                if (deducedConfiguredRelay == null && !multipathExisting)
                 {
                     this.AddLog("Túnel existente não corresponde a nenhum relay conhecido - removendo");
                     try { System.IO.File.Delete(this.configFile); } catch { }
@@ -268,7 +268,7 @@ namespace PriveVex
                 }
             }
 
-            if (deduceredConfiguredRelay == null)
+            if (deducedConfiguredRelay == null)
             {
                 this.AddLog("Não foi possível identificar o relay do túnel existente");
                 return;
@@ -309,7 +309,7 @@ namespace PriveVex
                 this.log.WriteAsync("MainWindow", $"[MULTIPATH] Erro ao descobrir SP via parse: {ex.Message}");
             }
 
-            this._selectedRelay = deduceredConfiguredRelay;
+            this._selectedRelay = deducedConfiguredRelay;
             this._currentUserCredential = deducedConfiguredCredential;
 
             // Capture relay IP
@@ -610,24 +610,24 @@ namespace PriveVex
                 if (!stripped)
                     return process.StandardOutput.ReadToEnd();
 
-                var previousData = new List<string>();
+                var keptLines = new List<string>();
                 foreach (var line in (process.StandardOutput ?? throw new Exception()).ReadToEnd().Split(["\n"], StringSplitOptions.RemoveEmptyEntries))
                 {
                     if (line.Contains("PresharedKey"))
-                        previousData.Add(line.Split(['='])[0] + "= <ERASED>");
+                        keptLines.Add(line.Split(['='])[0] + "= <ERASED>");
                     if (line.StartsWith("PublicKey"))
-                        previousData.Add(line.Split(['='])[0] + "= <ERASED>");
+                        keptLines.Add(line.Split(['='])[0] + "= <ERASED>");
                     if (line.StartsWith("PrivateKey"))
-                        previousData.Add(line.Split(['='])[0] + "= <ERASED>");
+                        keptLines.Add(line.Split(['='])[0] + "= <ERASED>");
                     if (line.StartsWith("Endpoint"))
-                        previousData.Add(line);
+                        keptLines.Add(line);
                     if (line.StartsWith("Address"))
-                        previousData.Add(line);
+                        keptLines.Add(line);
                     if (line.StartsWith("DNS"))
-                        previousData.Add(line);
+                        keptLines.Add(line);
                 }
 
-                return string.Join("\n", previousData);
+                return string.Join("\n", keptLines);
             }
             catch
             {
@@ -722,11 +722,11 @@ namespace PriveVex
         /// <summary>
         /// Constructs the peers available on an active WireGuard configuration.
         /// </summary>
-        /// <param name="constr">WireGuard Configuration</param>
+        /// <param name="dumpText">WireGuard Configuration</param>
         /// <returns>A list of WireGuard peer lines</returns>
-        private List<string> ParsePeersFromDump(string? constr)
+        private List<string> ParsePeersFromDump(string? dumpText)
         {
-            return ParsePeerLines(constr);
+            return ParsePeerLines(dumpText);
         }
 
         /// <summary>
@@ -1013,9 +1013,8 @@ namespace PriveVex
                 var localConfigToRestore = preserveData?.LocalConfigJson ?? localConfigBackup;
                 if (localConfigToRestore != null)
                 {
-                    var currentLocalConfig = localConfigPath;
                     // Restauramos o conteudo preservado em todos os casos.
-                    await File.WriteAllTextAsync(currentLocalConfig, localConfigToRestore);
+                    await File.WriteAllTextAsync(localConfigPath, localConfigToRestore);
                     log.WriteAsync("MainWindow", $"[OTA-UPDATE] Local config restored: {localConfigToRestore.Length} bytes");
                 }
 

@@ -187,7 +187,7 @@ public partial class MainWindow
                     // Copies the entry with IconUrl set to null. Fields left out of this
                     // initializer, such as ServerPort, Instructions, HideGame and IsOnline, go as
                     // their defaults.
-                    var up = new GameHubEntry
+                    var updatedEntry = new GameHubEntry
                     {
                         Id = entry.Id,
                         ServerName = entry.ServerName,
@@ -198,7 +198,7 @@ public partial class MainWindow
                         IconUrl = null,
                         Position = entry.Position
                     };
-                    await _apiService.CreateOrUpdateHubEntryAsync(up);
+                    await _apiService.CreateOrUpdateHubEntryAsync(updatedEntry);
                     // Not awaited: the handler returns while the hub reloads.
                     _ = PopulateHubUI();
                 };
