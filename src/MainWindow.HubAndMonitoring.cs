@@ -171,7 +171,7 @@ public partial class MainWindow : Window
             _gameHubEntries = new List<GameHubEntry>();
         }
 
-        // Cards of the current model (MainWindow.GameCards); the older renderer is kept out of the build.
+        // Cards of the current model (MainWindow.GameCards.cs); the older renderer is kept out of the build.
         await Dispatcher.UIThread.InvokeAsync(RebuildHubGameCards);
     }
 
@@ -186,7 +186,7 @@ public partial class MainWindow : Window
                 AddLog($"✅ Play registrado para '{gameName}' (+1)");
                 
                 // Re-ramba o Hub UI para atualizar a aba do perfil se relevante
-                _ = Dispatcher.UIThread.InvokeAsync(() => ShowUserProfile()); 
+                _ = Dispatcher.UIThread.InvokeAsync(() => RedrawHubCards()); 
             }
             catch (Exception ex)
             {
@@ -196,7 +196,7 @@ public partial class MainWindow : Window
     }
 
     /// <summary>Redesenha os cards do Hub com o estado atual.</summary>
-    private Task ShowUserProfile() => RebuildHubGameCards();
+    private Task RedrawHubCards() => RebuildHubGameCards();
 
     private void HubGoToGame_Click(object sender, RoutedEventArgs e)
     {
@@ -380,7 +380,7 @@ public partial class MainWindow : Window
         {
             AddLog($"Verificando conectividade com internet ({server})...");
             // Servers are tried in order and the first reply wins.
-            var ping = await PingAddressAsync(server, GetConfigurationTimeoutMs);
+            var ping = await PingAddressAsync(server, 5000);
 
             if (ping > 0)
             {
@@ -633,11 +633,11 @@ public partial class MainWindow : Window
                 }
                 // Marcar como aplicado ANTES do próximo reconnect zerar a flag.
                 foreach (var ip in fresh) _liveAppliedAllowedIps.Add(ip);
-                AddLog($"[LiveRoute] +{parsed.Count} IP(s) no túnel sem reconectar ({osRouteCount} rota(s) de OS): {string.Join(", ", parsed.Select(p => p.Item1.ToString()))}");
+                AddLog($"[LiveRoute] +{parsed.Count} IP(s) no túnel sem reconectar ({osRouteCount} rota(s) de OS): {string.Join(", ", parsed.Select(p => p.ip.ToString()))}");
                 // The null-forgiving operator assumes the session collector exists whenever the
                 // tunnel is connected; a null here is caught by the handler below and logged as an
                 // error.
-                _sessionCollector!.Log($"LiveRoute add: {string.Join(",", parsed.Select(p => p.Item1))} os_routes={osRouteCount}/{parsed.Count}");
+                _sessionCollector!.Log($"LiveRoute add: {string.Join(",", parsed.Select(p => p.ip))} os_routes={osRouteCount}/{parsed.Count}");
             }
             else
             {

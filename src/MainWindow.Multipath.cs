@@ -38,14 +38,14 @@ namespace PriveVex
                 AddLog("[TestSwitch] manager ou adapter null — conecte primeiro");
                 return;
             }
-            var target2 = _multiCarrier.Carriers.FirstOrDefault(c => c.Name == targetCarrierName);
-            if (target2 == null)
+            var targetCarrier = _multiCarrier.Carriers.FirstOrDefault(c => c.Name == targetCarrierName);
+            if (targetCarrier == null)
             {
                 AddLog($"[TestSwitch] carrier '{targetCarrierName}' não encontrado");
                 return;
             }
 
-            AddLog($"[TestSwitch] ⏱ trocando pra {target2.Name} em {delaySeconds}s — alt-tab pro jogo agora!");
+            AddLog($"[TestSwitch] ⏱ trocando pra {targetCarrier.Name} em {delaySeconds}s — alt-tab pro jogo agora!");
             // Counts down one second at a time so the user can switch to the game before the peer
             // swap happens.
             for (int i = delaySeconds; i > 0; i--)
@@ -60,9 +60,9 @@ namespace PriveVex
                 return;
             }
 
-            var newEp = MultiCarrierManager.BuildEndpoint(target2);
-            var newPub = MultiCarrierManager.PubKeyBytes(target2);
-            var newClientPriv = MultiCarrierManager.ClientPrivKeyBytes(target2);
+            var newEp = MultiCarrierManager.BuildEndpoint(targetCarrier);
+            var newPub = MultiCarrierManager.PubKeyBytes(targetCarrier);
+            var newClientPriv = MultiCarrierManager.ClientPrivKeyBytes(targetCarrier);
             if (newEp == null || newPub == null)
             {
                 AddLog("[TestSwitch] falha montando endpoint/pubkey");
@@ -75,15 +75,15 @@ namespace PriveVex
 
             if (ok)
             {
-                _multiCarrier.SetActive(target2);
+                _multiCarrier.SetActive(targetCarrier);
                 // Usa direto (bypass) — forçar ida específica no teste.
-                _relayGateway = !string.IsNullOrEmpty(target2.PrivateIp) ? target2.PrivateIp : target2.PublicIpv4;
+                _relayGateway = !string.IsNullOrEmpty(targetCarrier.PrivateIp) ? targetCarrier.PrivateIp : targetCarrier.PublicIpv4;
                 // Same 8s grace as the automatic swap, but the target is not added to the cooldown
                 // list or the blocked directions, so test switches do not limit later auto swaps.
                 _swapGraceUntil = DateTime.UtcNow.AddSeconds(8);
-                AddLog($"[TestSwitch] ✓ peer-swap pra {target2.Name} OK ({sw.ElapsedMilliseconds}ms) gateway={_relayGateway}");
+                AddLog($"[TestSwitch] ✓ peer-swap pra {targetCarrier.Name} OK ({sw.ElapsedMilliseconds}ms) gateway={_relayGateway}");
                 UpdateMultipathRoutes();
-                int ping = (int)Math.Round(target2.AvgRttMs);
+                int ping = (int)Math.Round(targetCarrier.AvgRttMs);
                 UpdateStatus($"Conectado - DorneTix Server ({ping}ms){HubStatusSuffix()}");
                 UpdateConnectionStatus("Conectado!", "✓", true, ping, 0);
             }
@@ -126,8 +126,8 @@ namespace PriveVex
             // não o swap para qualquer outro carrier).
             var candidates = _multiCarrier.Carriers
                 .Where(c => c.Name != active?.Name && c.Score < double.MaxValue)
-                .Where(c => !_recentSwapTargets.TryGetValue(c.Name, out var exp)
-                         || (now - exp).TotalSeconds >= 45)  // 45s cooldown
+                .Where(c => !_recentSwapTargets.TryGetValue(c.Name, out var swappedAt)
+                         || (now - swappedAt).TotalSeconds >= SwapCooldownSeconds)
                 .Where(c => !_multiCarrier.IsReturnBlocked(active?.Name, c.Name))
                 .OrderBy(c => c.Score)
                 .ToList();
@@ -137,7 +137,7 @@ namespace PriveVex
                 // Only targets still inside the 45s window are listed, matching the filter used
                 // above.
                 var recentNames = string.Join(", ",
-                    _recentSwapTargets.Where(kv => (now - kv.Value).TotalSeconds < 45).Select(kv => kv.Key));
+                    _recentSwapTargets.Where(kv => (now - kv.Value).TotalSeconds < SwapCooldownSeconds).Select(kv => kv.Key));
                 AddLog($"[AutoSwap] todos carriers já tentados no cooldown ({recentNames}) — deixa o fluxo decidir se é internet do user");
                 _sessionCollector.Log($"AutoSwap: cooldown esgotado ({recentNames})");
                 return false;
@@ -457,7 +457,7 @@ namespace PriveVex
 
             // Throttle: only resend when the SP/MAO pair changed or every 60s.
             var spChanged = spRelay != _lastHeartbeatSp || maoCarrier != _lastHeartbeatMao;
-            var due = (DateTime.UtcNow - _lastHeartbeatAt).TotalSeconds >= 60.0;
+            var due = (DateTime.UtcNow - _lastHeartbeatAt).TotalSeconds >= HeartbeatMinIntervalSec;
             if (!spChanged && !due) return;
 
             _lastHeartbeatSp = spRelay;
@@ -518,7 +518,7 @@ namespace PriveVex
 
             // Example: previous MAO score 42, new 39, difference 3 is under 5, so the previous MAO
             // is kept; a difference of 5 or more, or a negative one, lets the new MAO through.
-            if ((prevCarrier.Score - newCarrier.Score) < 5.0)
+            if ((prevCarrier.Score - newCarrier.Score) < MultipathMaoFlapMs)
             {
                 // Diferenca pequena: preserva MAO anterior propondo o prev no lugar.
                 result = proposed.Select(r => r == newMaoEp ? prevMaoEp : r).ToList();
@@ -543,7 +543,7 @@ namespace PriveVex
                 return;
             }
             var candidate = routes[^1];
-            bool ok = _multipathRouter.SimulateRouteLoss(candidate, RouteStallGraceSeconds, 1000, 15000);
+            bool ok = _multipathRouter.SimulateRouteLoss(candidate, 20, 1000, 15000);
             AddLog(ok
                 ? $"[TestDegrade] degradando {candidate} com rajadas de 20 pacotes/s por 15s"
                 : $"[TestDegrade] falhou achando a rota {candidate}");

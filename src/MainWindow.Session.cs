@@ -77,7 +77,7 @@ namespace PriveVex
                 // listing cannot fill a pipe and leave the process blocked on it.
                 proc.BeginErrorReadLine();
                 var output = proc.StandardOutput.ReadToEnd().Trim();
-                proc.WaitForExit(GetConfigurationTimeoutMs);
+                proc.WaitForExit(5000);
                 if (string.IsNullOrEmpty(output))
                 {
                     AddLog("[Diag] nenhuma rota 10.x ou 1.1.1.1 encontrada na tabela");
@@ -86,15 +86,14 @@ namespace PriveVex
                 {
                     var lines = output.Split('\n', StringSplitOptions.RemoveEmptyEntries);
                     AddLog($"[Diag] {lines.Length} rota(s) potencialmente conflitantes:");
-                    // At most RouteStallGraceSeconds lines are logged, and the rest are summed up
-                    // in one line.
-                    foreach (var line in lines.Take(RouteStallGraceSeconds))
+                    // At most 20 lines are logged, and the rest are summed up in one line.
+                    foreach (var line in lines.Take(20))
                     {
                         AddLog("[Diag] " + line.TrimEnd());
                     }
-                    if (lines.Length > RouteStallGraceSeconds)
+                    if (lines.Length > 20)
                     {
-                        AddLog($"[Diag] ... e mais {lines.Length - RouteStallGraceSeconds} rota(s)");
+                        AddLog($"[Diag] ... e mais {lines.Length - 20} rota(s)");
                     }
                 }
             }
@@ -109,11 +108,11 @@ namespace PriveVex
             // Lê o tail do log direto do ring compartilhado com o Tunnel.
             try
             {
-                // Starting from CursorAll reads the whole shared ring, and only the last
-                // RouteStallGraceSeconds lines are checked.
+                // Starting from CursorAll reads the whole shared ring, and only the last 20 lines
+                // are checked.
                 uint cursor = Tunnel.Ringlogger.CursorAll;
                 var logLines = log.FollowFromCursor(ref cursor)
-                    .TakeLast(RouteStallGraceSeconds);
+                    .TakeLast(20);
                 // The match ignores case and looks for either of the two route-failure messages.
                 // Any read error counts as no conflict.
                 return logLines.Any(l => l.Contains("unable to set routes", StringComparison.OrdinalIgnoreCase)
@@ -425,10 +424,10 @@ namespace PriveVex
             
             // Only a prefix of each public key is logged. Math.Min keeps Substring from throwing
             // when a key is shorter than the prefix.
-            AddLog($"Cliente PublicKey: {userCredential.publicKey.Substring(0, Math.Min(RouteStallGraceSeconds, userCredential.publicKey.Length))}...");
+            AddLog($"Cliente PublicKey: {userCredential.publicKey.Substring(0, Math.Min(20, userCredential.publicKey.Length))}...");
             AddLog($"Cliente Local IP: {userCredential.userLocalIp}");
             AddLog($"Servidor: {endpoint}");
-            AddLog($"Servidor PublicKey: {relay.publicKey.Substring(0, Math.Min(RouteStallGraceSeconds, relay.publicKey.Length))}...");
+            AddLog($"Servidor PublicKey: {relay.publicKey.Substring(0, Math.Min(20, relay.publicKey.Length))}...");
             AddLog($"DNS: {relay.dns}");
             AddLog($"Região: {relay.region ?? "N/A"}");
             AddLog($"Total de AllowedIPs: {allowedIPsList.Count}");
@@ -712,17 +711,17 @@ namespace PriveVex
             try
             {
                 // Content is now a Border (container) with inner Border (knob).
-                var decorator = toggleButton.Content as Border;
-                var iconDisplay = decorator?.Child as Border;
+                var toggleBorder = toggleButton.Content as Border;
+                var toggleKnob = toggleBorder?.Child as Border;
 
                 if (game.IsOptimized)
                 {
                     game.IsOptimized = false;
                     toggleButton.Classes.Remove("active");
-                    if (decorator != null)
-                        decorator.Background = new SolidColorBrush(Color.FromRgb(80, 80, 80));
-                    if (iconDisplay != null)
-                        iconDisplay.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left;
+                    if (toggleBorder != null)
+                        toggleBorder.Background = new SolidColorBrush(Color.FromRgb(80, 80, 80));
+                    if (toggleKnob != null)
+                        toggleKnob.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left;
                     AddLog($"{game.Name}: Removido dos favoritos");
                     await _gameManager.UpdateGameOptimizationAsync(game.Uuid, false);
                 }
@@ -731,10 +730,10 @@ namespace PriveVex
                     game.IsOptimized = true;
                     toggleButton.Classes.Add("active");
                     // Knob slides right.
-                    if (decorator != null)
-                        decorator.Background = new SolidColorBrush(Color.FromRgb(48, 144, 161));
-                    if (iconDisplay != null)
-                        iconDisplay.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right;
+                    if (toggleBorder != null)
+                        toggleBorder.Background = new SolidColorBrush(Color.FromRgb(48, 144, 161));
+                    if (toggleKnob != null)
+                        toggleKnob.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right;
 
                     // Routes are loaded only the first time a game becomes a favourite. Later
                     // toggles reuse game.GameRoute.
@@ -815,22 +814,22 @@ namespace PriveVex
                     var btn = kvp.Value;
                     btn.IsEnabled = enabled;
                     btn.Cursor = enabled ? new Avalonia.Input.Cursor(StandardCursorType.Hand) : new Avalonia.Input.Cursor(StandardCursorType.Arrow);
-                    var decorator = btn.Content as Border;
-                    if (decorator != null)
+                    var toggleBorder = btn.Content as Border;
+                    if (toggleBorder != null)
                     {
                         var gameUuid = btn.Tag as string;
                         var game = _games.Find(g => g.Uuid == gameUuid);
                         if (game != null)
                         {
-                            decorator.Background = game.IsOptimized
+                            toggleBorder.Background = game.IsOptimized
                                 ? new SolidColorBrush(Color.FromRgb(48, 144, 161))
                                 : new SolidColorBrush(Color.FromRgb(80, 80, 80));
-                            decorator.Opacity = 1.0;
-                            decorator.Cursor = enabled ? new Avalonia.Input.Cursor(StandardCursorType.Hand) : new Avalonia.Input.Cursor(StandardCursorType.Arrow);
-                            decorator.IsHitTestVisible = enabled;
-                            var iconDisplay = decorator.Child as Border;
-                            if (iconDisplay != null)
-                                iconDisplay.IsHitTestVisible = enabled;
+                            toggleBorder.Opacity = 1.0;
+                            toggleBorder.Cursor = enabled ? new Avalonia.Input.Cursor(StandardCursorType.Hand) : new Avalonia.Input.Cursor(StandardCursorType.Arrow);
+                            toggleBorder.IsHitTestVisible = enabled;
+                            var toggleKnob = toggleBorder.Child as Border;
+                            if (toggleKnob != null)
+                                toggleKnob.IsHitTestVisible = enabled;
                         }
                     }
                 }

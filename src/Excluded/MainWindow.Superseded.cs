@@ -68,7 +68,7 @@ public partial class MainWindow
         }
 
     // from MainWindow.HubAndMonitoring.cs: PopulateHubUI's renderer for an older GameHubEntry (IconUrl, ServerAddress, ...) and a
-    // HubServersList panel the XAML lacks; RebuildHubGameCards (MainWindow.GameCards) renders today's entries.
+    // HubServersList panel the XAML lacks; RebuildHubGameCards (MainWindow.GameCards.cs) renders today's entries.
     private async Task PopulateHubUIOldRenderer()
     {
         await Dispatcher.UIThread.InvokeAsync(async () =>
@@ -187,7 +187,7 @@ public partial class MainWindow
                     // Copies the entry with IconUrl set to null. Fields left out of this
                     // initializer, such as ServerPort, Instructions, HideGame and IsOnline, go as
                     // their defaults.
-                    var up = new GameHubEntry
+                    var updatedEntry = new GameHubEntry
                     {
                         Id = entry.Id,
                         ServerName = entry.ServerName,
@@ -198,7 +198,7 @@ public partial class MainWindow
                         IconUrl = null,
                         Position = entry.Position
                     };
-                    await _apiService.CreateOrUpdateHubEntryAsync(up);
+                    await _apiService.CreateOrUpdateHubEntryAsync(updatedEntry);
                     // Not awaited: the handler returns while the hub reloads.
                     _ = PopulateHubUI();
                 };
@@ -508,7 +508,7 @@ public partial class MainWindow
         });
     }
     // from MainWindow.HubCommands.cs: uncalled; it reads relays through a credential service and relay wrapper that exist
-    // nowhere. The tunnel's AllowedIPs come from GetAllowedIPsForConfig (MainWindow.TunnelAndTray).
+    // nowhere. The tunnel's AllowedIPs come from GetAllowedIPsForConfig (MainWindow.TunnelAndTray.cs).
         private async Task<List<string>> BuildWireGuardAllowedIpsAsync(Relay relay)
         {
             var allowedIps = new List<string>();
