@@ -412,7 +412,7 @@ namespace PriveVex
                         this.AddLog("[Multipath] SP destino=" + spRelay.name + ", relay local=" + this._selectedRelay.name);
 
                         this.RotateTunnelName();
-                        var config = await this.generateNewConfig(spRelay, spCredential, "127.0.0.1:51830");
+                        var config = await this.generateNewConfig(spRelay, spCredential, MultipathRouterService.LOOPBACK_ENDPOINT);
                         await File.WriteAllBytesAsync(this.configFile, Encoding.UTF8.GetBytes(config));
 
                         this._pendingBaselinePing = await this.MeasureBaselinePingAsync();

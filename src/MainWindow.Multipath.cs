@@ -229,7 +229,7 @@ namespace PriveVex
 
             // In multipath mode the peer always points at the local loopback endpoint, so only the
             // key pair changes between SPs, never the endpoint.
-            var serverEp = IPEndPoint.Parse("127.0.0.1:51830");
+            var serverEp = IPEndPoint.Parse(MultipathRouterService.LOOPBACK_ENDPOINT);
             var newPub = MultiCarrierManager.PubKeyBytes(targetSp);
             var newClientPriv = MultiCarrierManager.ClientPrivKeyBytes(targetSp);
             if (newPub == null)
@@ -360,7 +360,7 @@ namespace PriveVex
             }
 
             // Without the router (direct tunnel) the peer is the relay itself and TryAutoSwap moves it;
-            // 127.0.0.1:51830 below is the router's address.
+            // LOOPBACK_ENDPOINT below is the router's address.
             if (_multipathRouter == null || !_multipathRouter.IsRunning) return;
 
             // SP mudou sem passar por SwapPeer: corrige a credencial do peer local.
@@ -375,7 +375,7 @@ namespace PriveVex
                 else
                 {
                     var newSpCarrier = _multiCarrier.Carriers.FirstOrDefault(c => c.Name == spAfter);
-                    var serverEp = IPEndPoint.Parse("127.0.0.1:51830");
+                    var serverEp = IPEndPoint.Parse(MultipathRouterService.LOOPBACK_ENDPOINT);
                     var newPub = newSpCarrier != null ? MultiCarrierManager.PubKeyBytes(newSpCarrier) : null;
                     var newClientPriv = newSpCarrier != null ? MultiCarrierManager.ClientPrivKeyBytes(newSpCarrier) : null;
                     if (newSpCarrier == null || newPub == null)
@@ -409,7 +409,7 @@ namespace PriveVex
                     return;
                 }
                 var spCarrier = _multiCarrier.Carriers.FirstOrDefault(c => c.Name == spName);
-                var spServerEp = IPEndPoint.Parse("127.0.0.1:51830");
+                var spServerEp = IPEndPoint.Parse(MultipathRouterService.LOOPBACK_ENDPOINT);
                 var spPub = spCarrier != null ? MultiCarrierManager.PubKeyBytes(spCarrier) : null;
                 var spClientPriv = spCarrier != null ? MultiCarrierManager.ClientPrivKeyBytes(spCarrier) : null;
                 if (spCarrier == null || spPub == null)

@@ -610,7 +610,7 @@ namespace PriveVex
 
                 if (_connectedSpRelay != null && _connectedSpCredential != null)
                 {
-                    var endpointOverride = _multipathRouter != null ? "127.0.0.1:51830" : null;
+                    var endpointOverride = _multipathRouter != null ? MultipathRouterService.LOOPBACK_ENDPOINT : null;
                     var config = await generateNewConfig(_connectedSpRelay, _connectedSpCredential, endpointOverride);
                     await File.WriteAllBytesAsync(configFile, Encoding.UTF8.GetBytes(config));
                 }
